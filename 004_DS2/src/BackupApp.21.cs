@@ -1,0 +1,65 @@
+using System;
+
+internal partial class BackupApp {
+    /// <summary>
+    /// Returns null when none of the coding keys is present, so the caller can try other handlers;
+    /// an empty string means success and applied keys are appended to done.
+    /// </summary>
+    private string ApiSetFun(System.Collections.Generic.Dictionary<string, string> q, System.Collections.Generic.List<string> done) {
+        if (!q.ContainsKey("funmod") && !q.ContainsKey("funvar") && !q.ContainsKey("fun")) return null;
+        // Coding selections are refused while another operation runs, because switching module or
+        // variant mid-operation would change what that operation works on.
+        if (busy || op != 0) return "{\"ok\":false,\"error\":\"идёт операция — кодирование не трогаю\"}";
+        string err = null;
+        IAsyncResult ia;
+        // Control access has to happen on the window thread, so the whole edit is posted there and
+        // err is filled in from that thread.
+        bool posted = UiPost(new System.Action(delegate() {
+            try {
+                if (q.ContainsKey("funmod")) {
+                    string want = q["funmod"];
+                    int fmj = cmbFunMod.Items.IndexOf(want);
+                    if (fmj < 0) { err = "нет такого модуля (см. /api/fun)"; return; }
+                    if (cmbFunMod.SelectedIndex != fmj) cmbFunMod.SelectedIndex = fmj;
+                    done.Add("funmod=" + want);
+                }
+                if (q.ContainsKey("funvar")) {
+                    int vj;
+                    if (!int.TryParse(q["funvar"], out vj) || funVars == null || vj < 0 || vj >= funVars.Count) { err = "нет такого варианта"; return; }
+                    if (cmbFunVar.SelectedIndex != vj) cmbFunVar.SelectedIndex = vj;
+                    done.Add("funvar=" + vj);
+                }
+                if (q.ContainsKey("fun")) {
+                    int fj;
+                    if (!int.TryParse(q["fun"], out fj) || editFns == null || fj < 0 || fj >= editFns.Count) { err = "нет такой функции"; return; }
+                    CFn fn = editFns[fj];
+                    string nm = q.ContainsKey("val") ? q["val"] : "";
+                    // An empty value, MAP_KEEP or MAP_OTHER drops any pending change for this
+                    // function instead of queuing one.
+                    if (string.IsNullOrEmpty(nm) || nm == MAP_KEEP || nm == MAP_OTHER) { mapPending.Remove(fn); }
+                    else {
+                        CVal v = null;
+                        foreach (CVal cv in fn.vals) if (cv.name == nm) { v = cv; break; }
+                        if (v == null) { err = "нет такого значения у функции"; return; }
+                        byte[] cb = null; bool have = fn.blk != null && mapBlockCur.TryGetValue(fn.blk, out cb);
+                        int off = fn.blk != null ? fn.addr - fn.blk.bas : -1;
+                        // Only a kind-0 function whose block bytes are cached and whose offset
+                        // falls inside them can be judged unchanged; then the masked bit already
+                        // matches the requested value and nothing is queued.
+                        bool nochange = fn.kind == 0 && have && off >= 0 && off < cb.Length &&
+                            (((cb[off] & fn.mask) == 0) == (v.masked == 0));
+                        if (nochange) mapPending.Remove(fn); else mapPending[fn] = v;
+                    }
+                    UpdateFunPending();
+                    done.Add("fun=" + fj);
+                }
+            } catch (System.Exception ex) { err = ex.Message; }
+        }), out ia);
+        if (!posted) return "{\"ok\":false,\"error\":\"окно программы недоступно\"}";
+        // The wait is capped at 3 s; on timeout err may still be null and the call reports success
+        // even though the UI has not finished.
+        if (ia != null) ia.AsyncWaitHandle.WaitOne(3000);
+        if (err != null) return "{\"ok\":false,\"error\":" + JStr(err) + "}";
+        return "";
+    }
+}
