@@ -320,7 +320,7 @@ class CCode
                 if(API.apiResultSets(out sets))
                     for(ushort i = 0; i <= sets; i++)
                     {
-                        if(!API.apiResultText(ref s, "STAT_ANALOG_U_KL30", i, "")) continue;
+                        if(!API.apiResultText(out s, "STAT_ANALOG_U_KL30", i, "")) continue;
                         double r; if(double.TryParse((s ?? "").Replace(',', '.').Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out r)) return Norm(r);
                     }
             }
@@ -346,7 +346,7 @@ class CCode
         byte[] d = null; ushort len = 0;
         for(ushort i = 0; i <= sets; i++)
         {
-            try { if(API.apiResultBinary(ref d, ref len, n, i) && len > 0) { var o = new byte[len]; Array.Copy(d, o, len); return o; } }
+            try { if(API.apiResultBinary(out d, out len, n, i) && len > 0) { var o = new byte[len]; Array.Copy(d, o, len); return o; } }
             catch { }
         }
         return null;

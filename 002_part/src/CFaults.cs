@@ -107,7 +107,7 @@ class CFaults
         byte[] o = null; ushort l = 0;
         for (ushort s = 0; s <= rs; s++)
         {
-            try { if (Ediabas.API.apiResultBinary(ref o, ref l, n, s) && l > 0) { var b = new byte[l]; Array.Copy(o, b, l); return b; } }
+            try { if (Ediabas.API.apiResultBinary(out o, out l, n, s) && l > 0) { var b = new byte[l]; Array.Copy(o, b, l); return b; } }
             catch { }
         }
         return null;

@@ -90,7 +90,7 @@ class CRead
         {
             try
             {
-                if (Ediabas.API.apiResultBinary(ref b, ref l, name, i) && l > 0)
+                if (Ediabas.API.apiResultBinary(out b, out l, name, i) && l > 0)
                 {
                     // Copies exactly l bytes, since the returned buffer can be longer than the
                     // result.
@@ -109,10 +109,10 @@ class CRead
         string nm = null;
         for (ushort i = 0; i <= n; i++)
         {
-            if (!Ediabas.API.apiResultNumber(ref cnt, i)) continue;
+            if (!Ediabas.API.apiResultNumber(out cnt, i)) continue;
             for (ushort j = 1; j <= cnt; j++)
             {
-                if (!Ediabas.API.apiResultName(ref nm, j, i)) continue;
+                if (!Ediabas.API.apiResultName(out nm, j, i)) continue;
                 byte[] b = Bin(nm);
                 Console.WriteLine("  set" + i + " " + nm + (b != null ? " bin[" + b.Length + "]" : " = " + RT(nm, i)));
             }

@@ -40,7 +40,7 @@ Theme th;
             ushort fields;
             if (!Ediabas.API.apiResultNumber(out fields, g)) continue;
             for (ushort k = 1; k <= fields; k++) {
-                string nm = null; if (!Ediabas.API.apiResultName(ref nm, k, g)) continue;
+                string nm = null; if (!Ediabas.API.apiResultName(out nm, k, g)) continue;
                 string v = FormatWakeValue(nm, g); if (string.IsNullOrEmpty(v)) continue;
                 d[nm.ToUpper()] = v;
             }
@@ -85,7 +85,7 @@ Theme th;
             if (!Ediabas.API.apiResultNumber(out fields, g)) continue;
             var d = new Dictionary<string, string>();
             for (ushort k = 1; k <= fields; k++) {
-                string nm = null; if (!Ediabas.API.apiResultName(ref nm, k, g)) continue;
+                string nm = null; if (!Ediabas.API.apiResultName(out nm, k, g)) continue;
                 string v = FormatWakeValue(nm, g); if (string.IsNullOrEmpty(v)) continue;
                 // _BOS_ names are folded into _CBS_ so one set of keys covers both naming schemes.
                 d[nm.ToUpper().Replace("_BOS_", "_CBS_")] = v;
@@ -151,7 +151,7 @@ Theme th;
             ushort fields; if (!Ediabas.API.apiResultNumber(out fields, g)) continue;
             var d = new Dictionary<string, string>();
             for (ushort k = 1; k <= fields; k++) {
-                string nm = null; if (!Ediabas.API.apiResultName(ref nm, k, g)) continue;
+                string nm = null; if (!Ediabas.API.apiResultName(out nm, k, g)) continue;
                 string v = FormatWakeValue(nm, g); if (string.IsNullOrEmpty(v)) continue;
                 d[nm.ToUpper()] = v;
             }

@@ -331,7 +331,7 @@ internal partial class BackupApp : Form {
             if (!API.apiResultNumber(out cnt, rs)) continue;
             for (ushort i = 1; i <= cnt; i++) {
                 string nm = null;
-                if (!API.apiResultName(ref nm, i, rs)) continue;
+                if (!API.apiResultName(out nm, i, rs)) continue;
                 int blen = 0;
                 try {
                     byte[] arr; ushort al;
@@ -470,7 +470,7 @@ internal partial class BackupApp : Form {
             StringBuilder sb = new StringBuilder(tag + " набор " + r + ": ");
             for (ushort i = 1; i <= c; i++) {
                 string v;
-                if (API.apiResultName(ref nm, i, r) && API.apiResultText(out v, nm, r, "")) sb.Append(nm + "=" + (v ?? "") + "; ");
+                if (API.apiResultName(out nm, i, r) && API.apiResultText(out v, nm, r, "")) sb.Append(nm + "=" + (v ?? "") + "; ");
             }
             FLog(sb.ToString());
         }

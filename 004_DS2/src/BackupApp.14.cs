@@ -25,7 +25,7 @@ internal partial class BackupApp : Form {
         for (s = 0; s <= SETS; s++) {
             if (!API.apiResultNumber(out cnt, s)) continue;
             for (j = 1; j <= cnt; j++) {
-                if (!API.apiResultName(ref nm, j, s)) continue;
+                if (!API.apiResultName(out nm, j, s)) continue;
                 string cand = nm.ToUpper();
                 bool isMil = false;
                 foreach (string mf in MileageFields) {   // точное имя
@@ -310,7 +310,7 @@ internal partial class BackupApp : Form {
         for (s = 0; s <= SETS; s++) {
             if (!API.apiResultNumber(out cnt, s)) continue;
             for (j = 1; j <= cnt; j++) {
-                if (!API.apiResultName(ref nm, j, s)) continue;
+                if (!API.apiResultName(out nm, j, s)) continue;
                 string cand = (nm ?? "").ToUpperInvariant();
                 // Status and job-name fields are skipped because include patterns could otherwise
                 // match them.

@@ -420,7 +420,7 @@ internal partial class BackupApp : Form
             if (!Ediabas.API.apiResultNumber(out cnt, s)) continue;
             for (ushort i = 1; i <= cnt; i++)
             {
-                if (!Ediabas.API.apiResultName(ref nm, i, s)) continue;
+                if (!Ediabas.API.apiResultName(out nm, i, s)) continue;
                 // The job status and names starting with "_" are bookkeeping, not monitor values.
                 if (nm.ToUpper() == "JOB_STATUS" || nm.StartsWith("_")) continue;
                 string val = FormatWakeValue(nm, s);

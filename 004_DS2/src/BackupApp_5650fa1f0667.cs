@@ -371,7 +371,7 @@ partial class BackupApp : Form
                         for (ushort ri = 1; ri <= cnt; ri++)                   // пустые значения пропускаются
                         {
                             string nm = null;
-                            if (!Ediabas.API.apiResultName(ref nm, ri, q)) continue;
+                            if (!Ediabas.API.apiResultName(out nm, ri, q)) continue;
                             string fv = FormatWakeValue(nm, q);
                             if (fv == null) continue;
                             if (!ffirst) sets.Append(',');
