@@ -23,8 +23,8 @@ BbvInfo lastBbv;
 string cbsResetCode;
 RichTextBox txtInfo;
 volatile RichTextBox _out;          // куда писать «с рабочего потока» (порт скана / battgate)
-List<LinkRange> linkRangesInfo;
-List<StyleRange> styleRangesInfo;
+List<LinkRange> linkRangesInfo = new List<LinkRange>();
+List<StyleRange> styleRangesInfo = new List<StyleRange>();
 TileBtn btnCbs;
 Theme th;
 #region cbs

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using apiNET;
 
 // === Кодировка модуля: откат из .cod, сравнение бэкапов, карта ModuleFunctions.txt ===
 // Бэкап «КОДИРОВКА ДО» пишется только перед записью.

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using System.Text.RegularExpressions;
 using Ediabas;
 using System.Net.Sockets;
-using Data;
 
 partial class BackupApp : Form
 {

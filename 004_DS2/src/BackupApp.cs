@@ -396,7 +396,7 @@ partial class BackupApp : Form
         FLog("OBD.INI Port=" + (cablePort == null ? "(нет)" : cablePort) + ", старт-транспорт=" + transport);
         // The ini matching the transport must be in place before apiInitExt reads it.
         SwapEdiabasIni(transport);
-        if (transport == TransportMode.FTDI)
+        if (transport == TransportMode.KDCAN)
         {
             // кабель на ДРУГОМ порту, чем в OBD.INI (Windows переназначила после перезагрузки)
             // — пока OBD.INI не обновлён, связь не оживёт
@@ -502,7 +502,7 @@ partial class BackupApp : Form
                 // 1) железо: кабель (ENET — просто есть ли локальный интерфейс) + напряжение/зажигание
                 string cablePort2 = null;
                 bool fPresent = false;
-                if (transport == TransportMode.FTDI)
+                if (transport == TransportMode.KDCAN)
                 {
                     try { fPresent = KdcanPortPresent(out cablePort2); } catch { }
                     if (!busy && cablePort2 != null && !string.Equals(cablePort2, cablePort, StringComparison.OrdinalIgnoreCase))
@@ -513,7 +513,7 @@ partial class BackupApp : Form
                         if (WriteObdPortApp(cablePort2)) { cablePort = cablePort2; ResetCarState(); EdiabasRestart("порт кабеля сменился на " + cablePort2); }
                     }
                 }
-                bool present = (transport == TransportMode.FTDI) ? fPresent : EnetPresent();
+                bool present = (transport == TransportMode.KDCAN) ? fPresent : EnetPresent();
                 // адаптер есть, а EDIABAS не поднялся при старте — сообщаем один раз
                 if (present && !ediabasInit && !tmEdiabasSaid) { tmEdiabasSaid = true; tmAdapter = "K+DCAN FTDI"; TmEv("ediabas_init_fail", SafeErr()); }
                 bool comm = false; bool acted = false;
@@ -635,7 +635,7 @@ partial class BackupApp : Form
                 else voltRetryTick = 0;
 
                 // связь оборвалась (кабель на месте, блоки не отвечают) или кабель появился -> рестарт EDIABAS
-                if (!busy && transport == TransportMode.FTDI && !KlMode)
+                if (!busy && transport == TransportMode.KDCAN && !KlMode)
                 {
                     bool appeared = fPresent && !prevFtdi;
                     prevFtdi = fPresent;

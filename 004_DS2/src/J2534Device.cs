@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using EdiabasLib;
 
 // <summary>
 // Обращение к J2534 PassThru‑адаптеру НАПРЯМУЮ через его native‑DLL —

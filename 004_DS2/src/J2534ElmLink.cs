@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using EdiabasLib;
 
 // PassThruLink  -  IElmLink on top of a J2534 pass-through box, answering like a genuine ELM327
 // so Diagnost's diagnostic code is unchanged.

@@ -726,3 +726,13 @@ class ScopeView : Control
         }
     }
 }
+
+/// <summary>Одна серия осциллографа: времена (сек) и значения, поровну.</summary>
+class ScopeSeries
+{
+    public string name;
+    public string unit;
+    public Color color;
+    public readonly List<double> ts = new List<double>(), vs = new List<double>();
+    public bool visible = true;        // false — серия скрыта, не рисуется
+}

@@ -55,6 +55,10 @@ static class Fx
     {
         return OldWin ? oldGlyph : emoji;
     }
+
+    /// <summary>Пары для <see cref="Ico"/>: эмодзи и глиф для старой Windows.</summary>
+    public const string IC_SEARCH = "🔍", IC_SEARCH_FB = "⌕";
+    public const string IC_PLAY = "▶", IC_PLAY_FB = "►";
 }
 
 /// <summary>

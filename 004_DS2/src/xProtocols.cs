@@ -801,6 +801,12 @@ internal sealed class Ssm2 : KLineBase {
 // По трассе обоих зондов: размах и среднее заднего, число переключений
 // заднего и переднего и итоговая оценка того, насколько задний следует за передним.
 
+// Одна точка записи: мс от старта, обороты (NaN — не прочитаны), передний и задний зонд.
+internal class O2Pt {
+    public int    ms;
+    public double rpm, front, rear;
+}
+
 internal class O2Zone {
     public int    Count;
     public double RearAvg, RearMin, RearMax, RearSpan;

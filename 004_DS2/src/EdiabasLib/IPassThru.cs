@@ -4,6 +4,26 @@ using Microsoft.Win32;
 
 namespace EdiabasLib
 {
+    /// <summary>
+    /// PassThru-устройство J2534 (реализует J2534Device, использует J2534ElmLink)
+    /// </summary>
+    interface IPassThru
+    {
+        bool Open(out string err);
+        void Close();
+        bool Connect(uint protocolId, uint flags, uint baud, out uint channel, out string err);
+        void Disconnect(uint channel);
+        int StartMsgFilter(uint channel, uint filterType, byte[] mask, byte[] pattern, byte[] flowCtl, uint txFlags, out string err);
+        void ClearMsgFilters(uint channel);
+        void ClearRxBuffer(uint channel);
+        bool Write(uint channel, byte[] data, uint txFlags, int timeoutMs, out string err);
+        List<PtMsg> Read(uint channel, int maxMsgs, int timeoutMs);
+        bool SetConfig(uint channel, uint param, uint value, out string err);
+        double ReadVBatt();
+        string ReadVersion();
+        bool SupportsProtocol(uint protocolId);
+    }
+
     class PtMsg
     {
         public uint ProtocolId;
