@@ -3,7 +3,7 @@
 // It answers jobs from a plain-text simulated car, the file named by the environment variable EDIABAS_CAR:
 //
 //   # comment                        ; comment
-//   [FRM_70]                         a control unit (SGBD name)
+//   [FRM_70]                         a control unit (SGBD name); a repeated section adds to the same unit
 //   system: UBATTCURRENT=12600       results of set 0 of every job of this unit (besides OBJECT, JOBNAME, VARIANTE, SAETZE)
 //   job ident: VARIANTE=FRM_70 | JOB_STATUS=OKAY     one result set of a job (repeat the line for more sets)
 //   job STATUS_X(ARG1;ARG2): ...     a set answered only when the job gets exactly this argument
@@ -140,7 +140,7 @@ namespace Ediabas
             {
                 string l = lines[i].Trim();
                 if (l.Length == 0 || l[0] == '#' || l[0] == ';') continue;
-                if (l[0] == '[') { cur = new Ecu(); ecus[l.Trim('[', ']').Trim()] = cur; continue; }
+                if (l[0] == '[') { string name = l.Trim('[', ']').Trim(); if (!ecus.TryGetValue(name, out cur)) ecus[name] = cur = new Ecu(); continue; }
                 int colon = l.IndexOf(':');
                 if (cur == null || colon < 0) continue;
                 string head = l.Substring(0, colon).Trim(), body = l.Substring(colon + 1);
