@@ -96,18 +96,60 @@ internal static class RUA {
     public const string writeNow = "ЗАПИСАТЬ СЕЙЧАС";
 }
 
-// Палитра темы (значения цветов — отдельно).
+// Палитра темы: светлая и тёмная.
 internal class Theme {
     public Color Bg, Card, Field, FieldText, Text, InfoBg, InfoText, Border, Hover, Dim;
     public bool IsDark;
+
+    public static readonly Theme Light = new Theme {
+        Bg = Color.FromArgb(244, 245, 247), Card = Color.White, Field = Color.White, FieldText = Color.FromArgb(28, 28, 30),
+        Text = Color.FromArgb(28, 28, 30), InfoBg = Color.FromArgb(255, 244, 214), InfoText = Color.FromArgb(110, 72, 0),
+        Border = Color.FromArgb(208, 212, 218), Hover = Color.FromArgb(230, 238, 248), Dim = Color.FromArgb(100, 106, 115), IsDark = false };
+    public static readonly Theme Dark = new Theme {
+        Bg = Color.FromArgb(30, 31, 34), Card = Color.FromArgb(43, 45, 49), Field = Color.FromArgb(24, 25, 28), FieldText = Color.FromArgb(222, 224, 228),
+        Text = Color.FromArgb(232, 234, 238), InfoBg = Color.FromArgb(64, 52, 24), InfoText = Color.FromArgb(255, 214, 140),
+        Border = Color.FromArgb(70, 73, 80), Hover = Color.FromArgb(52, 62, 78), Dim = Color.FromArgb(150, 156, 166), IsDark = true };
 }
 
-// Плитка боковой панели (пока без своей отрисовки).
+// Плитка страницы СЕРВИС: плоская кнопка, цвета ставит ApplyTheme.
 internal class TileBtn : Button {
+    public string Caption;     // надпись покоя: её возвращает EndBusy после «ЧИТАЮ…»
+    public TileBtn() {
+        FlatStyle = FlatStyle.Flat;
+        FlatAppearance.BorderSize = 1;
+        TextAlign = ContentAlignment.MiddleCenter;
+        Cursor = Cursors.Hand;
+    }
 }
 
-// Кнопка: заливка BackColor или контур OutlineColor (пока без своей отрисовки).
+// Кнопка: заливка BackColor или контур OutlineColor, скруглённые углы.
 internal class RoundBtn : Button {
     public bool Outline;
     public Color OutlineColor;
+    public RoundBtn() {
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+    }
+    protected override void OnPaint(PaintEventArgs e) {
+        Graphics g = e.Graphics;
+        g.Clear(Parent != null ? Parent.BackColor : BackColor);
+        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        Rectangle r = new Rectangle(1, 1, Width - 3, Height - 3);
+        int d = Math.Min(Dpi.I(12), Math.Min(r.Width, r.Height));
+        Color fore;
+        using (System.Drawing.Drawing2D.GraphicsPath p = new System.Drawing.Drawing2D.GraphicsPath()) {
+            if (d > 0) {
+                p.AddArc(r.X, r.Y, d, d, 180, 90); p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
+                p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90); p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
+                p.CloseFigure();
+            } else p.AddRectangle(r);
+            if (Outline) {
+                fore = Enabled ? OutlineColor : Color.Gray;
+                using (Pen pen = new Pen(fore, 1.5f)) g.DrawPath(pen, p);
+            } else {
+                using (SolidBrush b = new SolidBrush(Enabled ? BackColor : Color.FromArgb(150, BackColor))) g.FillPath(b, p);
+                fore = Enabled ? Color.White : Color.FromArgb(235, 235, 235);
+            }
+        }
+        TextRenderer.DrawText(g, Text, Font, r, fore, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+    }
 }
