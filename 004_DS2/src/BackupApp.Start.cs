@@ -70,6 +70,8 @@ internal partial class BackupApp : Form
         // рабочий цикл — когда у окна уже есть дескриптор (Ui шлёт через BeginInvoke)
         Load += delegate { new Thread(EdiabasLoop) { IsBackground = true, Name = "ediabas" }.Start(); };
         ResumeLayout();
+        // дескриптор окна — до первого BeginInvoke (его шлёт ItemCheck списка бэкапа при заполнении в ApplyProfile)
+        CreateHandle();
 
         ApplyTheme(this);
         suppressProfile = true;
@@ -293,7 +295,7 @@ internal partial class BackupApp : Form
     // ---------- 4: ГРАФИКИ ----------
     void BuildTripPage(Panel p)
     {
-        Panel left = new Panel { Dock = DockStyle.Left, Width = Dpi.I(300), Padding = new Padding(Dpi.I(12)) };
+        Panel left = new Panel { Dock = DockStyle.Left, Width = Dpi.I(320), Padding = new Padding(Dpi.I(12)) };
         cmbTripPreset = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat };
         cmbTripPreset.Items.AddRange(new object[] { "Набор: свой выбор", "Набор: двигатель", "Набор: колёса и скорость" });
         cmbTripPreset.SelectedIndex = tripPreset;
@@ -311,11 +313,11 @@ internal partial class BackupApp : Form
             lock (tripLock) { if (on) tripChecked.Add(nm); else tripChecked.Remove(nm); }
         };
         FlowLayoutPanel btns = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(0, Dpi.I(8), 0, 0) };
-        RoundBtn bRun = Mk(Fx.Ico(Fx.IC_PLAY, Fx.IC_PLAY_FB) + " ЗАПИСЬ", CAccent, 36); bRun.Width = 130;
+        RoundBtn bRun = Mk(Fx.Ico(Fx.IC_PLAY, Fx.IC_PLAY_FB) + " НАЧАТЬ ЗАПИСЬ", CAccent, 36); bRun.Width = 170;
         bRun.Click += delegate { StartTrip(); };
         RoundBtn bStop = MkOutline("■ СТОП", 36); bStop.Width = 110; bStop.Margin = new Padding(Dpi.I(8), 0, 0, 0);
         bStop.Click += delegate { tripRun = false; };
-        RoundBtn bOpen = MkOutline("Открыть запись…", 36); bOpen.Width = 248; bOpen.Margin = new Padding(0, Dpi.I(8), 0, 0);
+        RoundBtn bOpen = MkOutline("Открыть сохранённый лог…", 36); bOpen.Width = 288; bOpen.Margin = new Padding(0, Dpi.I(8), 0, 0);
         bOpen.Click += delegate
         {
             using (OpenFileDialog d = new OpenFileDialog { Filter = "Запись графика (*.csv)|*.csv|Все файлы|*.*" })

@@ -190,6 +190,12 @@ internal partial class BackupApp : Form
         return typeof(BackupApp).Assembly.GetName().Version.ToString(3);
     }
 
+    // Питание ноутбука; null, где платформа его не сообщает (Mono: NotImplementedException).
+    static PowerStatus PowerNow()
+    {
+        try { return SystemInformation.PowerStatus; } catch (NotImplementedException) { return null; }
+    }
+
     // Индикаторы связи — из рабочего цикла, поэтому сами уходят в поток окна.
     void RenderStatus(bool ediabas, bool cable, bool comm, double volt, double ign, PowerStatus ps)
     {
