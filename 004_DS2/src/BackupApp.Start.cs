@@ -251,7 +251,6 @@ internal partial class BackupApp : Form
         cmbFunMod = new ComboBox { Width = Dpi.I(280), DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat };
         cmbFunMod.SelectedIndexChanged += delegate { LoadFunModule(); };
         cmbFunVar = new ComboBox { Width = Dpi.I(220), DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Enabled = false };
-        cmbFunVar.SelectedIndexChanged += delegate { LoadFunModule(); };
         btnFunRead = Mk("СЧИТАТЬ", CAccent, 34); btnFunRead.Width = 130; btnFunRead.Margin = new Padding(Dpi.I(12), 0, 0, 0);
         btnFunRead.Click += delegate { StartFunRead(); };
         top.Controls.Add(lm); top.Controls.Add(cmbFunMod); top.Controls.Add(cmbFunVar); top.Controls.Add(btnFunRead);
