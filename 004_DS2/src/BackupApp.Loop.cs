@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using DS2;
 
 // ---- Цикл операций: допуск операции, снимок адаптеров, кабель, кузов, справочник KMM ----
@@ -114,6 +115,12 @@ partial class BackupApp
             if (vin != null) { FLog("[ELM] VIN " + vin); UpdateVehicleLine(); }
         }
         adapterTick++;
+    }
+
+    // питание ноутбука для строки состояния; null — не известно (под Mono X11 SystemInformation.PowerStatus бросает)
+    static PowerStatus PowerNow()
+    {
+        try { return SystemInformation.PowerStatus; } catch { return null; }
     }
 
     // результат пробы BMW-кабеля этого тика для слота: 0 — не пробовали, 1 — ответил, 2 — молчит
@@ -299,8 +306,8 @@ partial class BackupApp
 
     /// <summary>
     /// Idents an anchor block: 0 — no reply; 1 — a reply whose part number is not in the KMM
-    /// reference; 2 — the part number is a KMM variant of this block. why names the block and the
-    /// part (or the KMM variant and its chassis).
+    /// reference; 2 — the part number is a KMM variant of this block. why names the part (and the
+    /// KMM variant with its chassis); the caller names the block.
     /// </summary>
     int AnchorProbe(string sgbd, int timeoutMs, out string why)
     {
@@ -308,9 +315,8 @@ partial class BackupApp
         if (!JobOkMs(sgbd, "ident", timeoutMs)) return 0;
         string hw = IdentTextAny("SACHNR_HW", "BMW_HW_NR", "HW_NR", "BMW_SACHNR", "SACHNR", "ID_BMW_NR", "ID_HW_NR");
         KmmVariant kv = KmmLookup(sgbd, hw);
-        if (kv != null) { why = sgbd + ": деталь " + hw + " — KMM " + kv.name + " (кузов " + kv.chassis + ")"; return 2; }
+        if (kv != null) { why = "деталь " + hw + " — KMM-вариант " + kv.name + " (кузов " + kv.chassis + ")"; return 2; }
         IdentConfirmed(out why);
-        why = sgbd + ": " + why;
         return 1;
     }
 

@@ -374,7 +374,7 @@ partial class BackupApp : Form
             {
                 if (!busy) { try { ElmDetectTick(); } catch (Exception pe) { FLog("[ELM] detect: " + pe.Message); } }
                 AdapterTick();
-                RenderStatus(lastEdiabas, lastCable, lastComm, lastVolt, lastIgn, SystemInformation.PowerStatus);
+                RenderStatus(lastEdiabas, lastCable, lastComm, lastVolt, lastIgn, PowerNow());
                 ApplyKlUi(); ApplyHeaderMode(true);
                 // The idle wait is TM_FIRST_DELAY_S steps of 100 ms each, and it ends early on
                 // stop or on a new operation.
@@ -667,7 +667,7 @@ partial class BackupApp : Form
                 bmwProbeVolt = volt; bmwProbeIgn = ignv;
                 bmwProbeId = !acted ? null : transport == TransportMode.ENET ? (enetAdapterIp == null ? null : "net:" + enetAdapterIp) : (cablePort2 == null ? null : "ftdi:" + cablePort2);
                 AdapterTick();
-                RenderStatus(lastEdiabas, lastCable, lastComm, lastVolt, lastIgn, SystemInformation.PowerStatus);
+                RenderStatus(lastEdiabas, lastCable, lastComm, lastVolt, lastIgn, PowerNow());
                 ApplyKlUi(); ApplyHeaderMode(!BmwMode());
                 for (int w = 0; w < TM_FIRST_DELAY_S && !stop && op == 0; w++) Thread.Sleep(100);
             }
