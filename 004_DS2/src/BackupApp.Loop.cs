@@ -36,13 +36,13 @@ partial class BackupApp
             why = "OBD-адаптер (ELM327) не подключён — подключите его (USB, Bluetooth или Wi-Fi) и повторите.";
         }
         else if (!ediabasUsed) return true;
-        else if (!lastEdiabas) why = "EDIABAS не запустился (" + SafeErr() + ") — BMW-операции недоступны.";
+        else if (!lastEdiabas) { string e = SafeErr(); why = "EDIABAS не запустился" + (string.IsNullOrEmpty(e) ? "" : " (" + e + ")") + " — BMW-операции недоступны."; }
         else if (!lastCable) why = transport == TransportMode.ENET
             ? "ENET-кабель не найден — подключите его к OBD-разъёму и сетевой карте и повторите."
             : "Кабель K+DCAN не найден — подключите его к OBD-разъёму и USB и повторите.";
         else return true;
-        FLog("[ОПЕРАЦИЯ " + o + "] отклонена: " + why);
-        if (_out != null) AppendStyled("\r\n" + why + "\r\n", CErrRed(), FontStyle.Bold); else Log(why);
+        Log("Операция " + o + " отклонена: " + why);
+        if (_out != null) AppendStyled("\r\n" + why + "\r\n", CErrRed(), FontStyle.Bold);
         EndBusy();
         return false;
     }
