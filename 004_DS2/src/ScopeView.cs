@@ -504,7 +504,7 @@ class ScopeView : Control
         return s;
     }
 
-    static string FmtT(double t)
+    internal static string FmtT(double t)
     {
         if (t < 0) t = 0;
         int s = (int)t;
