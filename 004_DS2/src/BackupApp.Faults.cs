@@ -103,8 +103,8 @@ internal partial class BackupApp : Form
             if (code.Length == 0 && text.Length == 0) continue;
             List<string> ex = new List<string>();
             string cnt = ResTxt("F_ANZ_TEXT", s);
-            if (cnt.Length == 0) { string h = ResTxt("F_HFK", s); if (h.Length > 0) cnt = "счётчик " + h; }
-            if (cnt.Length > 0) ex.Add(cnt);
+            if (cnt.Length == 0) cnt = ResTxt("F_HFK", s);
+            if (cnt.Length > 0) ex.Add("счётчик " + cnt);
             string pres = ResTxt("F_VORHANDEN_TEXT", s);
             if (pres.Length > 0) ex.Add(pres);
             string uwText = ResTxt("F_UW_TEXT", s);
@@ -439,7 +439,7 @@ internal partial class BackupApp : Form
                 sb.Append("F|").Append(SnapField(r.sgbd)).Append('|').Append(SnapField(f.code)).Append('|').Append(SnapField(f.text)).Append('|').Append(SnapField(f.extra)).Append("\r\n");
         }
         string fp = Path.Combine(ErrSnapDir(), "err_" + vin + "_" + now.ToString("yyyyMMdd_HHmmss") + ".txt");
-        try { File.WriteAllText(fp, sb.ToString(), Encoding.UTF8); FLog("[ОШИБКИ] снимок: " + fp); }
+        try { File.WriteAllText(fp, sb.ToString(), new UTF8Encoding(false)); FLog("[ОШИБКИ] снимок: " + fp); }
         catch (Exception ex) { FLog("[ОШИБКИ] снимок не записан: " + ex.Message); }
     }
 

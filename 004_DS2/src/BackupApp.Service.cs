@@ -77,7 +77,7 @@ internal partial class BackupApp : Form
             return c != 0 ? c : string.CompareOrdinal(a.Key, b.Key);
         });
         AppendStyled("ЖИВЫЕ ДАННЫЕ · " + DateTime.Now.ToString("HH:mm:ss") + (vin != null ? " · VIN " + vin : "") + "\r\n\r\n", th.FieldText, FontStyle.Bold);
-        AppendStyled("  " + "Напряжение бортсети:".PadRight(28) + (v < 0 ? "—" : v.ToString("0.0", CultureInfo.InvariantCulture) + " В") + "\r\n\r\n", th.FieldText, FontStyle.Regular);
+        AppendStyled("  " + "Напряжение бортсети:".PadRight(34) + (v < 0 ? "—" : v.ToString("0.0", CultureInfo.InvariantCulture) + " В") + "\r\n\r\n", th.FieldText, FontStyle.Regular);
         if (keys.Count == 0)
             AppendStyled("Живых данных нет — блоки не отдали ни одного параметра. Включите зажигание или заведите двигатель.\r\n", CErrGray(), FontStyle.Italic);
         else
@@ -87,7 +87,7 @@ internal partial class BackupApp : Form
             {
                 string grp = LiveGroup(PrioNum(k.Value[2]));
                 if (grp != lastGroup) { lastGroup = grp; AppendStyled("─── " + grp + " ───\r\n", CErrGreen(), FontStyle.Bold); }
-                AppendStyled("  " + (k.Key + ":").PadRight(28) + k.Value[0] + (string.IsNullOrEmpty(k.Value[1]) ? "" : " " + k.Value[1]) + "\r\n", th.FieldText, FontStyle.Regular);
+                AppendStyled("  " + (k.Key + ":").PadRight(34) + k.Value[0] + (string.IsNullOrEmpty(k.Value[1]) ? "" : " " + k.Value[1]) + "\r\n", th.FieldText, FontStyle.Regular);
             }
             AppendStyled("\r\nПараметров: " + keys.Count + " (ответили job'ов: " + src + " из " + i + "). Для динамики заведите двигатель.\r\n", CErrGray(), FontStyle.Italic);
         }
@@ -522,7 +522,7 @@ internal partial class BackupApp : Form
                 string val = fields[key], unit = r[1], eu;
                 if (key.ToUpper().EndsWith("_WERT") && fields.TryGetValue(key.Substring(0, key.Length - 5) + "_EINH", out eu) && eu.Length > 0) unit = eu;
                 double d = DpfParse(val);
-                string txt = double.IsNaN(d) ? val : FmtNum(val, Math.Abs(d) >= 100 || d == Math.Floor(d) ? 0 : 1);
+                string txt = double.IsNaN(d) ? val : r[1].Length == 0 ? (d != 0 ? "да" : "нет") : FmtNum(val, Math.Abs(d) >= 100 || d == Math.Floor(d) ? 0 : 1);
                 Color col = th.FieldText;
                 // оценка только по загрузке в процентах: у пределов в граммах своё значение у каждого мотора
                 if (r[0] == "Загрузка фильтра" && !double.IsNaN(d)) col = d >= 80 ? CErrRed() : d >= 50 ? Color.DarkOrange : CErrGreen();
