@@ -252,8 +252,8 @@ internal partial class BackupApp : Form
             ti++;
             BusyTick(ti, MODS.Length, "План · паспорт: " + (string)m[0]);
         }
-        // part collects a plain-text copy of the report. The rendered console gets its content
-        // from RenderErrors.
+        // part collects the passport and mileage text of the report; each step prints its part
+        // under its header, the errors come from RenderErrors.
         part.AppendLine("─── ПАСПОРТ (" + idList.Count + " модулей) ───");
         int identOk = 0; foreach (ModId m in idList) if (m.status == "ok") identOk++;
         part.AppendLine("Ответили: " + identOk + " из " + idList.Count);
@@ -266,6 +266,8 @@ internal partial class BackupApp : Form
             if (!string.IsNullOrEmpty(m.swNr)) part.AppendLine("       SACHNR SW: " + m.swNr);
             if (!string.IsNullOrEmpty(m.made)) part.AppendLine("       произведён: " + m.made);
         }
+        string partId = part.ToString(); part.Length = 0;
+        Ui(new Action(() => { AppendStyled(partId, th.FieldText, FontStyle.Regular); }));
 
         // STEP 2/3 — MILEAGE: always from the car, never cached
         Ui(new Action(() => { AppendStyled("\r\n• ШАГ 2/3 — ПРОБЕГ\r\n", CAccent, FontStyle.Bold); bar.Value = 0; }));
@@ -298,6 +300,8 @@ internal partial class BackupApp : Form
         int mfound = CountFound(mileRows);
         if (mfound == 0) part.AppendLine("   ни один модуль не вернул читаемый пробег");
         else foreach (MileRow pr in mileRows) if (pr.found) part.AppendLine("   " + pr.km.ToString("#,##0").PadLeft(10) + " км   ·  " + pr.label + "  (" + pr.source + ")");
+        string partMi = part.ToString();
+        Ui(new Action(() => { AppendStyled(partMi, th.FieldText, FontStyle.Regular); }));
 
         // STEP 3/3 — ERRORS: every module that answers, as a structured list (no duplicate read from another SGBD)
         Ui(new Action(() => { AppendStyled("\r\n• ШАГ 3/3 — ОШИБКИ\r\n", CAccent, FontStyle.Bold); bar.Value = 0; }));
