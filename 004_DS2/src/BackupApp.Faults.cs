@@ -347,7 +347,7 @@ internal partial class BackupApp : Form
 
     static string FaultDbUserFile()
     {
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost\\fault_db.txt");
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost", "fault_db.txt");
     }
 
     // база расшифровки ошибок: сначала файл пользователя, затем встроенная; один раз за запуск.
@@ -524,7 +524,7 @@ internal partial class BackupApp : Form
         _out = txtErrors;
         string sg = uwSgbd, code = uwCode;
         FLog("[ОШИБКИ] условия " + sg + " " + code);
-        AppendStyled("УСЛОВИЯ В МОМЕНТ ОШИБКИ · " + code + " · " + LabelOfSgbd(sg) + " (" + sg + ")\r\n\r\n", th.FieldText, FontStyle.Bold);
+        AppendStyled("УСЛОВИЯ В МОМЕНТ ОШИБКИ · " + code + " · " + (LabelOfSgbd(sg) ?? sg) + " (" + sg + ")\r\n\r\n", th.FieldText, FontStyle.Bold);
         List<string[]> uw = new List<string[]>();
         string src = null, text = "", cnt = "";
         // 1) подробности ошибки по её коду; 2) иначе — набор этой ошибки из fs_lesen
