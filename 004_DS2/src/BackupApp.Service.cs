@@ -647,9 +647,9 @@ internal partial class BackupApp : Form
             int period = TripPeriodMs(tripMode);
             long t0 = sw.ElapsedMilliseconds;
             List<string[]> jobs = new List<string[]>();
-            HashSet<string> seen = new HashSet<string>();
+            HashSet<string> seen = new HashSet<string>(), chk;
             lock (tripLock)
-                foreach (string k in tripChecked)
+                foreach (string k in (chk = new HashSet<string>(tripChecked)))
                 {
                     string[] sj;
                     if (tripKeyJob.TryGetValue(k, out sj) && seen.Add(sj[0] + "|" + sj[1])) jobs.Add(sj);
@@ -668,7 +668,7 @@ internal partial class BackupApp : Form
             {
                 line.Append(';');
                 string[] v; double d;
-                if (!vals.TryGetValue(k, out v) || v[3] == null || double.IsNaN(d = DpfParse(v[3]))) continue;
+                if (!chk.Contains(k) || !vals.TryGetValue(k, out v) || v[3] == null || double.IsNaN(d = DpfParse(v[3]))) continue;
                 line.Append(v[3]);
                 scope.Feed(k, first[k][1] ?? "", t, d);
                 got++;
