@@ -8,6 +8,7 @@
 //   job ident: VARIANTE=FRM_70 | JOB_STATUS=OKAY     one result set of a job (repeat the line for more sets)
 //   job STATUS_X(ARG1;ARG2): ...     a set answered only when the job gets exactly this argument
 //   coding 340000: 05 20 ...         coding memory from that address (hex), read by C_C_LESEN, written by C_C_SCHREIBEN
+//                                    (C_C_LESEN without an argument reads the unit's first coding line whole)
 //   fault: F_ORT_NR=0x9CB8 | F_ORT_TEXT=...        one entry of the fault memory, read by FS_LESEN
 //
 // A value in brackets, [01 02 A0], is binary (format 9); any other value is text (format 6).
@@ -217,6 +218,16 @@ namespace Ediabas
         // The reply CODIER_DATEN is the request with the data bytes filled in from the coding memory.
         static List<KeyValuePair<string, string>> Coding(Ecu ecu, bool write, byte[] req)
         {
+            if (req.Length == 0 && !write && ecu.codingLines.Count > 0)
+            {
+                // no argument: answered as a request for the whole first coding line (address and size from the line)
+                string l0 = lines[ecu.codingLines[0]];
+                int c0 = l0.IndexOf(':'), a0 = Convert.ToInt32(l0.Substring(0, c0).Trim().Substring(7).Trim(), 16), n0 = Bytes(l0.Substring(c0 + 1)).Length;
+                req = new byte[22 + n0];
+                req[13] = (byte)n0; req[14] = (byte)(n0 >> 8);
+                req[17] = (byte)a0; req[18] = (byte)(a0 >> 8); req[19] = (byte)(a0 >> 16); req[20] = (byte)(a0 >> 24);
+                req[21 + n0] = 0x03;
+            }
             if (req.Length < 22) { Fail("C_C: argument too short (" + req.Length + " bytes)"); return null; }
             int count = req[13] | (req[14] << 8);
             int addr = req[17] | (req[18] << 8) | (req[19] << 16) | (req[20] << 24);
