@@ -60,7 +60,7 @@ internal partial class BackupApp : Form {
                 row.Cells[2].Value = !ready ? "—" : (fn.kind == 0 ? (isOn ? "вкл" : "выкл") : DecodeCur(fn, buf, off));
                 if (fn.kind == 0 && fn.vals.Count == 2) {
                     DataGridViewCheckBoxCell chk = new DataGridViewCheckBoxCell();
-                    row.Cells[1] = chk;
+                    row.Cells.RemoveAt(1); row.Cells.Insert(1, chk);   // не Cells[1] = …: в Mono это вставка, а не замена
                     chk.Value = havePend ? (pend.masked != 0) : isOn;
                     chk.ReadOnly = !ready;
                 } else {
@@ -69,7 +69,7 @@ internal partial class BackupApp : Form {
                     box.DisplayStyle = DataGridViewComboBoxDisplayStyle.DropDownButton;
                     box.Items.Add(MAP_KEEP);
                     foreach (CVal v in fn.vals) box.Items.Add(v.name);
-                    row.Cells[1] = box;
+                    row.Cells.RemoveAt(1); row.Cells.Insert(1, box);
                     box.Value = havePend ? pend.name : MAP_KEEP;
                     box.ReadOnly = !ready;
                 }

@@ -380,6 +380,8 @@ internal partial class BackupApp : Form
         if (blocks.Count == 0) stop = "Нет изменений — нечего записывать.";
         foreach (CBlk b in blocks)
             if (stop == null && !mapBlockCur.ContainsKey(b)) stop = "Блок " + b.name + " не прочитан — сначала «СЧИТАТЬ».";
+        // связь — чтением первого блока; заодно в наборе 0 последнего задания — напряжение этого блока
+        if (stop == null && ReadCodingRange(sgbd, blocks[0].bas, blocks[0].len) == null) stop = "Нет связи с " + sgbd + " — запись отменена.";
         double volt = stop == null ? CurrentVolt() : -1;
         string vs = volt < 0 ? "?" : volt.ToString("0.0");
         if (stop == null && volt >= 0 && volt < 13.0) stop = "Напряжение " + vs + " В < 13 В — запись заблокирована. Подключите зарядное.";
