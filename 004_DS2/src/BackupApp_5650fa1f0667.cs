@@ -251,10 +251,10 @@ partial class BackupApp : Form
                 {
                     if (busy || op != 0) { taken = false; return; }
                     if (c.write) { taken = ApiTestStart(c.name); return; }
-                    // A read command claims busy at once, with no confirmation. Only write
+                    // A read command starts at once, with no confirmation. Only write
                     // commands go through ApiTestStart.
-                    busy = true;                     // читающая команда — занятие без подтверждения
-                    taken = true;
+                    c.run();                         // читающая команда — запуск без подтверждения
+                    taken = busy || op != 0;
                 }, out posted)) return "{\"ok\":false,\"error\":\"окно программы недоступно — команда не выполнена\"}";
                 // For write commands, ApiTestStart can wait for confirmation in the window. After
                 // 2 s the request answers ok:true with "pending" instead of blocking, and the
@@ -530,12 +530,12 @@ partial class BackupApp : Form
         catch (Exception e) { FLog("[ОБНОВЛЕНИЕ] проверка подписи: " + e.Message); return false; }
     }
 
-    /// <summary>GET к серверу обновлений (HTTPS, порт AiPort).</summary>
+    /// <summary>GET к серверу обновлений (адрес — ServerUrl()).</summary>
     static string UpdGet(string path)
     {
         try
         {
-            var r = (HttpWebRequest)WebRequest.Create("https://203.0.113.10:" + AiPort + path);
+            var r = (HttpWebRequest)WebRequest.Create(ServerUrl() + path);
             r.Method = "GET"; r.Timeout = 20000; r.ReadWriteTimeout = 20000;
             using (var resp = (HttpWebResponse)r.GetResponse())
             using (var rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -548,7 +548,7 @@ partial class BackupApp : Form
     {
         try
         {
-            var r = (HttpWebRequest)WebRequest.Create("https://203.0.113.10:" + AiPort + path);
+            var r = (HttpWebRequest)WebRequest.Create(ServerUrl() + path);
             r.Method = "GET"; r.Timeout = 60000; r.ReadWriteTimeout = 120000;
             using (var resp = (HttpWebResponse)r.GetResponse())
             using (var rd = resp.GetResponseStream())
