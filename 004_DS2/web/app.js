@@ -117,7 +117,6 @@ function loadOps() {
       if (c.write && MODE < 2) b.disabled = true;
       box.appendChild(b);
     });
-    $('help').textContent = JSON.stringify(j, null, 1);
   });
 }
 // Текст панели с раскраской (spans) и ссылками (links); ссылки уходят в /api/link.
@@ -449,7 +448,7 @@ $('profile').onchange = function () { api('set', { profile: $('profile').value }
 $('btnAdapter').onclick = function () {
   api('set', { adapter: $('adapter').value, as: $('asKline').checked ? 'kline' : null }).then(function (j) { if (j.ok) note('адаптер: ' + j.applied); });
 };
-$('btnHelp').onclick = loadOps;
+$('btnHelp').onclick = function () { api('help').then(function (j) { $('help').textContent = JSON.stringify(j, null, 1); }); };
 loaders.set = function () { loadProfiles(); loadStatus(); };
 
 // ---------- опрос ----------
