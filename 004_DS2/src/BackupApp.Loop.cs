@@ -117,12 +117,6 @@ partial class BackupApp
         adapterTick++;
     }
 
-    // питание ноутбука для строки состояния; null — не известно (под Mono X11 SystemInformation.PowerStatus бросает)
-    static PowerStatus PowerNow()
-    {
-        try { return SystemInformation.PowerStatus; } catch { return null; }
-    }
-
     // результат пробы BMW-кабеля этого тика для слота: 0 — не пробовали, 1 — ответил, 2 — молчит
     int BmwProbeResult(string slot)
     {
