@@ -63,7 +63,7 @@ internal partial class BackupApp : Form
     }
     // --- user settings (key=value в %LOCALAPPDATA%\Diagnost\settings.txt) ---
     static string SettingsFile() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost", "settings.txt"); }
-    static string SetGet(string key, string def)
+    internal static string SetGet(string key, string def)
     {
         try
         {

@@ -171,7 +171,7 @@ partial class BackupApp : Form
                     int o = 2 + i * 3; if (o + 2 >= resp.Length) break;
                     // An all-zero code pair is a placeholder, not a stored code, so it is not
                     // added.
-                    if (resp[o] != 0 || resp[o + 1] != 0) h.codes.Add(new UdsCode { code = Tp20.VagCode(resp[o], resp[o + 1]), status = resp[o + 2], ftb = -1, kwp = true });
+                    if (resp[o] != 0 || resp[o + 1] != 0) h.codes.Add(new UdsCode { code = KlVagCode(resp[o], resp[o + 1]), status = resp[o + 2], ftb = -1, kwp = true });
                 }
                 hits.Add(h); good++;
                 FLog("[UDS][TP20] 0x" + a.ToString("X2") + " → tx 0x" + tp.TxId.ToString("X3") + " · " + bname + " · кодов " + h.codes.Count + (ident == null ? "" : " · " + ident));
@@ -456,7 +456,7 @@ partial class BackupApp : Form
                 AppendStyled("  удержание ~" + actDuration + " c (для остановки заглушите/ждите авто-выкл)…\r\n", CErrGray(), FontStyle.Italic);
                 // The wait is checked every 100 ms, so a stop request ends the hold within about
                 // 0.1 s.
-                for (int s = 0; s < actDuration * 10 && !actStopReq && !stop; s++) Thread.Sleep(100);
+                for (int s = 0; s < actDuration * 10 && !actStopReq && !scanStop && !stop; s++) Thread.Sleep(100);
             }
         }
         catch (Exception ex) { AppendStyled("  ошибка: " + ex.Message + "\r\n", CErrRed(), FontStyle.Regular); started = true; }

@@ -207,7 +207,7 @@ partial class BackupApp : Form
                             // Drops the "com:" prefix and uppercases, so "com:com3" gives port
                             // "COM3".
                             kklPort = v.Substring(4).ToUpperInvariant();
-                            SetPut("kkl", kklPort);
+                            SetPut("klineport", kklPort);
                             SetSlotKind(v, AdapterKind.Kkl);
                             applied.Add("kkl=" + kklPort);
                         }

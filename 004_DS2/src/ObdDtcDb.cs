@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+// Расшифровка кодов OBD-II (P0xxx и др.) — консолидированная таблица, вне кода: файл
+// пользователя %LOCALAPPDATA%\Diagnost\obd_codes.txt, затем встроенная база (obd_codes.txt).
+// Формат строк: КОД=описание, '#' — комментарий. Грузится один раз, читается из рабочих потоков.
+static class ObdDtcDb
+{
+    static Dictionary<string, string> db;
+    static readonly object dbLock = new object();
+
+    public static string Text(string code)
+    {
+        if (string.IsNullOrEmpty(code)) return null;
+        Dictionary<string, string> d;
+        lock (dbLock) { if (db == null) db = Load(); d = db; }
+        string t;
+        return d.TryGetValue(code.Trim(), out t) ? t : null;
+    }
+
+    static Dictionary<string, string> Load()
+    {
+        var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        string user = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost", "obd_codes.txt");
+        // Строки пользователя первыми: при совпадении кода побеждают они.
+        try { if (File.Exists(user)) Parse(File.ReadAllLines(user, Encoding.UTF8), d); } catch { }
+        string[] packed = null;
+        try { packed = BackupApp.PackLines("obd_codes.txt"); } catch { }
+        if (packed != null) Parse(packed, d);
+        return d;
+    }
+
+    static void Parse(string[] lines, Dictionary<string, string> d)
+    {
+        foreach (string line in lines)
+        {
+            string l = line.Trim();
+            if (l.Length == 0 || l.StartsWith("#")) continue;
+            int eq = l.IndexOf('=');
+            if (eq < 1) continue;
+            string code = l.Substring(0, eq).Trim().ToUpperInvariant();
+            string text = l.Substring(eq + 1).Trim();
+            if (text.Length > 0 && !d.ContainsKey(code)) d[code] = text;
+        }
+    }
+}
