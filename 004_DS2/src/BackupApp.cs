@@ -328,11 +328,11 @@ partial class BackupApp : Form
                 // pass.
                 op = 0;
                 // операции, которые работают через ELM327
-                bool elmOp = o == 2 || o == 5 || (o >= 28 && o <= 35 && o != 30);
+                bool elmOp = o == 2 || o == 5 || (o >= 28 && o <= 35 && o != 30) || o == 38;
                 if (AdapterGateOk(o, elmOp))
                 {
                     lastOp = o;
-                    FLog("--- операция " + o + " (OBD-II) ---"); int o2 = o; Ui(delegate { ShowBusy(TitleForOp(o2)); });
+                    scanStop = false; FLog("--- операция " + o + " (OBD-II) ---"); int o2 = o; Ui(delegate { ShowBusy(TitleForOp(o2)); });
                     try
                     {
                         if (o == 2) DoErrorsElm();
@@ -346,6 +346,7 @@ partial class BackupApp : Form
                         else if (o == 35) DoUdsClear();
                         else if (o == 36) DoKlineScan();
                         else if (o == 37) DoKlineClear();
+                        else if (o == 38) DoElmPassport();
                         else
                         {
                             // Codes 36 and 37 are not counted as ELM operations by elmOp, so they
