@@ -80,17 +80,18 @@ internal partial class BackupApp : Form
         {
             // The user file is parsed first, so its names win over the built-in list when both
             // define a code.
-            try { ParseSaLines(File.ReadAllLines(user, Encoding.UTF8)); }
+            try { ParseSaLines(File.ReadAllLines(user, Encoding.UTF8), saCodes); }
             catch (Exception ex) { FLog("EnsureSaCodes польз.файл: " + ex.Message); }
         }
         string[] packed = PackLines("sa_codes.txt");
         // A missing or failed user file still leaves the built-in list to load.
-        if (packed != null) ParseSaLines(packed);
+        if (packed != null) ParseSaLines(packed, saCodes);
         if (saCodes.Count > 0) { FLog("[VO/FA] sa_codes загружено: " + saCodes.Count + " кодов"); return; }
         FLog("[VO/FA] база SA-кодов пуста — коды без расшифровки");
     }
 
-    private void ParseSaLines(string[] lines)
+    // Строки «КОД=текст» (sa_codes.txt, obd_codes.txt) в словарь.
+    internal static void ParseSaLines(string[] lines, Dictionary<string, string> saCodes)
     {
         foreach (string line in lines)
         {

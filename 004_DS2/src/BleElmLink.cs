@@ -68,15 +68,12 @@ internal class BleElmLink : IElmLink
             {
                 l = TryDevice(di.Id, di.Name);
                 if (l == null) continue;
-                string h = Elm327.Raw(l, "ATZ", 1600);
-                if (h == null || h.ToUpper().IndexOf("ELM") < 0)
-                    h = Elm327.Raw(l, "ATI", 900);
-                if (h != null && h.ToUpper().IndexOf("ELM") >= 0)
+                string h = Elm327.Greet(l);
+                if (h != null)
                 {
                     hello = h;
                     return l;
                 }
-                l.Close();
             }
             catch { try { if (l != null) l.Close(); } catch { } }
         }

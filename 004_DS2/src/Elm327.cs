@@ -279,6 +279,16 @@ internal class Elm327 {
     }catch{ return null; }
   }
 
+  // ATZ, then ATI when the reset reply names no ELM; the reply that names one, else null (the link
+  // is then closed).
+  internal static string Greet(IElmLink l){
+    string h=Raw(l,"ATZ",1600);
+    if(h==null || h.ToUpper().IndexOf("ELM")<0) h=Raw(l,"ATI",900);
+    if(h!=null && h.ToUpper().IndexOf("ELM")>=0) return h;
+    try{ l.Close(); }catch{}
+    return null;
+  }
+
   // Command straight on a link, without the lock: used while probing, before an engine owns it.
   internal static string Raw(IElmLink s,string cmd,int timeout){
     try{

@@ -25,24 +25,10 @@ static class ObdDtcDb
         var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         string user = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost", "obd_codes.txt");
         // Строки пользователя первыми: при совпадении кода побеждают они.
-        try { if (File.Exists(user)) Parse(File.ReadAllLines(user, Encoding.UTF8), d); } catch { }
+        try { if (File.Exists(user)) BackupApp.ParseSaLines(File.ReadAllLines(user, Encoding.UTF8), d); } catch { }
         string[] packed = null;
         try { packed = BackupApp.PackLines("obd_codes.txt"); } catch { }
-        if (packed != null) Parse(packed, d);
+        if (packed != null) BackupApp.ParseSaLines(packed, d);
         return d;
-    }
-
-    static void Parse(string[] lines, Dictionary<string, string> d)
-    {
-        foreach (string line in lines)
-        {
-            string l = line.Trim();
-            if (l.Length == 0 || l.StartsWith("#")) continue;
-            int eq = l.IndexOf('=');
-            if (eq < 1) continue;
-            string code = l.Substring(0, eq).Trim().ToUpperInvariant();
-            string text = l.Substring(eq + 1).Trim();
-            if (text.Length > 0 && !d.ContainsKey(code)) d[code] = text;
-        }
     }
 }

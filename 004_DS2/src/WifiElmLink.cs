@@ -68,22 +68,8 @@ internal class WifiElmLink : IElmLink
         hello = null;
         foreach (string hp in Candidates())
         {
-            WifiElmLink l = null;
-            try
-            {
-                l = Connect(hp);
-                if (l == null) continue;
-                string h = Elm327.Raw(l, "ATZ", 1600);
-                if (h == null || h.ToUpper().IndexOf("ELM") < 0)
-                    h = Elm327.Raw(l, "ATI", 900);
-                if (h != null && h.ToUpper().IndexOf("ELM") >= 0)
-                {
-                    hello = h;
-                    return l;
-                }
-                l.Close();
-            }
-            catch { try { if (l != null) l.Close(); } catch { } }
+            WifiElmLink l = Connect(hp);
+            if (l != null && (hello = Elm327.Greet(l)) != null) return l;
         }
         return null;
     }
