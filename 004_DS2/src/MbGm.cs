@@ -61,7 +61,8 @@ internal static class MbGm
     }
 
     // Сообщения ответа: строки вида "N:данные" склеиваются в одно
-    // многокадровое, прочие строки от 4 символов идут как есть.
+    // многокадровое, прочие строки от 2 символов идут как есть, кроме
+    // трёхзначной строки длины многокадрового ответа (однобайтовые 54, 7E — ответы).
     public static List<string> Msgs(string raw)
     {
         List<string> outl = new List<string>();
@@ -86,7 +87,7 @@ internal static class MbGm
             else
             {
                 if (run != null) { outl.Add(run); run = null; }
-                if (s.Length >= 4) outl.Add(s);
+                if (s.Length >= 2 && s.Length != 3) outl.Add(s);
             }
         }
         if (run != null) outl.Add(run);

@@ -8,6 +8,7 @@
 //   version ELM327 v1.5          reply to ATZ / ATI
 //   volt 12.4                    reply to ATRV
 //   protocol 6                   ATDP/ATDPN: 6 CAN 11 bit 500k, 7 CAN 29 bit 500k, 8 CAN 11/250, 9 CAN 29/250
+//   delay 40                     ms the car and adapter take per data request (default 0)
 //   [obd 7E0 7E8 name]           the emission ECU (request id, reply id): functional 7DF and its own id, modes
 //                                01-0A; on its own id also UDS 3E/10/19/14 and 'read' lines
 //   pid 0C 0B B8 | 0C 80         mode 01 pid, data bytes; values after '|' are returned in turn on each read
@@ -61,6 +62,7 @@ class Car
     public string version = "ELM327 v1.5";
     public string volt = "12.4";
     public int protocol = 6;
+    public int delay;
     public List<Unit> units = new List<Unit>();
 
     public static Car Load(string file)
@@ -96,6 +98,7 @@ class Car
                     if (key == "version") c.version = val;
                     else if (key == "volt") c.volt = val;
                     else if (key == "protocol") c.protocol = int.Parse(val, NumberStyles.HexNumber);
+                    else if (key == "delay") c.delay = int.Parse(val, CultureInfo.InvariantCulture);
                     else throw new Exception("unknown key " + key);
                     continue;
                 }
@@ -259,6 +262,7 @@ class Session
         byte[] req;
         try { req = Car.Bytes(c); } catch { req = null; }
         if (req == null || req.Length == 0 || req.Length > 8) { r.Add("?"); return r; }
+        if (car.delay > 0) Thread.Sleep(car.delay);
         if (!caf) { RawCan(req, r); if (r.Count == 0) r.Add("NO DATA"); return r; }
         if (auto && !searched) { r.Add("SEARCHING..."); searched = true; }
         bool functional = header == 0x7DF;
@@ -337,8 +341,11 @@ class Session
                 foreach (Dtc d in l) { a.Add((byte)d.hi); a.Add((byte)d.lo); a.Add((byte)d.status); }
                 return a.ToArray();
             case 0x14:
+                // UDS answers 54 alone; KWP 2000 repeats the group of codes (54 FF 00).
                 Clear(u);
-                return new byte[] { 0x54 };
+                a.Add(0x54);
+                if (u.kind == "kwp" || u.kind == "tp20") for (int i = 1; i < q.Length; i++) a.Add(q[i]);
+                return a.ToArray();
             case 0x1A:
                 if (q.Length > 1 && q[1] == 0x9B && u.ident != null) { a.Add(0x5A); a.Add(0x9B); a.AddRange(Encoding.ASCII.GetBytes(u.ident)); return a.ToArray(); }
                 if (q.Length > 1 && q[1] == 0x9F && u.kind == "tp20" && u.addr == 0x1F)
