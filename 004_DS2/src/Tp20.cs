@@ -24,6 +24,8 @@ internal class Tp20 {
     if(e==null || !e.Ready){ err="0x"+addr.ToString("X2")+": адаптер не подключён"; return false; }
     e.EnterRawCan();
     try{
+      // TP 2.0 ходит по CAN 11 бит 500k: протокол задаём явно, без автопоиска по сырому кадру.
+      e.RawCmd("ATSP6",400);
       e.RawCmd("ATCAF0",400);
       e.RawCmd("ATH1",400);
       e.RawCmd("ATSH"+SETUP_ID.ToString("X3"),400);
