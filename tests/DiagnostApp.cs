@@ -1,0 +1,125 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+// Diagnost, запущенный как пользователь: stubs/start под Xvfb со всеми заглушками (машина EDIABAS, кабель,
+// ELM327, сервер); тест говорит с ним через страницу и /api с ключом из index.html.
+public class DiagnostApp : IDisposable
+{
+    public static readonly string Root = Path.GetFullPath(Path.Combine(Tool.Dir, "..", "..", "..", ".."));
+    public readonly string Run = Path.Combine(Path.GetTempPath(), "diagnost_" + Guid.NewGuid().ToString("N"));
+    public readonly int WebPort = FreePort(), ElmPort = FreePort(), SrvPort = FreePort();
+    public string Token;
+    readonly Process proc;
+
+    // env: "CABLE=0 ELM=0 TESTAPI=2 …" — переменные stubs/start
+    public DiagnostApp(string env)
+    {
+        Directory.CreateDirectory(Run);
+        var psi = new ProcessStartInfo("setsid", "bash \"" + Path.Combine(Root, "stubs", "start") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.EnvironmentVariables["RUN"] = Run;
+        psi.EnvironmentVariables["WEBPORT"] = WebPort.ToString();
+        psi.EnvironmentVariables["ELMPORT"] = ElmPort.ToString();
+        psi.EnvironmentVariables["SRVPORT"] = SrvPort.ToString();
+        foreach (string kv in env.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            psi.EnvironmentVariables[kv.Split('=')[0]] = kv.Split('=')[1];
+        proc = Process.Start(psi);
+        proc.OutputDataReceived += delegate { }; proc.ErrorDataReceived += delegate { };
+        proc.BeginOutputReadLine(); proc.BeginErrorReadLine();
+        for (int i = 0; i < 120 && Token == null; i++)
+        {
+            Thread.Sleep(500);
+            try { Token = Regex.Match(Http("GET", "/", null, false), "name=\"diagnost-token\" content=\"([0-9a-f]+)\"").Groups[1].Value; }
+            catch (WebException) { }
+            if (Token == "") Token = null;
+        }
+        if (Token == null) throw new Exception("Diagnost не открыл страницу:\n" + Log());
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+        int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
+    }
+
+    public string Data(string name) { return Path.Combine(Run, "home", ".local", "share", "Diagnost", name); }
+
+    public string Log()
+    {
+        string dir = Data("logs");
+        if (!Directory.Exists(dir)) return "(лога нет)";
+        var sb = new StringBuilder();
+        foreach (string f in Directory.GetFiles(dir)) sb.Append(File.ReadAllText(f));
+        return sb.ToString();
+    }
+
+    public string Http(string method, string path, string body, bool token = true)
+    {
+        var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + WebPort + path);
+        req.Method = method; req.Timeout = 30000;
+        if (token && Token != null) req.Headers["X-Diagnost-Token"] = Token;
+        if (body != null)
+        {
+            byte[] b = Encoding.UTF8.GetBytes(body);
+            req.ContentType = "application/json";
+            using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+        }
+        try
+        {
+            using (var resp = (HttpWebResponse)req.GetResponse())
+            using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) return r.ReadToEnd();
+        }
+        catch (WebException e) when (e.Response is HttpWebResponse)
+        {
+            var resp = (HttpWebResponse)e.Response;
+            using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) return (int)resp.StatusCode + " " + r.ReadToEnd();
+        }
+    }
+
+    public string Get(string path) { return Http("GET", path, null); }
+    public string Post(string path, string body = "{}") { return Http("POST", path, body); }
+
+    // Ждёт, пока цикл закончит операцию (busy снят) и, если нужно, пока в строке ответа появится текст.
+    public string WaitIdle(int seconds = 60)
+    {
+        string st = "";
+        for (int i = 0; i < seconds * 4; i++)
+        {
+            Thread.Sleep(250);
+            st = Get("/api/status");
+            if (st.Contains("\"busy\":false")) return st;
+        }
+        throw new Exception("операция не закончилась: " + st);
+    }
+
+    // Команда со страницы (/api/run), затем текст консоли tab (info|errors|test), когда операция закончится.
+    public string RunCmd(string cmd, string tab = "info", int seconds = 60)
+    {
+        WaitIdle();
+        string r = Post("/api/run?cmd=" + cmd);
+        if (!r.Contains("\"ok\":true")) throw new Exception("/api/run " + cmd + ": " + r);
+        Thread.Sleep(500);
+        WaitIdle(seconds);
+        return Out(tab);
+    }
+
+    public string Out(string tab) { return Regex.Unescape(Get("/api/out?tab=" + tab)); }
+
+    public void Dispose()
+    {
+        try { Process.Start("pkill", "-s " + proc.Id).WaitForExit(); } catch { }
+        try { proc.WaitForExit(5000); } catch { }
+        try { Directory.Delete(Run, true); } catch { }
+    }
+}
+
+// Один запуск на класс тестов: машина BMW через EDIABAS и кабель K+DCAN (без ELM327).
+public class BmwApp : DiagnostApp { public BmwApp() : base("ELM=0 TESTAPI=2") { } }
+
+// Один запуск на класс тестов: только ELM327 по Wi-Fi (без кабеля, EDIABAS для активаций остаётся).
+public class ObdApp : DiagnostApp { public ObdApp() : base("CABLE=0") { } }
