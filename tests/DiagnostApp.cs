@@ -7,6 +7,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
+// Запуски Diagnost идут по одному: тесты не делят два ядра машины между окнами.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 // Diagnost, запущенный как пользователь: stubs/start под Xvfb со всеми заглушками (машина EDIABAS, кабель,
 // ELM327, сервер); тест говорит с ним через страницу и /api с ключом из index.html.
 public class DiagnostApp : IDisposable
