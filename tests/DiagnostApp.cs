@@ -20,10 +20,11 @@ public class DiagnostApp : IDisposable
     public string Token;
     readonly Process proc;
 
-    // env: "CABLE=0 ELM=0 TESTAPI=2 …" — переменные stubs/start
-    public DiagnostApp(string env)
+    // env: "CABLE=0 ELM=0 TESTAPI=2 …" — переменные stubs/start; prepare — до запуска, с папкой данных программы
+    public DiagnostApp(string env, Action<string> prepare = null)
     {
         Directory.CreateDirectory(Run);
+        if (prepare != null) { Directory.CreateDirectory(Data("")); prepare(Data("")); }
         var psi = new ProcessStartInfo("setsid", "bash \"" + Path.Combine(Root, "stubs", "start") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.EnvironmentVariables["RUN"] = Run;
         psi.EnvironmentVariables["WEBPORT"] = WebPort.ToString();

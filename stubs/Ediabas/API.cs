@@ -10,6 +10,7 @@
 //   coding 340000: 05 20 ...         coding memory from that address (hex), read by C_C_LESEN, written by C_C_SCHREIBEN
 //                                    (C_C_LESEN without an argument reads the unit's first coding line whole)
 //   fault: F_ORT_NR=0x9CB8 | F_ORT_TEXT=...        one entry of the fault memory, read by FS_LESEN
+//   readonly                         the unit's coding memory keeps its bytes: C_C_SCHREIBEN answers OKAY, writes nothing
 //
 // A value in brackets, [01 02 A0], is binary (format 9); any other value is text (format 6).
 // Jobs whose name holds FS_LOESCHEN empty the fault memory; writes and erasures are saved back to the file.
@@ -33,6 +34,7 @@ namespace Ediabas
             public List<KeyValuePair<string, string>> system = new List<KeyValuePair<string, string>>();
             public List<KeyValuePair<string, List<KeyValuePair<string, string>>>> jobs = new List<KeyValuePair<string, List<KeyValuePair<string, string>>>>();
             public List<int> codingLines = new List<int>(), faultLines = new List<int>();
+            public bool readOnly;
         }
 
         static string carFile;
@@ -142,6 +144,7 @@ namespace Ediabas
                 string l = lines[i].Trim();
                 if (l.Length == 0 || l[0] == '#' || l[0] == ';') continue;
                 if (l[0] == '[') { string name = l.Trim('[', ']').Trim(); if (!ecus.TryGetValue(name, out cur)) ecus[name] = cur = new Ecu(); continue; }
+                if (cur != null && l.Equals("readonly", StringComparison.OrdinalIgnoreCase)) { cur.readOnly = true; continue; }
                 int colon = l.IndexOf(':');
                 if (cur == null || colon < 0) continue;
                 string head = l.Substring(0, colon).Trim(), body = l.Substring(colon + 1);
@@ -240,7 +243,7 @@ namespace Ediabas
                 if (addr < start || addr + count > start + mem.Length) continue;
                 if (req.Length < 21 + count) { Fail("C_C: argument holds fewer than " + count + " data bytes"); return null; }
                 byte[] reply = (byte[])req.Clone();
-                if (write)
+                if (write && !ecu.readOnly)
                 {
                     Array.Copy(req, 21, mem, addr - start, count);
                     lines[i] = l.Substring(0, colon + 1) + " " + Hex(mem);
