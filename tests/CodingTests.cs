@@ -110,6 +110,12 @@ public class CodingTests : IClassFixture<CodingApp>
     }
 
     [Fact]
+    public void FunTab_StandsOnTheBlockTheBaseKnows()
+    {
+        Assert.Contains("[БАЗА ФУНКЦИЙ] карта встала на FRM_70", app.Log());
+    }
+
+    [Fact]
     public void CodeMap_IsReadAtStart()
     {
         Assert.Contains("[КАРТА ОПЦИЙ] загружено функций: 1 (блоков 1)", app.Log());

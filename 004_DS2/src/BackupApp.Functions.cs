@@ -273,16 +273,16 @@ internal partial class BackupApp : Form
         RefreshFunList();
     }
 
-    // «карта сама встанет на подходящий блок под авто»: в cmbMapMod — первый блок профиля, для которого в базе есть данные шасси
+    // «карта сама встанет на подходящий блок под авто»: в cmbFunMod — первый блок профиля, для которого в базе есть данные шасси
     void TryAutoMap()
     {
-        if (cmbMapMod == null) return;
+        if (cmbFunMod == null) return;
         string chassis = ChassisCodeOf(currentProfile);
-        for (int i = 0; i < cmbMapMod.Items.Count; i++)
+        for (int i = 0; i < cmbFunMod.Items.Count; i++)
         {
-            string sg = SgbdOf(cmbMapMod.Items[i].ToString());
+            string sg = SgbdOf(cmbFunMod.Items[i].ToString());
             if (sg == null || FuncDbVariants(chassis, sg).Count == 0) continue;
-            if (cmbMapMod.SelectedIndex != i) cmbMapMod.SelectedIndex = i;
+            if (cmbFunMod.SelectedIndex != i) cmbFunMod.SelectedIndex = i;
             FLog("[БАЗА ФУНКЦИЙ] карта встала на " + sg);
             return;
         }

@@ -262,7 +262,6 @@ partial class BackupApp : Form
             if (lblMapInfo != null) lblMapInfo.Text = "карта не загружена";
             if (lblMapPending != null) lblMapPending.Text = "изменений: 0";
             if (btnMapWrite != null) btnMapWrite.Enabled = false;
-            TryAutoMap(); // карта сама встанет на подходящий блок под авто
         }
         if (cmbFunMod != null)
         {
@@ -274,6 +273,7 @@ partial class BackupApp : Form
                 // event. For that case the module is loaded directly.
                 if (cmbFunMod.SelectedIndex == 0) LoadFunModule();
                 else cmbFunMod.SelectedIndex = 0; // индекс не меняется -> строки перечитаем сами
+                TryAutoMap(); // карта сама встанет на подходящий блок под авто
             }
             else { if (cmbFunVar != null) { cmbFunVar.Items.Clear(); cmbFunVar.Enabled = false; } RefreshFunList(); }
         }
