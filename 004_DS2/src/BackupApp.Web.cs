@@ -278,7 +278,7 @@ internal partial class BackupApp
                 if (n >= TM_SAME_MAX) return;
                 tmSeen[key] = n + 1;
                 File.AppendAllText(TmFile(), "{\"t\":" + AiJson(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")) +
-                    ",\"ev\":" + AiJson(ev) + ",\"detail\":" + AiJson(detail) + ",\"adapter\":" + AiJson(tmAdapter) + "}\n", Encoding.UTF8);
+                    ",\"ev\":" + AiJson(ev) + ",\"detail\":" + AiJson(detail) + ",\"adapter\":" + AiJson(tmAdapter) + ",\"vin\":" + AiJson(tmVin) + "}\n", Encoding.UTF8);
             }
         }
         catch { }
