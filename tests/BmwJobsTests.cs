@@ -1,15 +1,229 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
-// Задания BMW через EDIABAS: каждое — со страницы (/api/run), как их запускает пользователь, на машине stubs/Ediabas.
-public class BmwJobsTests : IClassFixture<BmwApp>
+// Задания BMW через EDIABAS: каждое — со страницы (/api/run, /api/link), как их запускает пользователь, на машине stubs/Ediabas.
+public class BmwJobsTests : IClassFixture<BmwFaultDbApp>
 {
-    readonly BmwApp app;
-    public BmwJobsTests(BmwApp app) { this.app = app; }
+    readonly BmwFaultDbApp app;
+    public BmwJobsTests(BmwFaultDbApp app) { this.app = app; }
 
     [Fact]
     public void Errors_ReadsFaultMemoryOfTheCar()
     {
         string text = app.RunCmd("errors", "errors");
         Assert.Contains("5E20", text);
+    }
+
+    [Fact]
+    public void FaultLink_ShowsDecodingFromUserFaultDb()
+    {
+        app.RunCmd("errors", "errors");
+        Assert.Contains("\"done\"", app.Post("/api/link?url=http://diagnost/fault/DSC_87%3A0x5E20"));
+        string text = app.Out("errors");
+        Assert.Contains("Текст блока: Raddrehzahlfühler vorne links", text);
+        Assert.Contains("Датчик скорости колеса передний левый", text);
+        Assert.Contains("\"found\":true", app.Get("/api/fault?code=0x5E20&sgbd=DSC_87"));
+    }
+
+    [Fact]
+    public void FreezeFrameLink_ReadsConditionsOfTheFault()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"done\"", app.Post("/api/link?url=http://diagnost/uw/DSC_87%3A0x5E20"));
+        Thread.Sleep(500);
+        app.WaitIdle();
+        string text = app.Out("errors");
+        Assert.Contains("УСЛОВИЯ (FS_LESEN_DETAIL)", text);
+        Assert.Matches(@"Температура:\s+-3 °C", text);
+    }
+
+    [Fact]
+    public void Mileage_ComparesTheUnits()
+    {
+        string text = app.RunCmd("mileage");
+        Assert.Contains("Сверка 3 источников:  СОВПАДАЕТ (разброс 14 км)", text);
+    }
+
+    [Fact]
+    public void Live_ReadsEngineAndChassis()
+    {
+        string text = app.RunCmd("live");
+        Assert.Matches(@"Обороты двигателя:\s+812", text);
+        Assert.Matches(@"Угол поворота руля:\s+-2\.50", text);
+    }
+
+    [Fact]
+    public void Monitor_UpdatesUntilStopped()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=monitor"));
+        string live = "";
+        for (int i = 0; i < 60 && !Regex.IsMatch(live, "\"cycle\":[2-9]"); i++) { Thread.Sleep(500); live = app.Get("/api/live"); }
+        Assert.Contains("Темп. масла АКПП", live);
+        app.Post("/api/stop");
+        Assert.Contains("\"busy\":false", app.WaitIdle(10));
+        Assert.Contains("\"run\":false", app.Get("/api/live"));
+    }
+
+    [Fact]
+    public void Wakeup_NamesModulesKeepingTheCarAwake()
+    {
+        string text = app.RunCmd("wakeup");
+        Assert.Contains("Машину держат активной:", text);
+        Assert.Contains("IHKA — климат-контроль", text);
+    }
+
+    [Fact]
+    public void Dpf_ReadsSootLoad()
+    {
+        string text = app.RunCmd("dpf");
+        Assert.Matches(@"Загрузка фильтра:\s+46 %", text);
+    }
+
+    [Fact]
+    public void Trip_RecordsGraphsAndLogUntilStopped()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=trip"));
+        string data = "";
+        for (int i = 0; i < 60 && !data.Contains("[0.") ; i++) { Thread.Sleep(500); data = app.Get("/api/graphdata"); }
+        Assert.Contains("\"name\":\"Угол поворота руля\"", data);
+        app.Post("/api/stop");
+        app.WaitIdle(10);
+        Assert.Contains("\"run\":false", app.Get("/api/graph"));
+        Assert.Matches("\"name\":\"trip_[0-9_]+\\.csv\"", app.Get("/api/graphlogs"));
+    }
+
+    // Перезапуск модуля есть только в окне (вкладка ТЕСТЫ): клики и «Да» — как у пользователя.
+    [Fact]
+    public void ModuleRestart_FromTestsTab_ModuleComesBack()
+    {
+        app.WaitIdle();
+        var x = new XUser(app);
+        x.Click(530, 114);          // вкладка ТЕСТЫ
+        x.Click(219, 280);          // список «Блок:»
+        x.Click(194, 319);          // FRM — модуль света
+        x.Click(200, 322);          // ПЕРЕЗАПУСТИТЬ МОДУЛЬ
+        string text = x.ConfirmUntil(() => app.Out("test"), "=== готово ===");
+        Assert.Contains("STEUERGERAETE_RESET: выполнен", text);
+        Assert.Contains("модуль снова на связи", text);
+    }
+}
+
+// Стирание меняет машину — своя программа, чтобы другие задания видели ошибки.
+public class BmwClearTests : IClassFixture<BmwReadyApp>
+{
+    readonly BmwReadyApp app;
+    public BmwClearTests(BmwReadyApp app) { this.app = app; }
+
+    // Пишущая команда со страницы ждёт «Да» в окне (ApiTestStart, затем вопрос самого стирания).
+    [Fact]
+    public void ClearErrors_ConfirmedInWindow_RereadShowsGoneFaultsAgainstLastSnapshot()
+    {
+        app.RunCmd("errors", "errors");
+        Assert.Contains("\"pending\":\"clearerr\"", app.Post("/api/run?cmd=clearerr"));
+        string text = new XUser(app).ConfirmUntil(() => app.Out("errors"), "Перечитайте ошибки");
+        Assert.Contains("Стёрто в 3 из 3 блоков.", text);
+        text = app.RunCmd("errors", "errors");
+        Assert.Contains("УШЛИ С ПРОШЛОГО ОПРОСА (4)", text);
+        string vin = Regex.Match(app.Get("/api/status"), "\"vin\":\"([0-9A-Z]+)\"").Groups[1].Value;
+        string id = Regex.Match(app.Get("/api/errsnaps?vin=" + vin), "\"id\":\"([0-9_]+)\"").Groups[1].Value;
+        Assert.Contains("\"code\":\"0x5E20\"", Regex.Match(app.Get("/api/errsnap?vin=" + vin + "&id=" + id), "\"gone\":.*").Value);
+    }
+}
+
+// Ни кабеля, ни ELM327: BMW-операция отклоняется с причиной.
+public class BmwNoAdapterTests : IClassFixture<NoAdapterApp>
+{
+    readonly NoAdapterApp app;
+    public BmwNoAdapterTests(NoAdapterApp app) { this.app = app; }
+
+    [Fact]
+    public void Errors_WithoutCable_IsRefused()
+    {
+        string text = app.RunCmd("errors", "errors");
+        Assert.Contains("Кабель K+DCAN не найден — подключите его к OBD-разъёму и USB и повторите.", text);
+    }
+}
+
+// BmwApp после автобэкапа, который программа сама запускает, узнав VIN новой машины (иначе он затрёт вывод задания).
+public class BmwReadyApp : BmwApp
+{
+    public BmwReadyApp()
+    {
+        for (int i = 0; i < 240 && !Get("/api/history").Contains("\"kind\":\"backup\""); i++) Thread.Sleep(250);
+        WaitIdle();
+    }
+}
+
+// То же со своей базой расшифровки ошибок (tests/data/fault_db_svc.txt): программа читает её при первом опросе.
+public class BmwFaultDbApp : BmwReadyApp
+{
+    public BmwFaultDbApp() { File.Copy(Tool.Data("fault_db_svc.txt"), Data("fault_db.txt"), true); }
+}
+
+public class NoAdapterApp : DiagnostApp { public NoAdapterApp() : base("CABLE=0 ELM=0 TESTAPI=2") { } }
+
+// Пользователь у окна программы: мышь и клавиатура на её дисплее Xvfb (XTest), как xdotool.
+class XUser
+{
+    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+    [DllImport("libX11.so.6")] static extern int XFlush(IntPtr d);
+    [DllImport("libX11.so.6")] static extern byte XKeysymToKeycode(IntPtr d, UIntPtr keysym);
+    [DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(IntPtr d, uint keycode, int press, UIntPtr delay);
+    [DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(IntPtr d, int screen, int x, int y, UIntPtr delay);
+    [DllImport("libXtst.so.6")] static extern int XTestFakeButtonEvent(IntPtr d, uint button, int press, UIntPtr delay);
+
+    readonly IntPtr d;
+
+    // дисплей и ключ Xvfb — из окружения процесса программы (его HOME — в папке запуска)
+    public XUser(DiagnostApp app)
+    {
+        string home = "HOME=" + Path.Combine(app.Run, "home");
+        foreach (string p in Directory.GetDirectories("/proc"))
+        {
+            string[] env;
+            try
+            {
+                if (!File.ReadAllText(Path.Combine(p, "cmdline")).Contains("Diagnost.exe")) continue;
+                env = File.ReadAllText(Path.Combine(p, "environ")).Split('\0');
+            }
+            catch { continue; }
+            if (Array.IndexOf(env, home) < 0) continue;
+            string disp = Array.Find(env, e => e.StartsWith("DISPLAY=")), auth = Array.Find(env, e => e.StartsWith("XAUTHORITY="));
+            if (disp == null || auth == null) continue;
+            Environment.SetEnvironmentVariable("XAUTHORITY", auth.Substring(11));
+            d = XOpenDisplay(disp.Substring(8));
+            break;
+        }
+        if (d == IntPtr.Zero) throw new Exception("дисплей программы не найден");
+    }
+
+    public void Click(int x, int y)
+    {
+        XTestFakeMotionEvent(d, 0, x, y, UIntPtr.Zero);
+        XTestFakeButtonEvent(d, 1, 1, UIntPtr.Zero);
+        XTestFakeButtonEvent(d, 1, 0, UIntPtr.Zero);
+        XFlush(d);
+        Thread.Sleep(700);
+    }
+
+    // «Да» (клавиша Y) в вопросах окна, пока в тексте не появится done; текст — в ответ.
+    public string ConfirmUntil(Func<string> text, string done)
+    {
+        byte y = XKeysymToKeycode(d, (UIntPtr)0x79);
+        string t = "";
+        for (int i = 0; i < 60 && !(t = text()).Contains(done); i++)
+        {
+            XTestFakeKeyEvent(d, y, 1, UIntPtr.Zero);
+            XTestFakeKeyEvent(d, y, 0, UIntPtr.Zero);
+            XFlush(d);
+            Thread.Sleep(700);
+        }
+        return t;
     }
 }
