@@ -148,6 +148,15 @@ public class BmwNoAdapterTests : IClassFixture<NoAdapterApp>
         string text = app.RunCmd("errors", "errors");
         Assert.Contains("Кабель K+DCAN не найден — подключите его к OBD-разъёму и USB и повторите.", text);
     }
+
+    // отклонённый живой режим не остаётся «запущенным»: его можно запустить снова
+    [Fact]
+    public void Monitor_WithoutCable_IsRefusedAndNotLeftRunning()
+    {
+        Assert.Contains("Кабель K+DCAN не найден", app.RunCmd("monitor"));
+        Assert.Contains("\"run\":false", app.Get("/api/live"));
+        Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=monitor"));
+    }
 }
 
 // BmwApp после автобэкапа, который программа сама запускает, узнав VIN новой машины (иначе он затрёт вывод задания).

@@ -495,11 +495,12 @@ internal partial class BackupApp : Form
         if (list != null) foreach (string s in list) { if (!first) sb.Append(','); first = false; sb.Append(JStr(s)); }
         sb.Append(']');
     }
-    // Расшифровка одной ошибки: по sgbd+код, затем по самому коду. Кода нет в базе — found:false.
+    // Расшифровка одной ошибки — тот же поиск, что в окне (FaultLookup). Кода нет в базе — found:false.
     string ApiFaultJson(Dictionary<string, string> q)
     {
         string sgbd = q.ContainsKey("sgbd") ? (q["sgbd"] ?? "").Trim() : "";
-        // Lookup order is module-specific ("sgbd:code") first, then the bare code.
+        // Lookup order is module-specific ("sgbd:code") first, then the bare code; each also with
+        // the 0x prefix added or dropped.
         string code = q.ContainsKey("code") ? (q["code"] ?? "").Trim() : "";
         if (code.Length == 0) return "{\"ok\":false,\"error\":\"нужен ?code= (и, желательно, ?sgbd=)\"}";
         try
@@ -508,12 +509,7 @@ internal partial class BackupApp : Form
             // Loads the fault database on the window thread. faultDb may still be null afterwards,
             // which gives found:false.
             EnsureFaultDb();
-            FaultEntry f = null;
-            if (faultDb != null)
-            {
-                if (sgbd.Length > 0) faultDb.TryGetValue(sgbd + ":" + code, out f);
-                if (f == null) faultDb.TryGetValue(code, out f);
-            }
+            FaultEntry f = FaultLookup(sgbd, code);
             var sb = new StringBuilder("{\"ok\":true,\"found\":").Append(f != null ? "true" : "false")
                       .Append(",\"code\":").Append(JStr(code)).Append(",\"sgbd\":").Append(JStr(sgbd));
             // Not-found answers carry only found, code and sgbd, without empty title or lists.

@@ -43,6 +43,7 @@ partial class BackupApp
         else return true;
         Log("Операция " + o + " отклонена: " + why);
         if (_out != null) AppendStyled("\r\n" + why + "\r\n", CErrRed(), FontStyle.Bold);
+        liveMonRun = false;                    // живой режим, отмеченный StartMonitor, не начался
         EndBusy();
         return false;
     }
