@@ -120,17 +120,20 @@ public class BmwClearTests : IClassFixture<BmwReadyApp>
     readonly BmwReadyApp app;
     public BmwClearTests(BmwReadyApp app) { this.app = app; }
 
-    // Пишущая команда со страницы ждёт «Да» в окне (ApiTestStart, затем вопрос самого стирания).
+    // Прошлый снимок этой машины (tests/data/err_snap_svc.txt: у DSC была только 0x5E48) — новая 0x5E20;
+    // пишущая команда со страницы ждёт «Да» в окне (ApiTestStart, затем вопрос самого стирания); после — ушедшие.
     [Fact]
-    public void ClearErrors_ConfirmedInWindow_RereadShowsGoneFaultsAgainstLastSnapshot()
+    public void ClearErrors_ConfirmedInWindow_SnapshotsShowNewThenGoneFaults()
     {
-        app.RunCmd("errors", "errors");
+        string vin = Regex.Match(app.Get("/api/status"), "\"vin\":\"([0-9A-Z]+)\"").Groups[1].Value;
+        Directory.CreateDirectory(app.Data("errsnap"));
+        File.Copy(Tool.Data("err_snap_svc.txt"), app.Data("errsnap/err_" + vin + "_20261101_120000.txt"));
+        Assert.Contains("Новых с прошлого опроса: 1.", app.RunCmd("errors", "errors"));
         Assert.Contains("\"pending\":\"clearerr\"", app.Post("/api/run?cmd=clearerr"));
         string text = new XUser(app).ConfirmUntil(() => app.Out("errors"), "Перечитайте ошибки");
         Assert.Contains("Стёрто в 3 из 3 блоков.", text);
         text = app.RunCmd("errors", "errors");
         Assert.Contains("УШЛИ С ПРОШЛОГО ОПРОСА (4)", text);
-        string vin = Regex.Match(app.Get("/api/status"), "\"vin\":\"([0-9A-Z]+)\"").Groups[1].Value;
         string id = Regex.Match(app.Get("/api/errsnaps?vin=" + vin), "\"id\":\"([0-9_]+)\"").Groups[1].Value;
         Assert.Contains("\"code\":\"0x5E20\"", Regex.Match(app.Get("/api/errsnap?vin=" + vin + "&id=" + id), "\"gone\":.*").Value);
     }
@@ -218,7 +221,7 @@ class XUser
         XTestFakeButtonEvent(d, 1, 1, UIntPtr.Zero);
         XTestFakeButtonEvent(d, 1, 0, UIntPtr.Zero);
         XFlush(d);
-        Thread.Sleep(700);
+        Thread.Sleep(1000);
     }
 
     // «Да» (клавиша Y) в вопросах окна, пока в тексте не появится done; текст — в ответ.
