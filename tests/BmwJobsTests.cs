@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
-// Задания BMW через EDIABAS: каждое — со страницы (/api/run, /api/link), как их запускает пользователь, на машине stubs/Ediabas.
+// Задания BMW через EDIABAS на машине stubs/Ediabas, как их запускает пользователь: со страницы (/api/run, /api/link), перезапуск модуля — в окне.
 public class BmwJobsTests : IClassFixture<BmwFaultDbApp>
 {
     readonly BmwFaultDbApp app;
@@ -90,7 +90,7 @@ public class BmwJobsTests : IClassFixture<BmwFaultDbApp>
         app.WaitIdle();
         Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=trip"));
         string data = "";
-        for (int i = 0; i < 60 && !data.Contains("[0.") ; i++) { Thread.Sleep(500); data = app.Get("/api/graphdata"); }
+        for (int i = 0; i < 60 && !data.Contains("[0."); i++) { Thread.Sleep(500); data = app.Get("/api/graphdata"); }
         Assert.Contains("\"name\":\"Угол поворота руля\"", data);
         app.Post("/api/stop");
         app.WaitIdle(10);
