@@ -49,7 +49,7 @@ public class CodingTests : IClassFixture<CodingApp>
     public void FunRead_ShowsTheValuesInTheCar()
     {
         string fun = app.FunRead(FRM);
-        Assert.Contains("\"name\":\"FOLLOW_ME_HOME\",\"cat\":\"СВЕТ\",\"safe\":true,\"kind\":1,\"ok\":true,\"cur\":\"60_s  (00 3C)\"", fun);
+        Assert.Contains("\"name\":\"TAGFAHRLICHT\",\"cat\":\"СВЕТ\",\"safe\":true,\"kind\":0,\"ok\":true,\"cur\":\"вкл\",\"on\":true,\"pend\":null,\"vals\":[\"aktiv\",\"nicht_aktiv\"]", fun);
     }
 
     [Fact]

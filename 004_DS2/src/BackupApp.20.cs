@@ -587,12 +587,9 @@ internal partial class BackupApp : Form
                     sb.Append(",\"cur\":").Append(JStr(!ok ? "—" : fn.kind == 0 ? (on ? "вкл" : "выкл") : DecodeCur(fn, cb, off)));
                     sb.Append(",\"on\":").Append(on ? "true" : "false");
                     sb.Append(",\"pend\":").Append(isPend ? JStr(pend.name) : "null");
-                    if (fn.kind != 0)
-                    {
-                        sb.Append(",\"vals\":[");
-                        for (int k = 0; k < fn.vals.Count; k++) { if (k > 0) sb.Append(','); sb.Append(JStr(fn.vals[k].name)); }
-                        sb.Append(']');
-                    }
+                    sb.Append(",\"vals\":[");
+                    for (int k = 0; k < fn.vals.Count; k++) { if (k > 0) sb.Append(','); sb.Append(JStr(fn.vals[k].name)); }
+                    sb.Append(']');
                     sb.Append('}');
                 }
                 return sb.Append("]}").ToString();
