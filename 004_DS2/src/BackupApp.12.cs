@@ -259,7 +259,7 @@ internal partial class BackupApp : Form {
         lay.Controls.Add(row, 0, 5);
 
         lblCodeFile = new Label();
-        lblCodeFile.Dock = DockStyle.Fill; lblCodeFile.AutoSize = false;
+        lblCodeFile.Dock = DockStyle.Fill; lblCodeFile.AutoSize = true;
         lblCodeFile.Text = "Файл не выбран.";
         lblCodeFile.Tag = "dim";
         lay.Controls.Add(lblCodeFile, 0, 6);
