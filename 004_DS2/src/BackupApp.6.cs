@@ -157,8 +157,9 @@ partial class BackupApp
             && klUiElm == elmNow && klUiEd == edNow && klUiKind == kindNow) return;
         klUiInit = true; klUiKl = klNow; klUiCable = cableNow; klUiComm = commNow; klUiElm = elmNow; klUiEd = edNow; klUiKind = kindNow;
         bool noCable = !elmNow && !klNow;
-        TileBtn[] sideBtns = { btnPlan, btnPassport, btnCbs, btnDpf, btnBattReg, btnLive, btnWakeup };
+        TileBtn[] sideBtns = { btnPlan, btnPassport, btnCbs, btnDpf, btnBattReg, btnLive, btnWakeup, btnVo, btnObd };
         foreach (TileBtn t in sideBtns) if (t != null) t.Visible = noCable;
+        if (btnPassport != null) btnPassport.Visible = noCable || elmNow;   // в режиме OBD-II — паспорт OBD-II (op 38)
         if (btnKline != null)
             btnKline.Visible = !elmNow && (klNow || !edNow || (cableNow && !commNow) || kindNow == AdapterKind.Kkl);
     }

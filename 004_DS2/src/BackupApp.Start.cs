@@ -195,7 +195,7 @@ internal partial class BackupApp : Form
     {
         svcTiles = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(Dpi.I(14), Dpi.I(12), Dpi.I(4), Dpi.I(2)) };
         btnPlan = Tile(Fx.Ico("📋", "≡"), "ПЛАН ОБСЛУЖИВАНИЯ", StartPlan);
-        btnPassport = Tile(Fx.Ico("🪪", "#"), "ПАСПОРТ АВТО", StartPassport);
+        btnPassport = Tile(Fx.Ico("🪪", "#"), "ПАСПОРТ АВТО", delegate { if (elmMode) StartElmPassport(); else StartPassport(); });
         btnCbs = Tile(Fx.Ico("🛢", "○"), "СЕРВИС-ИНТЕРВАЛЫ (CBS)", StartCbs);
         btnDpf = Tile(Fx.Ico("💨", "≈"), "САЖЕВЫЙ ФИЛЬТР", StartDpf);
         btnBattReg = Tile(Fx.Ico("🔋", "+"), "РЕГИСТРАЦИЯ АКБ", PresetBattReg);

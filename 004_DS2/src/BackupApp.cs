@@ -129,7 +129,7 @@ partial class BackupApp : Form
         ModelInfo m;
         // Models are keyed by chassis code, not by profile name. A missing code gives null, and
         // the line then falls back to the profile name.
-        if (!models.TryGetValue(ChassisCodeOf(currentProfile), out m)) return null;
+        if (!models.TryGetValue(ChassisCodeOf(currentProfile) ?? "", out m)) return null;
         return m;
     }
 

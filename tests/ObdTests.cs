@@ -1,0 +1,203 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+// Окно программы: «Yes» её окна подтверждения на её экране Xvfb (xdotool; кнопки Mono — окна X с их текстом)
+// и ожидание текста в консоли, когда операция начинается только после подтверждения.
+static class Window
+{
+    public static void Yes(DiagnostApp app)
+    {
+        string env = null;
+        foreach (string dir in Directory.GetDirectories("/proc"))
+        {
+            try { if (File.ReadAllText(dir + "/cmdline").Contains("Diagnost.exe")) env = File.ReadAllText(dir + "/environ"); } catch { }
+            if (env == null) continue;
+            if (env.Contains("\0HOME=" + Path.Combine(app.Run, "home") + "\0") && env.Contains("\0DISPLAY=")) break;
+            env = null;
+        }
+        Assert.NotNull(env);
+        Func<string, string> x = delegate(string args)
+        {
+            var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["DISPLAY"] = Regex.Match(env, "\0DISPLAY=([^\0]*)").Groups[1].Value;
+            psi.EnvironmentVariables["XAUTHORITY"] = Regex.Match(env, "\0XAUTHORITY=([^\0]*)").Groups[1].Value;
+            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
+        };
+        for (int i = 0; i < 80; i++, Thread.Sleep(250))
+        {
+            string yes = x("search --name ^Yes$");
+            if (yes.Length == 0) continue;
+            yes = yes.Split('\n')[0];
+            x("mousemove --window " + yes + " 20 10 click 1");
+            for (int j = 0; j < 40 && x("search --name ^Yes$").Contains(yes); j++) Thread.Sleep(100);
+            return;
+        }
+        throw new Exception("окно подтверждения не появилось:\n" + app.Log());
+    }
+
+    public static string Until(DiagnostApp app, string tab, string text, int seconds = 60)
+    {
+        string o = "";
+        for (int i = 0; i < seconds * 4 && !o.Contains(text); i++) { Thread.Sleep(250); o = app.Out(tab); }
+        app.WaitIdle();
+        return o;
+    }
+}
+
+// Задания OBD-II через ELM327 по Wi-Fi (stubs/Elm327, машина sample_obd.txt): со страницы, как их запускает пользователь.
+public class ObdTests : IClassFixture<ObdApp>
+{
+    readonly ObdApp app;
+    public ObdTests(ObdApp app) { this.app = app; }
+
+    [Fact]
+    public void VehicleLine_FromTheVinOfTheEcu()
+    {
+        app.WaitIdle();
+        string st = app.Get("/api/status");
+        Assert.Contains("\"vehicle\":\"Volkswagen Jetta VI · 2013 г.\"", st);
+        Assert.Contains("\"vin\":\"WVWZZZ16ZDM012345\"", st);
+    }
+
+    [Fact]
+    public void Errors_ReadsEmissionCodes()
+    {
+        string text = app.RunCmd("errors", "errors");
+        Assert.Contains("─── СОХРАНЁННЫЕ ОШИБКИ (2) ───\r\n   P0133\r\n   P0171", text);
+        Assert.Contains("─── НЕПОДТВЕРЖДЁННЫЕ (pending) (1) ───\r\n   P0420", text);
+    }
+
+    [Fact]
+    public void Live_ReadsEngineSensors()
+    {
+        Assert.Contains("Температура ОЖ:               83 °C", app.RunCmd("live"));
+    }
+
+    [Fact]
+    public void Readiness_ShowsMonitorsNotComplete()
+    {
+        string text = app.RunCmd("obd", "errors");
+        Assert.Contains("Катализатор:                  НЕ готов", text);
+        Assert.Contains("Итог: 5 из 7 мониторов готовы.", text);
+    }
+
+    [Fact]
+    public void CatalystTest_StoppedEarly_JudgesTheRecording()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=elmcat"));
+        Thread.Sleep(6000);
+        app.Post("/api/stop");
+        app.WaitIdle();
+        Assert.Contains("Задний зонд: среднее 0.65 В", app.Out("info"));
+    }
+
+    [Fact]
+    public void FreezeFrame_ShowsConditionsOfTheCode()
+    {
+        string text = app.RunCmd("elmfreeze");
+        Assert.Contains("Кадр сохранён по ошибке: P0133", text);
+        Assert.Contains("Обороты двигателя:            1726 об/мин", text);
+    }
+
+    [Fact]
+    public void Passport_ReadsVinAndEcuInfo()
+    {
+        string text = app.RunCmd("passport");
+        Assert.Contains("VIN:                        WVWZZZ16ZDM012345", text);
+        Assert.Contains("Калибровка ПО (CALID):      03L906023XX12345", text);
+    }
+
+    [Fact]
+    public void UdsScan_FindsCodesOfAllUnits()
+    {
+        string text = app.RunCmd("elmscan", "errors");
+        Assert.Contains("Ответило блоков: 4 · ошибок всего: 4", text);
+        Assert.Contains("─── ABS / ESP · 1K0907379AC ESP MK60EC1  [0x03 · TP2.0] ───\r\n   00287", text);
+    }
+
+    [Fact]
+    public void HvBattery_WithToyotaChosen_ReadsBlockVoltages()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/set?profile=Toyota"));
+        string text = app.RunCmd("elmhv");
+        Assert.Contains("Блоков прочитано: 14 · суммарно 210.8 В", text);
+        Assert.Contains("Блок  5:  14.60 В   ← слабейший", text);
+    }
+}
+
+// Стирание ошибок по OBD-II: запись со страницы разрешена (testapi=2), подтверждения — в окне программы.
+public class ObdWriteApp : DiagnostApp { public ObdWriteApp() : base("CABLE=0 TESTAPI=2") { } }
+
+public class ObdClearTests : IClassFixture<ObdWriteApp>
+{
+    readonly ObdWriteApp app;
+    public ObdClearTests(ObdWriteApp app) { this.app = app; }
+
+    [Fact]
+    public void ClearErrors_Mode04_EmptiesEngineMemory()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=clearerr"));
+        Window.Yes(app); Window.Yes(app);
+        Assert.Contains("Ошибки стёрты (Mode 04).", Window.Until(app, "errors", "Ошибки стёрты"));
+        Assert.DoesNotContain("P0171", app.RunCmd("errors", "errors"));
+    }
+
+    [Fact]
+    public void UdsClear_ClearsEveryUnitOfTheScan()
+    {
+        app.RunCmd("elmscan", "errors");
+        Assert.Contains("\"ok\":true", app.Post("/api/link?url=http://diagnost/udsclear"));
+        Window.Yes(app); Window.Yes(app);
+        Assert.Contains("Готово: 4 из 4.", Window.Until(app, "errors", "Готово:"));
+    }
+}
+
+// Без ELM327 и без кабеля (EDIABAS есть): в профиле K-line задание K-line отклоняется словами программы.
+public class NoAdapterApp : DiagnostApp { public NoAdapterApp() : base("ELM=0 CABLE=0") { } }
+
+public class NoAdapterTests : IClassFixture<NoAdapterApp>
+{
+    readonly NoAdapterApp app;
+    public NoAdapterTests(NoAdapterApp app) { this.app = app; }
+
+    [Fact]
+    public void KlineScan_WithoutCable_IsRefused()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/set?profile=" + Uri.EscapeDataString("Другая марка — K-line (не BMW)")));
+        Assert.Contains("\"vehicle\":\"Другая марка по K-line:", app.Get("/api/status"));
+        Assert.Contains("Кабель K-line (K+DCAN / KKL) не обнаружен — подключите его к OBD-разъёму и USB.", app.RunCmd("kline", "errors"));
+    }
+}
+
+// Активации BMW через EDIABAS (stubs/Ediabas): поиск (op 25) и запуск (op 26) с подтверждением в окне.
+public class ActivationTests : IClassFixture<BmwApp>
+{
+    readonly BmwApp app;
+    public ActivationTests(BmwApp app) { this.app = app; }
+
+    [Fact]
+    public void Acts_FindsActivationsOfTheCar()
+    {
+        Assert.Contains("Всего активаций: 5.", app.RunCmd("acts", "test"));
+        Assert.Contains("{\"job\":\"STEUERN_ABBLENDLICHT\",\"shown\":\"Ближний свет\"", app.Get("/api/acts"));
+    }
+
+    [Fact]
+    public void Act_RunsAndSwitchesOff()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/link?url=http://diagnost/act/FRM_70~STEUERN_ABBLENDLICHT"));
+        Window.Yes(app);
+        string text = Window.Until(app, "test", "выключено");
+        Assert.Contains("STAT_ABBLENDLICHT = 1", text);
+        Assert.Contains("✓ выключено (STEUERN_ABBLENDLICHT_AUS).", text);
+    }
+}
