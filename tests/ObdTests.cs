@@ -160,12 +160,12 @@ public class ObdClearTests : IClassFixture<ObdWriteApp>
 }
 
 // Без ELM327 и без кабеля (EDIABAS есть): в профиле K-line задание K-line отклоняется словами программы.
-public class NoAdapterApp : DiagnostApp { public NoAdapterApp() : base("ELM=0 CABLE=0") { } }
+public class KlineApp : DiagnostApp { public KlineApp() : base("ELM=0 CABLE=0") { } }
 
-public class NoAdapterTests : IClassFixture<NoAdapterApp>
+public class KlineTests : IClassFixture<KlineApp>
 {
-    readonly NoAdapterApp app;
-    public NoAdapterTests(NoAdapterApp app) { this.app = app; }
+    readonly KlineApp app;
+    public KlineTests(KlineApp app) { this.app = app; }
 
     [Fact]
     public void KlineScan_WithoutCable_IsRefused()
@@ -174,6 +174,21 @@ public class NoAdapterTests : IClassFixture<NoAdapterApp>
         Assert.Contains("\"ok\":true", app.Post("/api/set?profile=" + Uri.EscapeDataString("Другая марка — K-line (не BMW)")));
         Assert.Contains("\"vehicle\":\"Другая марка по K-line:", app.Get("/api/status"));
         Assert.Contains("Кабель K-line (K+DCAN / KKL) не обнаружен — подключите его к OBD-разъёму и USB.", app.RunCmd("kline", "errors"));
+    }
+}
+
+// Ни EDIABAS, ни адаптера: чтение ошибок OBD-II отклоняется словами программы.
+public class NoAdapterApp : DiagnostApp { public NoAdapterApp() : base("EDIABAS=0 ELM=0 CABLE=0") { } }
+
+public class NoAdapterTests : IClassFixture<NoAdapterApp>
+{
+    readonly NoAdapterApp app;
+    public NoAdapterTests(NoAdapterApp app) { this.app = app; }
+
+    [Fact]
+    public void Errors_WithoutElm_IsRefused()
+    {
+        Assert.Contains("OBD-адаптер (ELM327) не подключён — подключите его (USB, Bluetooth или Wi-Fi) и повторите.", app.RunCmd("errors", "errors"));
     }
 }
 
