@@ -67,6 +67,7 @@ public class ObdTests : IClassFixture<ObdApp>
     public void Errors_ReadsEmissionCodes()
     {
         string text = app.RunCmd("errors", "errors");
+        Assert.Contains("\"text\":\"OBD-II · ошибки двигателя (ELM327 WiFi 127.0.0.1:", text);
         Assert.Contains("─── СОХРАНЁННЫЕ ОШИБКИ (2) ───\r\n   P0133\r\n   P0171", text);
         Assert.Contains("─── НЕПОДТВЕРЖДЁННЫЕ (pending) (1) ───\r\n   P0420", text);
     }

@@ -159,6 +159,7 @@ partial class BackupApp : Form
             } else if (o == 2) {
                 busy = true;
                 Ui(delegate {
+                    ShowPage(1);
                     btnErrors.Enabled = false;
                     btnErrors.Text = "ЧИТАЮ ОШИБКИ...";
                     _out = txtErrors;
