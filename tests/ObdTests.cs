@@ -79,6 +79,18 @@ public class ObdTests : IClassFixture<ObdApp>
     }
 
     [Fact]
+    public void LiveMonitor_UpdatesEnginePids()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=monitor"));
+        string live = "";
+        for (int i = 0; i < 80 && !live.Contains("\"name\":\"Температура ОЖ\""); i++) { Thread.Sleep(250); live = app.Get("/api/live"); }
+        app.Post("/api/stop");
+        app.WaitIdle();
+        Assert.Contains("{\"name\":\"Температура ОЖ\",\"val\":\"83\",\"unit\":\"°C\"", live);
+    }
+
+    [Fact]
     public void Readiness_ShowsMonitorsNotComplete()
     {
         string text = app.RunCmd("obd", "errors");

@@ -21,7 +21,7 @@ partial class BackupApp
 
     /// <summary>
     /// Lets an operation run only with an adapter that can do it: an ELM327 for the OBD-II
-    /// operations (and for 2/5 while the ELM is the active adapter), a K-line cable for 36/37,
+    /// operations (and for 2/5/24 while the ELM is the active adapter), a K-line cable for 36/37,
     /// otherwise EDIABAS with a K+DCAN/ENET cable. A refusal prints why and ends the busy state that
     /// the Start* method set. Without EDIABAS the ELM-only loop refuses BMW operations itself.
     /// </summary>
@@ -30,7 +30,7 @@ partial class BackupApp
         if (!OpNeedsAdapter(o)) return true;
         string why = null;
         if (o == 36 || o == 37) { if (KlPort(out why) != null) return true; }
-        else if (elmOp || (o >= 28 && o <= 38 && o != 30) || ((o == 2 || o == 5) && elmMode))
+        else if (elmOp || (o >= 28 && o <= 38 && o != 30) || ((o == 2 || o == 5 || o == 24) && elmMode))
         {
             if (elm != null && elm.Ready) return true;
             why = "OBD-адаптер (ELM327) не подключён — подключите его (USB, Bluetooth или Wi-Fi) и повторите.";

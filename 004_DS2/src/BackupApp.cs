@@ -328,7 +328,7 @@ partial class BackupApp : Form
                 // pass.
                 op = 0;
                 // операции, которые работают через ELM327
-                bool elmOp = o == 2 || o == 5 || (o >= 28 && o <= 35 && o != 30) || o == 38;
+                bool elmOp = o == 2 || o == 5 || o == 24 || (o >= 28 && o <= 35 && o != 30) || o == 38;
                 if (AdapterGateOk(o, elmOp))
                 {
                     lastOp = o;
@@ -337,6 +337,7 @@ partial class BackupApp : Form
                     {
                         if (o == 2) DoErrorsElm();
                         else if (o == 5) DoClearElm();
+                        else if (o == 24) DoMonitor();
                         else if (o == 28) DoLiveElm();
                         else if (o == 29) DoReadinessElm();
                         else if (o == 31) DoElmCat();
