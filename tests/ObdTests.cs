@@ -5,49 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
-// Окно программы: «Yes» её окна подтверждения на её экране Xvfb (xdotool; кнопки Mono — окна X с их текстом)
-// и ожидание текста в консоли, когда операция начинается только после подтверждения.
-static class Window
-{
-    public static void Yes(DiagnostApp app)
-    {
-        string env = null;
-        foreach (string dir in Directory.GetDirectories("/proc"))
-        {
-            try { if (File.ReadAllText(dir + "/cmdline").Contains("Diagnost.exe")) env = File.ReadAllText(dir + "/environ"); } catch { }
-            if (env == null) continue;
-            if (env.Contains("\0HOME=" + Path.Combine(app.Run, "home") + "\0") && env.Contains("\0DISPLAY=")) break;
-            env = null;
-        }
-        Assert.NotNull(env);
-        Func<string, string> x = delegate(string args)
-        {
-            var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["DISPLAY"] = Regex.Match(env, "\0DISPLAY=([^\0]*)").Groups[1].Value;
-            psi.EnvironmentVariables["XAUTHORITY"] = Regex.Match(env, "\0XAUTHORITY=([^\0]*)").Groups[1].Value;
-            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
-        };
-        for (int i = 0; i < 80; i++, Thread.Sleep(250))
-        {
-            string yes = x("search --name ^Yes$");
-            if (yes.Length == 0) continue;
-            yes = yes.Split('\n')[0];
-            x("mousemove --window " + yes + " 20 10 click 1");
-            for (int j = 0; j < 40 && x("search --name ^Yes$").Contains(yes); j++) Thread.Sleep(100);
-            return;
-        }
-        throw new Exception("окно подтверждения не появилось:\n" + app.Log());
-    }
-
-    public static string Until(DiagnostApp app, string tab, string text, int seconds = 60)
-    {
-        string o = "";
-        for (int i = 0; i < seconds * 4 && !o.Contains(text); i++) { Thread.Sleep(250); o = app.Out(tab); }
-        app.WaitIdle();
-        return o;
-    }
-}
-
 // Задания OBD-II через ELM327 по Wi-Fi (stubs/Elm327, машина sample_obd.txt): со страницы, как их запускает пользователь.
 public class ObdTests : IClassFixture<ObdApp>
 {
@@ -157,8 +114,8 @@ public class ObdClearTests : IClassFixture<ObdWriteApp>
     {
         app.WaitIdle();
         Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=clearerr"));
-        Window.Yes(app); Window.Yes(app);
-        Assert.Contains("Ошибки стёрты (Mode 04).", Window.Until(app, "errors", "Ошибки стёрты"));
+        Assert.Contains("Ошибки стёрты (Mode 04).", new XUser(app).ConfirmUntil(() => app.Out("errors"), "Ошибки стёрты"));
+        app.WaitIdle();
         Assert.DoesNotContain("P0171", app.RunCmd("errors", "errors"));
     }
 
@@ -167,8 +124,8 @@ public class ObdClearTests : IClassFixture<ObdWriteApp>
     {
         app.RunCmd("elmscan", "errors");
         Assert.Contains("\"ok\":true", app.Post("/api/link?url=http://diagnost/udsclear"));
-        Window.Yes(app); Window.Yes(app);
-        Assert.Contains("Готово: 4 из 4.", Window.Until(app, "errors", "Готово:"));
+        Assert.Contains("Готово: 4 из 4.", new XUser(app).ConfirmUntil(() => app.Out("errors"), "Готово:"));
+        app.WaitIdle();
     }
 }
 
@@ -191,12 +148,12 @@ public class KlineTests : IClassFixture<KlineApp>
 }
 
 // Ни EDIABAS, ни адаптера: чтение ошибок OBD-II отклоняется словами программы.
-public class NoAdapterApp : DiagnostApp { public NoAdapterApp() : base("EDIABAS=0 ELM=0 CABLE=0") { } }
+public class BareApp : DiagnostApp { public BareApp() : base("EDIABAS=0 ELM=0 CABLE=0") { } }
 
-public class NoAdapterTests : IClassFixture<NoAdapterApp>
+public class NoAdapterTests : IClassFixture<BareApp>
 {
-    readonly NoAdapterApp app;
-    public NoAdapterTests(NoAdapterApp app) { this.app = app; }
+    readonly BareApp app;
+    public NoAdapterTests(BareApp app) { this.app = app; }
 
     [Fact]
     public void Errors_WithoutElm_IsRefused()
@@ -223,8 +180,8 @@ public class ActivationTests : IClassFixture<BmwApp>
     {
         app.WaitIdle();
         Assert.Contains("\"ok\":true", app.Post("/api/link?url=http://diagnost/act/FRM_70~STEUERN_ABBLENDLICHT"));
-        Window.Yes(app);
-        string text = Window.Until(app, "test", "выключено");
+        string text = new XUser(app).ConfirmUntil(() => app.Out("test"), "выключено");
+        app.WaitIdle();
         Assert.Contains("STAT_ABBLENDLICHT = 1", text);
         Assert.Contains("✓ выключено (STEUERN_ABBLENDLICHT_AUS).", text);
     }
