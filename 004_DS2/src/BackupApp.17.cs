@@ -75,7 +75,7 @@ internal partial class BackupApp : Form
         // time.
         if (saCodes != null) return;
         saCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        string user = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost\\sa_codes.txt");
+        string user = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost", "sa_codes.txt");
         if (File.Exists(user))
         {
             // The user file is parsed first, so its names win over the built-in list when both
@@ -403,7 +403,7 @@ internal partial class BackupApp : Form
             }
             AppendStyled("\r\nИтого: " + known + " опознано, " + unknown + " без расшифровки.\r\n", CErrGray(), FontStyle.Regular);
             if (unknown > 0)
-                AppendStyled("Добавить расшифровку: " + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost\\sa_codes.txt") + " (формат: 1CA=панорамная крыша)\r\n", CErrGray(), FontStyle.Italic);
+                AppendStyled("Добавить расшифровку: " + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Diagnost", "sa_codes.txt") + " (формат: 1CA=панорамная крыша)\r\n", CErrGray(), FontStyle.Italic);
             // Scrolling failures are ignored on purpose.
             try { txtInfo.SelectionStart = 0; txtInfo.ScrollToCaret(); } catch { }
         });

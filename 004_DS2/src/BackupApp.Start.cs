@@ -40,7 +40,7 @@ internal partial class BackupApp : Form
         profiles["Авто"] = DefaultE70(); profileOrder.Add("Авто");
         models["Авто"] = new ModelInfo { code = "Авто" };
         profiles[E70Profile] = DefaultE70(); profileOrder.Add(E70Profile);
-        models["E70"] = new ModelInfo { code = "E70", make = "BMW", model = "X5", body = "внедорожник", years = "2006–2013" };
+        models["E70"] = new ModelInfo { code = "E70", make = "BMW", model = "X5", body = "внедорожник", years = "2006–2013", engines = { new EngMap { key = "MSV70", name = "N52 (3.0 бензин, DME MSV70)" } } };
         profiles[KlProfile] = new List<object[]>(); profileOrder.Add(KlProfile);
         string cur = SetGet("profile", E70Profile);
         if (!profiles.ContainsKey(cur)) cur = E70Profile;

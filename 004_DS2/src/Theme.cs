@@ -85,7 +85,8 @@ internal partial class BackupApp : Form
             else if (k.StartsWith("dim")) col = CErrGray();
             else if (k.StartsWith("info")) col = CErrBlue();
             else if (k.StartsWith("warn")) col = Color.DarkOrange;
-            t.Select(r.start, r.len); t.SelectionColor = col;
+            // без конечного перевода строки: выделение до начала следующей строки валит SelectionColor под Mono
+            t.Select(r.start, t.Text.Substring(r.start, r.len).TrimEnd('\r', '\n').Length); t.SelectionColor = col;
         }
         foreach (LinkRange l in links) { t.Select(l.start, l.len); t.SelectionColor = CLink(); }
         t.Select(selS, selL);
