@@ -1,0 +1,242 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+// Задания BMW через EDIABAS (группа svc2): старт и строка авто, бэкап, паспорт, план, VO/FA, CBS, готовность OBD,
+// сервис-функции, ТЕСТЫ, история, тема — со страницы (/api) и из окна (xdotool), на машине stubs/Ediabas.
+public class ServiceTests : IClassFixture<BmwApp>
+{
+    const string Vin = "5UXFE43528L012345";
+    readonly BmwApp app;
+    public ServiceTests(BmwApp app)
+    {
+        this.app = app;
+        Win.Until(() => app.Log(), s => s.Contains("=== Готово 13/13 ==="));   // автобэкап нового VIN занимает шину после старта
+    }
+
+    [Fact]
+    public void Start_NamesVinVoltageEngineAndChassis()
+    {
+        string st = Win.Until(() => app.Get("/api/status"), s => !s.Contains("\"engine\":null"));
+        Assert.Contains("\"vin\":\"" + Vin + "\"", st);
+        Assert.Contains("\"volt\":12.6", st);
+        Assert.Contains("\"engine\":\"N52", st);
+        Assert.Contains("BMW X5 (E70)", System.Text.RegularExpressions.Regex.Unescape(st));
+    }
+
+    [Fact]
+    public void NewVin_StartsAutomaticBackup()
+    {
+        Win.Until(() => app.Log(), s => s.Contains("[AUTOBKP] новый VIN " + Vin));
+        string dir = Path.Combine(app.Run, "home", "Desktop", "BMW_Backup");
+        Win.Until(() => Directory.Exists(dir) ? string.Join(" ", Directory.GetDirectories(dir, Vin + "_*")) : "", s => s.Length > 0);
+    }
+
+    [Fact]
+    public void Backup_SavesEveryBlockWithCoding()
+    {
+        string o = app.RunCmd("backup");
+        Assert.Contains("Сохранено: 13 из 13", o);
+        Assert.Contains("HKL — дверь багажника (HKL_70)   + кодировка", o);
+    }
+
+    [Fact]
+    public void Passport_ListsModulesMileageAndEquipment()
+    {
+        string o = app.RunCmd("passport");
+        Assert.Contains("SACHNR HW: 9147215", o);
+        Assert.Contains("152,412 км", o);
+        Assert.Contains("источник: CAS / C_FA_LESEN", o);
+    }
+
+    [Fact]
+    public void Plan_RunsPassportMileageAndFaults()
+    {
+        string o = app.RunCmd("plan");
+        Assert.Contains("ШАГ 3/3 — ОШИБКИ", o);
+        Assert.Contains("5E20", o);
+    }
+
+    [Fact]
+    public void Vo_ReadsFactoryOrderFromCas()
+    {
+        string o = app.RunCmd("vo");
+        Assert.Contains("Серия кузова         : E70", o);
+        Assert.Contains("ЗАВОДСКИЕ ОПЦИИ (9)", o);
+    }
+
+    [Fact]
+    public void Cbs_ReadsServiceItemsFromKombi()
+    {
+        string o = app.RunCmd("cbs");
+        Assert.Contains("позиций у этого авто: 4", o);
+        Assert.Matches(@"Моторное масло\s+ост\. 1 250 км", o);
+        Assert.Contains("до 04.2027", o);
+    }
+
+    [Fact]
+    public void CbsReset_LowVoltageBlocksTheWrite()
+    {
+        app.RunCmd("cbs");
+        Assert.Contains("\"pending\"", app.Post("/api/link?url=http://diagnost/cbsreset/Oel"));
+        Win.Yes(app);
+        Assert.Contains("напряжение 12.6 В < 13 — ЗАБЛОКИРОВАНО", Win.Until(() => app.Out("info"), s => s.Contains("ЗАБЛОКИРОВАНО")));
+        Assert.DoesNotContain("[CBS] RESET KOMB70", app.Log());
+    }
+
+    [Fact]
+    public void Readiness_ShowsMonitorsOfTheEngine()
+    {
+        string o = app.RunCmd("obd", "errors");
+        Assert.Matches(@"Улавливание паров \(EVAP\):\s+НЕ готов", o);
+        Assert.Contains("4 из 5 мониторов готовы", o);
+    }
+
+    [Fact]
+    public void ServiceFunctions_FindTheJobOfTheUnit()
+    {
+        Assert.Contains("\"id\":\"egs-adapt\"", app.Get("/api/svcdefs"));
+        Assert.Contains("{\"job\":\"STEUERN_ADAPTIONEN_LOESCHEN\",\"writes\":true}", app.Post("/api/findjobs?mod=EGS&key=ADAPTION"));
+    }
+
+    [Fact]
+    public void TestsTab_ReadingJobWritesItsResults()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"STAT_LENKWINKEL_WERT\":\"-2.5\"", app.Post("/api/job?sgbd=DSC_87&job=STATUS_LENKWINKEL"));
+        Assert.Contains("STAT_LENKWINKEL_WERT = -2.5", app.Out("test"));
+    }
+
+    [Fact]
+    public void ModuleRestart_UnitWithoutResetJobSaysSo()
+    {
+        app.WaitIdle();
+        Win.Click(app, "ТЕСТЫ");
+        Win.Click(app, "ПЕРЕЗАПУСТИТЬ МОДУЛЬ");
+        Win.Yes(app);
+        Assert.Contains("в CAS нет job'а перезапуска", Win.Until(() => app.Out("test"), s => s.Contains("перезапуска")));
+    }
+
+    [Fact]
+    public void History_ListsTheCarAndItsOperations()
+    {
+        string h = Win.Until(() => app.Get("/api/history"), s => s.Contains("\"kind\":\"connect\""));
+        Assert.Contains("\"vin\":\"" + Vin + "\"", h);
+    }
+
+    [Fact]
+    public void Theme_RecoloursWindowAndIsRemembered()
+    {
+        app.WaitIdle();
+        Win.Click(app, "ТЕСТЫ");
+        Win.Click(app, ".*СЕРВИС-АДАПТАЦИИ");
+        Win.Click(app, "🌓|◐");
+        Assert.Contains("theme=dark", Win.Until(() => File.ReadAllText(app.Data("settings.txt")), s => s.Contains("theme=")));
+        Thread.Sleep(500);
+        Assert.DoesNotContain("[СБОЙ]", app.Log());
+    }
+}
+
+// Запуск с файлами пользователя (справочник KMM, расшифровка SA) и машиной на зарядном (KL30 13.8 В): программа
+// перезапускается в той же папке, stubs/start с EDIABAS=0 не перезаписывает car.txt.
+public class SvcApp : DiagnostApp, IDisposable
+{
+    Process again;
+    public SvcApp() : base("ELM=0 TESTAPI=2")
+    {
+        Win.Until(() => Log(), s => s.Contains("=== Готово 13/13 ==="));   // автобэкап сделан — после перезапуска его не будет
+        File.Copy(Tool.Data("kmm_e70.txt"), Data("kmm.txt"));
+        File.Copy(Tool.Data("sa_codes_e70.txt"), Data("sa_codes.txt"));
+        string car = Path.Combine(Run, "car.txt");
+        File.WriteAllText(car, File.ReadAllText(car).Replace("STAT_SPANNUNG_KL30_WERT=12.6", "STAT_SPANNUNG_KL30_WERT=13.8"));
+        Win.Sh(this, "kill $(pgrep -s $(ps -o sid= -p $X)); sleep 2");
+        var psi = new ProcessStartInfo("setsid", "bash \"" + Path.Combine(Root, "stubs", "start") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string kv in ("RUN=" + Run + " WEBPORT=" + WebPort + " ELMPORT=" + ElmPort + " SRVPORT=" + SrvPort + " ELM=0 EDIABAS=0 TESTAPI=2").Split(' '))
+            psi.EnvironmentVariables[kv.Split('=')[0]] = kv.Split('=')[1];
+        again = Process.Start(psi);
+        again.OutputDataReceived += delegate { }; again.ErrorDataReceived += delegate { };
+        again.BeginOutputReadLine(); again.BeginErrorReadLine();
+        Token = null;
+        Win.Until(() => { try { return Http("GET", "/", null, false); } catch (System.Net.WebException) { return ""; } }, s => s.Contains("diagnost-token"));
+        Token = System.Text.RegularExpressions.Regex.Match(Http("GET", "/", null, false), "name=\"diagnost-token\" content=\"([0-9a-f]+)\"").Groups[1].Value;
+    }
+    void IDisposable.Dispose()
+    {
+        try { Process.Start("pkill", "-s " + again.Id).WaitForExit(); } catch { }
+        Dispose();
+    }
+}
+
+public class ServiceUserDataTests : IClassFixture<SvcApp>
+{
+    readonly SvcApp app;
+    public ServiceUserDataTests(SvcApp app) { this.app = app; }
+
+    [Fact]
+    public void AutoProfile_SwitchesToChassisTheAnchorsConfirm()
+    {
+        app.WaitIdle();
+        Assert.Contains("\"ok\":true", app.Post("/api/set?profile=" + Uri.EscapeDataString("Авто")));
+        Win.Until(() => app.Log(), s => s.Contains("автопереключение профиля: «Авто» -> «E70"));
+        Assert.Contains("\"profile\":\"E70", Win.Until(() => app.Get("/api/status"), s => s.Contains("\"profile\":\"E70")));
+    }
+
+    [Fact]
+    public void Vo_NamesOptionsFromUserFile()
+    {
+        Assert.Contains("$205   Автоматическая коробка передач", app.RunCmd("vo"));
+    }
+
+    [Fact]
+    public void CbsReset_WritesTheFullIntervalToKombi()
+    {
+        app.RunCmd("cbs");
+        app.Post("/api/link?url=http://diagnost/cbsreset/Oel");
+        Win.Yes(app);
+        Assert.Contains("CBS_RESET принят блоком KOMB70", Win.Until(() => app.Out("info"), s => s.Contains("CBS_RESET")));
+        Assert.Contains("[CBS] RESET KOMB70 args=6 param=Oel;100;255;255;25000;7", app.Log());
+    }
+
+    [Fact]
+    public void ServiceFunction_RunsTheWritingJobAfterConfirm()
+    {
+        app.WaitIdle();
+        app.Post("/api/link?url=http://diagnost/svcrun/EGS~STEUERN_ADAPTIONEN_LOESCHEN");
+        Win.Yes(app);
+        string o = Win.Until(() => app.Out("info"), s => s.Contains("=== готово ==="));
+        Assert.Contains("=== EGS : STEUERN_ADAPTIONEN_LOESCHEN ===", o);
+    }
+}
+
+// Окно программы под её Xvfb: кнопки по подписи, «Yes» в окне подтверждения (xdotool).
+static class Win
+{
+    public static string Until(Func<string> get, Func<string, bool> ok, int seconds = 60)
+    {
+        string s = "";
+        for (int i = 0; i < seconds * 4; i++) { s = get(); if (ok(s)) return s; Thread.Sleep(250); }
+        throw new Exception("не дождались: " + s);
+    }
+
+    // команда оболочки с DISPLAY/XAUTHORITY Xvfb программы (его папка — Run); $X — pid этого Xvfb
+    public static string Sh(DiagnostApp app, string cmd)
+    {
+        string f = Path.Combine(app.Run, "win.sh");
+        File.WriteAllText(f, "X=$(for p in $(pgrep -x Xvfb); do [ \"$(readlink /proc/$p/cwd)\" = '" + app.Run + "' ] && echo $p; done | head -1)\n" +
+            "c=$(tr '\\0' '\\n' < /proc/$X/cmdline)\nexport DISPLAY=$(echo \"$c\" | grep '^:') XAUTHORITY=$(echo \"$c\" | grep -A1 '^-auth$' | tail -1)\n" + cmd + "\n");
+        var psi = new ProcessStartInfo("bash", "\"" + f + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
+    }
+
+    public static void Click(DiagnostApp app, string name)
+    {
+        // xdotool search --name не сравнивает кириллицу: подпись каждого видимого окна сверяется grep'ом
+        Sh(app, "for i in $(seq 40); do for w in $(xdotool search --onlyvisible --name ''); do xdotool getwindowname $w | grep -qxE '" + name +
+            "' && { xdotool mousemove --window $w 10 10 click 1; exit; }; done; sleep 0.5; done");
+        Thread.Sleep(500);
+    }
+
+    public static void Yes(DiagnostApp app) { Click(app, "Yes"); }
+}
