@@ -115,10 +115,10 @@ public class BmwJobsTests : IClassFixture<BmwFaultDbApp>
 }
 
 // Стирание меняет машину — своя программа, чтобы другие задания видели ошибки.
-public class BmwClearTests : IClassFixture<BmwReadyApp>
+public class BmwClearTests : IClassFixture<BmwApp>
 {
-    readonly BmwReadyApp app;
-    public BmwClearTests(BmwReadyApp app) { this.app = app; }
+    readonly BmwApp app;
+    public BmwClearTests(BmwApp app) { this.app = app; }
 
     // Прошлый снимок этой машины (tests/data/err_snap_svc.txt: у DSC была только 0x5E48) — новая 0x5E20;
     // пишущая команда со страницы ждёт «Да» в окне (ApiTestStart, затем вопрос самого стирания); после — ушедшие.
@@ -162,18 +162,8 @@ public class BmwNoAdapterTests : IClassFixture<NoAdapterApp>
     }
 }
 
-// BmwApp после автобэкапа, который программа сама запускает, узнав VIN новой машины (иначе он затрёт вывод задания).
-public class BmwReadyApp : BmwApp
-{
-    public BmwReadyApp()
-    {
-        for (int i = 0; i < 240 && !Get("/api/history").Contains("\"kind\":\"backup\""); i++) Thread.Sleep(250);
-        WaitIdle();
-    }
-}
-
 // То же со своей базой расшифровки ошибок (tests/data/fault_db_svc.txt): программа читает её при первом опросе.
-public class BmwFaultDbApp : BmwReadyApp
+public class BmwFaultDbApp : BmwApp
 {
     public BmwFaultDbApp() { File.Copy(Tool.Data("fault_db_svc.txt"), Data("fault_db.txt"), true); }
 }

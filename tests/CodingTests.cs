@@ -14,9 +14,7 @@ public class CodingApp : DiagnostApp
         File.WriteAllText(Path.Combine(data, "codemap.txt"), "HKL_70|Avtozakrytie|Автозакрытие|1|learned 2026-12-13|ВКЛ|24,25|01,10|ВЫКЛ|24,25|00,00\n");
     })
     {
-        // автобэкап новой машины, который программа запускает сама, занял бы цикл под командами теста
-        for (int i = 0; i < 240 && !Get("/api/history").Contains("\"kind\":\"backup\""); i++) System.Threading.Thread.Sleep(250);
-        WaitIdle();
+        WaitAutoBackup();
     }
 
     // Блок вкладки «Функции» выбирается со страницы и считывается (op 21).

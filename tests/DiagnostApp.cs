@@ -112,6 +112,13 @@ public class DiagnostApp : IDisposable
         return Out(tab);
     }
 
+    // Автобэкап, который программа запускает сама, узнав VIN новой машины: он занял бы цикл под командами теста.
+    public void WaitAutoBackup()
+    {
+        for (int i = 0; i < 240 && !Get("/api/history").Contains("\"kind\":\"backup\""); i++) Thread.Sleep(250);
+        WaitIdle();
+    }
+
     public string Out(string tab) { return Regex.Unescape(Get("/api/out?tab=" + tab)); }
 
     public void Dispose()
@@ -123,7 +130,7 @@ public class DiagnostApp : IDisposable
 }
 
 // Один запуск на класс тестов: машина BMW через EDIABAS и кабель K+DCAN (без ELM327).
-public class BmwApp : DiagnostApp { public BmwApp() : base("ELM=0 TESTAPI=2") { } }
+public class BmwApp : DiagnostApp { public BmwApp() : base("ELM=0 TESTAPI=2") { WaitAutoBackup(); } }
 
 // Один запуск на класс тестов: только ELM327 по Wi-Fi (без кабеля, EDIABAS для активаций остаётся).
 public class ObdApp : DiagnostApp { public ObdApp() : base("CABLE=0") { } }

@@ -171,7 +171,7 @@ public class ActivationTests : IClassFixture<BmwApp>
     [Fact]
     public void Acts_FindsActivationsOfTheCar()
     {
-        Assert.Contains("Всего активаций: 5.", app.RunCmd("acts", "test"));
+        Assert.Contains("Всего активаций: 6.", app.RunCmd("acts", "test"));   // 5 известных + регулировка DSC как «эксперт»
         Assert.Contains("{\"job\":\"STEUERN_ABBLENDLICHT\",\"shown\":\"Ближний свет\"", app.Get("/api/acts"));
     }
 

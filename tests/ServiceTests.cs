@@ -10,11 +10,7 @@ public class ServiceTests : IClassFixture<BmwApp>
 {
     const string Vin = "5UXFE43528L012345";
     readonly BmwApp app;
-    public ServiceTests(BmwApp app)
-    {
-        this.app = app;
-        Win.Until(() => app.Log(), s => s.Contains("=== Готово 13/13 ==="));   // автобэкап нового VIN занимает шину после старта
-    }
+    public ServiceTests(BmwApp app) { this.app = app; }
 
     [Fact]
     public void Start_NamesVinVoltageEngineAndChassis()
@@ -139,34 +135,20 @@ public class ServiceTests : IClassFixture<BmwApp>
     }
 }
 
-// Запуск с файлами пользователя (справочник KMM, расшифровка SA) и машиной на зарядном (KL30 13.8 В): программа
-// перезапускается в той же папке, stubs/start с EDIABAS=0 не перезаписывает car.txt.
-public class SvcApp : DiagnostApp, IDisposable
+// Запуск с файлами пользователя (справочник KMM, расшифровка SA) и машиной на зарядном (KL30 13.8 В):
+// stubs/start с EDIABAS=0 не кладёт свою машину и заглушку среды — их кладёт сюда тест.
+public class SvcApp : DiagnostApp
 {
-    Process again;
-    public SvcApp() : base("ELM=0 TESTAPI=2")
+    public SvcApp() : base("ELM=0 EDIABAS=0 TESTAPI=2", delegate(string data)
     {
-        Win.Until(() => Log(), s => s.Contains("=== Готово 13/13 ==="));   // автобэкап сделан — после перезапуска его не будет
-        File.Copy(Tool.Data("kmm_e70.txt"), Data("kmm.txt"));
-        File.Copy(Tool.Data("sa_codes_e70.txt"), Data("sa_codes.txt"));
-        string car = Path.Combine(Run, "car.txt");
-        File.WriteAllText(car, File.ReadAllText(car).Replace("STAT_SPANNUNG_KL30_WERT=12.6", "STAT_SPANNUNG_KL30_WERT=13.8"));
-        Win.Sh(this, "kill $(pgrep -s $(ps -o sid= -p $X)); sleep 2");
-        var psi = new ProcessStartInfo("setsid", "bash \"" + Path.Combine(Root, "stubs", "start") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string kv in ("RUN=" + Run + " WEBPORT=" + WebPort + " ELMPORT=" + ElmPort + " SRVPORT=" + SrvPort + " ELM=0 EDIABAS=0 TESTAPI=2").Split(' '))
-            psi.EnvironmentVariables[kv.Split('=')[0]] = kv.Split('=')[1];
-        again = Process.Start(psi);
-        again.OutputDataReceived += delegate { }; again.ErrorDataReceived += delegate { };
-        again.BeginOutputReadLine(); again.BeginErrorReadLine();
-        Token = null;
-        Win.Until(() => { try { return Http("GET", "/", null, false); } catch (System.Net.WebException) { return ""; } }, s => s.Contains("diagnost-token"));
-        Token = System.Text.RegularExpressions.Regex.Match(Http("GET", "/", null, false), "name=\"diagnost-token\" content=\"([0-9a-f]+)\"").Groups[1].Value;
-    }
-    void IDisposable.Dispose()
-    {
-        try { Process.Start("pkill", "-s " + again.Id).WaitForExit(); } catch { }
-        Dispose();
-    }
+        File.Copy(Tool.Data("kmm_e70.txt"), Path.Combine(data, "kmm.txt"));
+        File.Copy(Tool.Data("sa_codes_e70.txt"), Path.Combine(data, "sa_codes.txt"));
+        string run = Path.GetFullPath(Path.Combine(data, "..", "..", "..", ".."));
+        File.WriteAllText(Path.Combine(run, "car.txt"), File.ReadAllText(Path.Combine(Root, "stubs", "Ediabas", "diagnost_car.txt"))
+            .Replace("STAT_SPANNUNG_KL30_WERT=12.6", "STAT_SPANNUNG_KL30_WERT=13.8"));
+        File.Copy(Path.Combine(Root, "004_DS2", "bin", "Debug", "net48", "apiNET32.dll"), Path.Combine(run, "C:\\EDIABAS\\Bin\\NET\\4.0\\apiNET32.dll"));
+    })
+    { WaitAutoBackup(); }
 }
 
 public class ServiceUserDataTests : IClassFixture<SvcApp>
