@@ -103,12 +103,11 @@ public class BmwJobsTests : IClassFixture<BmwFaultDbApp>
     public void ModuleRestart_FromTestsTab_ModuleComesBack()
     {
         app.WaitIdle();
-        var x = new XUser(app);
-        x.Click(530, 114);          // вкладка ТЕСТЫ
-        x.Click(219, 280);          // список «Блок:»
-        x.Click(194, 319);          // FRM — модуль света
-        x.Click(200, 322);          // ПЕРЕЗАПУСТИТЬ МОДУЛЬ
-        string text = x.ConfirmUntil(() => app.Out("test"), "=== готово ===");
+        Win.Click(app, 530, 114);          // вкладка ТЕСТЫ
+        Win.Click(app, 219, 280);          // список «Блок:»
+        Win.Click(app, 194, 319);          // FRM — модуль света
+        Win.Click(app, 200, 322);          // ПЕРЕЗАПУСТИТЬ МОДУЛЬ
+        string text = Win.ConfirmUntil(app, () => app.Out("test"), "=== готово ===");
         Assert.Contains("STEUERGERAETE_RESET: выполнен", text);
         Assert.Contains("модуль снова на связи", text);
     }
@@ -130,7 +129,7 @@ public class BmwClearTests : IClassFixture<BmwApp>
         File.Copy(Tool.Data("err_snap_svc.txt"), app.Data("errsnap/err_" + vin + "_20261101_120000.txt"));
         Assert.Contains("Новых с прошлого опроса: 1.", app.RunCmd("errors", "errors"));
         Assert.Contains("\"pending\":\"clearerr\"", app.Post("/api/run?cmd=clearerr"));
-        string text = new XUser(app).ConfirmUntil(() => app.Out("errors"), "Перечитайте ошибки");
+        string text = Win.ConfirmUntil(app, () => app.Out("errors"), "Перечитайте ошибки");
         Assert.Contains("Стёрто в 3 из 3 блоков.", text);
         text = app.RunCmd("errors", "errors");
         Assert.Contains("УШЛИ С ПРОШЛОГО ОПРОСА (4)", text);
@@ -169,63 +168,3 @@ public class BmwFaultDbApp : BmwApp
 }
 
 public class NoAdapterApp : DiagnostApp { public NoAdapterApp() : base("CABLE=0 ELM=0 TESTAPI=2") { } }
-
-// Пользователь у окна программы: мышь и клавиатура на её дисплее Xvfb (XTest), как xdotool.
-class XUser
-{
-    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
-    [DllImport("libX11.so.6")] static extern int XFlush(IntPtr d);
-    [DllImport("libX11.so.6")] static extern byte XKeysymToKeycode(IntPtr d, UIntPtr keysym);
-    [DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(IntPtr d, uint keycode, int press, UIntPtr delay);
-    [DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(IntPtr d, int screen, int x, int y, UIntPtr delay);
-    [DllImport("libXtst.so.6")] static extern int XTestFakeButtonEvent(IntPtr d, uint button, int press, UIntPtr delay);
-
-    readonly IntPtr d;
-
-    // дисплей и ключ Xvfb — из окружения процесса программы (его HOME — в папке запуска)
-    public XUser(DiagnostApp app)
-    {
-        string home = "HOME=" + Path.Combine(app.Run, "home");
-        foreach (string p in Directory.GetDirectories("/proc"))
-        {
-            string[] env;
-            try
-            {
-                if (!File.ReadAllText(Path.Combine(p, "cmdline")).Contains("Diagnost.exe")) continue;
-                env = File.ReadAllText(Path.Combine(p, "environ")).Split('\0');
-            }
-            catch { continue; }
-            if (Array.IndexOf(env, home) < 0) continue;
-            string disp = Array.Find(env, e => e.StartsWith("DISPLAY=")), auth = Array.Find(env, e => e.StartsWith("XAUTHORITY="));
-            if (disp == null || auth == null) continue;
-            Environment.SetEnvironmentVariable("XAUTHORITY", auth.Substring(11));
-            d = XOpenDisplay(disp.Substring(8));
-            break;
-        }
-        if (d == IntPtr.Zero) throw new Exception("дисплей программы не найден");
-    }
-
-    public void Click(int x, int y)
-    {
-        XTestFakeMotionEvent(d, 0, x, y, UIntPtr.Zero);
-        XTestFakeButtonEvent(d, 1, 1, UIntPtr.Zero);
-        XTestFakeButtonEvent(d, 1, 0, UIntPtr.Zero);
-        XFlush(d);
-        Thread.Sleep(1000);
-    }
-
-    // «Да» (клавиша Y) в вопросах окна, пока в тексте не появится done; текст — в ответ.
-    public string ConfirmUntil(Func<string> text, string done)
-    {
-        byte y = XKeysymToKeycode(d, (UIntPtr)0x79);
-        string t = "";
-        for (int i = 0; i < 60 && !(t = text()).Contains(done); i++)
-        {
-            XTestFakeKeyEvent(d, y, 1, UIntPtr.Zero);
-            XTestFakeKeyEvent(d, y, 0, UIntPtr.Zero);
-            XFlush(d);
-            Thread.Sleep(700);
-        }
-        return t;
-    }
-}

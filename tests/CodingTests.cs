@@ -5,7 +5,7 @@ using Xunit;
 
 // Машина BMW (EDIABAS + кабель), запись со страницы разрешена; до запуска в папку данных кладутся
 // база функций tests/data/funcdb.txt и карта опций codemap.txt (её программа читает при старте).
-// Окна подтверждения записи отвечаются «Да» с клавиатуры (XUser), как пользователь у окна.
+// Окна подтверждения записи отвечаются «Да» с клавиатуры (Win, xdotool), как пользователь у окна.
 public class CodingApp : DiagnostApp
 {
     public CodingApp() : base("ELM=0 TESTAPI=2", delegate(string data)
@@ -30,7 +30,7 @@ public class CodingApp : DiagnostApp
     public string FunWrite(string done)
     {
         Assert.Contains("\"ok\":true", Post("/api/run?cmd=funwrite"));
-        return new XUser(this).ConfirmUntil(() => Get("/api/fun"), done);
+        return Win.ConfirmUntil(this, () => Get("/api/fun"), done);
     }
 }
 

@@ -134,3 +134,44 @@ public class BmwApp : DiagnostApp { public BmwApp() : base("ELM=0 TESTAPI=2") { 
 
 // Один запуск на класс тестов: только ELM327 по Wi-Fi (без кабеля, EDIABAS для активаций остаётся).
 public class ObdApp : DiagnostApp { public ObdApp() : base("CABLE=0") { } }
+
+// Окно программы под её Xvfb: кнопки по подписи, «Yes» в окне подтверждения (xdotool).
+static class Win
+{
+    public static string Until(Func<string> get, Func<string, bool> ok, int seconds = 60)
+    {
+        string s = "";
+        for (int i = 0; i < seconds * 4; i++) { s = get(); if (ok(s)) return s; Thread.Sleep(250); }
+        throw new Exception("не дождались: " + s);
+    }
+
+    // команда оболочки с DISPLAY/XAUTHORITY Xvfb программы (его папка — Run); $X — pid этого Xvfb
+    public static string Sh(DiagnostApp app, string cmd)
+    {
+        string f = Path.Combine(app.Run, "win.sh");
+        File.WriteAllText(f, "X=$(for p in $(pgrep -x Xvfb); do [ \"$(readlink /proc/$p/cwd)\" = '" + app.Run + "' ] && echo $p; done | head -1)\n" +
+            "c=$(tr '\\0' '\\n' < /proc/$X/cmdline)\nexport DISPLAY=$(echo \"$c\" | grep '^:') XAUTHORITY=$(echo \"$c\" | grep -A1 '^-auth$' | tail -1)\n" + cmd + "\n");
+        var psi = new ProcessStartInfo("bash", "\"" + f + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
+    }
+
+    public static void Click(DiagnostApp app, string name)
+    {
+        // xdotool search --name не сравнивает кириллицу: подпись каждого видимого окна сверяется grep'ом
+        Sh(app, "for i in $(seq 40); do for w in $(xdotool search --onlyvisible --name ''); do xdotool getwindowname $w | grep -qxE '" + name +
+            "' && { xdotool mousemove --window $w 10 10 click 1; exit; }; done; sleep 0.5; done");
+        Thread.Sleep(500);
+    }
+
+    public static void Yes(DiagnostApp app) { Click(app, "Yes"); }
+
+    public static void Click(DiagnostApp app, int x, int y) { Sh(app, "xdotool mousemove " + x + " " + y + " click 1"); Thread.Sleep(1000); }
+
+    // «Да» (клавиша Y) в вопросах окна, пока в тексте не появится done; текст — в ответ.
+    public static string ConfirmUntil(DiagnostApp app, Func<string> text, string done)
+    {
+        string t = "";
+        for (int i = 0; i < 60 && !(t = text()).Contains(done); i++) { Sh(app, "xdotool key y"); Thread.Sleep(700); }
+        return t;
+    }
+}

@@ -114,7 +114,7 @@ public class ObdClearTests : IClassFixture<ObdWriteApp>
     {
         app.WaitIdle();
         Assert.Contains("\"ok\":true", app.Post("/api/run?cmd=clearerr"));
-        Assert.Contains("Ошибки стёрты (Mode 04).", new XUser(app).ConfirmUntil(() => app.Out("errors"), "Ошибки стёрты"));
+        Assert.Contains("Ошибки стёрты (Mode 04).", Win.ConfirmUntil(app, () => app.Out("errors"), "Ошибки стёрты"));
         app.WaitIdle();
         Assert.DoesNotContain("P0171", app.RunCmd("errors", "errors"));
     }
@@ -124,7 +124,7 @@ public class ObdClearTests : IClassFixture<ObdWriteApp>
     {
         app.RunCmd("elmscan", "errors");
         Assert.Contains("\"ok\":true", app.Post("/api/link?url=http://diagnost/udsclear"));
-        Assert.Contains("Готово: 4 из 4.", new XUser(app).ConfirmUntil(() => app.Out("errors"), "Готово:"));
+        Assert.Contains("Готово: 4 из 4.", Win.ConfirmUntil(app, () => app.Out("errors"), "Готово:"));
         app.WaitIdle();
     }
 }
@@ -180,7 +180,7 @@ public class ActivationTests : IClassFixture<BmwApp>
     {
         app.WaitIdle();
         Assert.Contains("\"ok\":true", app.Post("/api/link?url=http://diagnost/act/FRM_70~STEUERN_ABBLENDLICHT"));
-        string text = new XUser(app).ConfirmUntil(() => app.Out("test"), "выключено");
+        string text = Win.ConfirmUntil(app, () => app.Out("test"), "выключено");
         app.WaitIdle();
         Assert.Contains("STAT_ABBLENDLICHT = 1", text);
         Assert.Contains("✓ выключено (STEUERN_ABBLENDLICHT_AUS).", text);
