@@ -80,7 +80,6 @@ internal partial class BackupApp : Form
         ApplyProfile(cur);
         ShowPage(0);
         ApiBuildCmds();
-        WebNewToken();
         if (apiMode > 0) WebOpen(apiMode);
         TrayInit();
 

@@ -221,9 +221,7 @@ partial class BackupApp : Form
         MODS = profiles[name].ToArray();
         // All per-car results are cleared, so VIN, chassis, voltage source and engine are detected
         // again for the new profile.
-        vin = null; vinTried = false; chassisChecked = false; mismatchCode = null;
-        voltSrcTried = false; voltSgbd = null; voltJob = null; voltRes = null;
-        engineTried = false; detectedEngine = null; engineSgbd = null; lastGoodProbe = null;
+        ResetCarState(); lastGoodProbe = null;
         TransportMode want = TransportForChassis(ChassisCodeOf(name));
         ApplyTransport(want, false);
         UpdateVehicleLine();
@@ -629,7 +627,7 @@ partial class BackupApp : Form
                         if (comm) UpdateVehicleLine();
                         // Losing the link clears all per-car results, so the next connection
                         // detects everything again, possibly for a different car.
-                        if (!comm) { vin = null; vinTried = false; chassisChecked = false; mismatchCode = null; voltSrcTried = false; voltSgbd = null; voltJob = null; voltRes = null; engineTried = false; detectedEngine = null; engineSgbd = null; }
+                        if (!comm) ResetCarState();
                     }
                 }
                 // напряжение отвалилось (недоступен источник / мерцание связи) -> время от времени ищем источник заново
