@@ -52,6 +52,16 @@ public class CcodeTests
     }
 
     [Fact]
+    public void ReplyOfAnotherLengthIsNotTakenForTheBlock()
+    {
+        // заголовок запроса и 16 байт блока, но без завершающего 03: ни чистый блок, ни полный буфер
+        string car = Tool.Car(t => t.Replace("[FRM_70]\n", "[FRM_70]\njob C_C_LESEN: CODIER_DATEN=[01 01 01 01 00 00 00 00 00 00 00 00 00 10 00 00 00 00 00 34 00 " + Block + "]\n"));
+        string o = Tool.Run("ccode.exe", car, "FRM_70", Export, "set", "WELCOME_LIGHT", "aktiv");
+        Assert.Contains("чтение блока не удалось — отмена", o);
+        Assert.DoesNotContain("СТАНЕТ", o);
+    }
+
+    [Fact]
     public void LowVoltageStopsTheWrite()
     {
         string car = Tool.Car(t => t.Replace("STAT_ANALOG_U_KL30=13.8", "STAT_ANALOG_U_KL30=12.1")), before = File.ReadAllText(car);

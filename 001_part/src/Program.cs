@@ -72,19 +72,24 @@ class CCode
         string act = a.Length > 2 ? a[2] : "list";
         if(!API.apiInitExt("", "", "CCODE", ""))
         { Console.WriteLine("init FAIL: " + API.apiErrorText()); return; }
-        if(!Job(sgbd, "ident"))
-        { Console.WriteLine(sgbd + " ident FAIL: " + API.apiErrorText()); return; }
-        Console.WriteLine(sgbd + " ident OK");
-
-        if(act.Equals("list", StringComparison.OrdinalIgnoreCase)) { LiveList(sgbd); return; }
-        if(act.Equals("set", StringComparison.OrdinalIgnoreCase))
+        // сессия, открытая init, закрывается на любом выходе
+        try
         {
-            bool go = Array.IndexOf(a, "--go") >= 0;
-            bool force = Array.IndexOf(a, "--force") >= 0;
-            LiveSet(sgbd, a[3], a[4], go, force);
-            return;
+            if(!Job(sgbd, "ident"))
+            { Console.WriteLine(sgbd + " ident FAIL: " + API.apiErrorText()); return; }
+            Console.WriteLine(sgbd + " ident OK");
+
+            if(act.Equals("list", StringComparison.OrdinalIgnoreCase)) { LiveList(sgbd); return; }
+            if(act.Equals("set", StringComparison.OrdinalIgnoreCase))
+            {
+                bool go = Array.IndexOf(a, "--go") >= 0;
+                bool force = Array.IndexOf(a, "--force") >= 0;
+                LiveSet(sgbd, a[3], a[4], go, force);
+                return;
+            }
+            Usage();
         }
-        Usage();
+        finally { API.apiEnd(); }
     }
 
     static void Usage()
@@ -269,7 +274,6 @@ class CCode
             if(WriteRange(sgbd, f.block.baseAddr, cur)) Console.WriteLine("откат ок.");
             else Console.WriteLine("!!! ОТКАТ НЕ УДАЛСЯ, бэкап: " + backup);
         }
-        API.apiEnd();
     }
 
     static bool SameCsum(byte[] a, byte[] b) { for(int i = 0; i < a.Length; i++) if(a[i] != b[i]) return false; return true; }
@@ -283,9 +287,9 @@ class CCode
         if(API.apiState() != 1) return null;
         byte[] d = Bin("CODIER_DATEN");
         if(d == null) return null;
-        // ответ может быть как в формате буфера с префиксом, так и чистый
+        // ответ может быть как в формате буфера с префиксом, так и чистый; иная длина — не блок
         if(d.Length >= 22 + count) { byte[] o = new byte[count]; Array.Copy(d, 21, o, 0, count); return o; }
-        return d;
+        return d.Length == count ? d : null;
     }
     // C_C_SCHREIBEN: аргумент = как у чтения, но с DATA вместо 0xFF.
     static bool WriteRange(string sgbd, int addr, byte[] data)

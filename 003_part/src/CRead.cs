@@ -79,15 +79,16 @@ class CRead
     }
     static string RT(string n, ushort s) { string v; return Ediabas.API.apiResultText(out v, n, s, "") ? (v ?? "") : ""; }
 
-    static byte[] Bin(string name)
+    static byte[] Bin(string name, int set = -1)
     {
         ushort n;
         if (!Ediabas.API.apiResultSets(out n)) return null;
         byte[] b = null; ushort l = 0;
         // Loop runs to n inclusive so set 0 is checked as well as sets 1 to n; the first set with
-        // a non-empty binary wins.
+        // a non-empty binary wins. A given set is the only one looked at.
         for (ushort i = 0; i <= n; i++)
         {
+            if (set >= 0 && i != set) continue;
             try
             {
                 if (Ediabas.API.apiResultBinary(out b, out l, name, i) && l > 0)
@@ -113,7 +114,7 @@ class CRead
             for (ushort j = 1; j <= cnt; j++)
             {
                 if (!Ediabas.API.apiResultName(out nm, j, i)) continue;
-                byte[] b = Bin(nm);
+                byte[] b = Bin(nm, i);
                 Console.WriteLine("  set" + i + " " + nm + (b != null ? " bin[" + b.Length + "]" : " = " + RT(nm, i)));
             }
         }

@@ -8,7 +8,8 @@
 //   job ident: VARIANTE=FRM_70 | JOB_STATUS=OKAY     one result set of a job (repeat the line for more sets)
 //   job STATUS_X(ARG1;ARG2): ...     a set answered only when the job gets exactly this argument
 //   coding 340000: 05 20 ...         coding memory from that address (hex), read by C_C_LESEN, written by C_C_SCHREIBEN
-//                                    (C_C_LESEN without an argument reads the unit's first coding line whole)
+//                                    (C_C_LESEN without an argument reads the unit's first coding line whole;
+//                                    a unit with its own "job C_C_LESEN:" line answers with that line instead)
 //   fault: F_ORT_NR=0x9CB8 | F_ORT_TEXT=...        one entry of the fault memory, read by FS_LESEN
 //   readonly                         the unit's coding memory keeps its bytes: C_C_SCHREIBEN answers OKAY, writes nothing
 //
@@ -176,7 +177,7 @@ namespace Ediabas
             if (!ecus.TryGetValue(ecuName ?? "", out ecu)) { Fail("unknown control unit: " + ecuName); return; }
             string up = (job ?? "").ToUpperInvariant();
             var found = new List<List<KeyValuePair<string, string>>>();
-            if (up == "C_C_LESEN" || up == "C_C_SCHREIBEN")
+            if ((up == "C_C_LESEN" || up == "C_C_SCHREIBEN") && !ecu.jobs.Any(j => j.Key.Equals(job, StringComparison.OrdinalIgnoreCase)))
             {
                 var r = Coding(ecu, up == "C_C_SCHREIBEN", data ?? new byte[0]);
                 if (r == null) return;
