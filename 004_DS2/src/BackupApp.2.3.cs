@@ -80,7 +80,7 @@ internal partial class BackupApp {
                       .Append(",\"date\":").Append(JStr(fi.LastWriteTime.ToString("yyyy-MM-dd HH:mm"))).Append('}');
                 }
             }
-        } catch { }
+        } catch (System.Exception ex) { return "{\"ok\":false,\"error\":" + JStr("список логов не прочитан: " + ex.Message) + "}"; }
         return sb.Append("]}").ToString();
     }
 
@@ -154,9 +154,9 @@ internal partial class BackupApp {
             } catch (System.Exception ex) { err = ex.Message; }
         }), out ia);
         if (!posted) return "{\"ok\":false,\"error\":\"окно программы недоступно\"}";
-        // The wait is capped at 5 s; a slow CSV load may still be running when the empty success
-        // string is returned.
-        if (ia != null) ia.AsyncWaitHandle.WaitOne(5000);
+        // The wait is capped at 5 s; a slow CSV load still running then is reported as not finished,
+        // and err and done are no longer read.
+        if (ia != null && !ia.AsyncWaitHandle.WaitOne(5000)) return "{\"ok\":false,\"error\":\"окно программы занято — команда ещё выполняется\"}";
         if (err != null) return "{\"ok\":false,\"error\":" + JStr(err) + "}";
         return "";
     }

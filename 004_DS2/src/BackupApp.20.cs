@@ -121,7 +121,7 @@ internal partial class BackupApp : Form
                         if (text.StartsWith("[РЕЗУЛЬТАТ") || text.StartsWith("@CMD:")) continue;
                         count++;
                         if (preview.Length == 0 && role == "user")
-                            preview = text.Length > UPD_FIRST_DELAY_S ? text.Substring(0, UPD_FIRST_DELAY_S) + "…" : text;
+                            preview = text.Length > 90 ? text.Substring(0, 90) + "…" : text;
                     }
                     // A file holding only hidden lines counts as empty and is left out of the
                     // list, though it stays on disk.

@@ -56,9 +56,9 @@ internal partial class BackupApp {
             } catch (System.Exception ex) { err = ex.Message; }
         }), out ia);
         if (!posted) return "{\"ok\":false,\"error\":\"окно программы недоступно\"}";
-        // The wait is capped at 3 s; on timeout err may still be null and the call reports success
-        // even though the UI has not finished.
-        if (ia != null) ia.AsyncWaitHandle.WaitOne(3000);
+        // The wait is capped at 3 s; an edit still running then is reported as not finished, and
+        // err and done are no longer read.
+        if (ia != null && !ia.AsyncWaitHandle.WaitOne(3000)) return "{\"ok\":false,\"error\":\"окно программы занято — команда ещё выполняется\"}";
         if (err != null) return "{\"ok\":false,\"error\":" + JStr(err) + "}";
         return "";
     }

@@ -54,13 +54,13 @@ partial class BackupApp
         }
 
         // Here volt is still -1 only when PID 42 gave nothing on this tick.
+        // Без известного смещения напряжение по ATRV — приблизительное; напряжение ЭБУ — точное.
+        elmVoltApprox = volt < 0 && atrv > 0 && !atrvOffsetKnown;
         if (volt < 0)
         {
             if (atrv > 0)
                 volt = atrvOffsetKnown ? atrv + atrvOffset : atrv;
         }
-        // Без известного смещения напряжение по ATRV — приблизительное.
-        elmVoltApprox = volt > 0 && !atrvOffsetKnown;
 
         // Машина долго не отвечает — одно событие на 10-м тике.
         if (carAsks) elmNoCarTicks = 0;

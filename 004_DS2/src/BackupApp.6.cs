@@ -33,7 +33,7 @@ partial class BackupApp
             List<double> volts = new List<double>();
             // Each block takes one 16-bit word at byte offset i*2; the loop stops before reading
             // past the body, so a short reply yields fewer blocks rather than an exception.
-            for (int i = 0; i < blocks && (i * 2 + 1) * 2 <= body.Length; i++)
+            for (int i = 0; i < blocks && (i * 2 + 2) * 2 <= body.Length; i++)
             {
                 // Raw word scaled so that 65535 maps to 79.99 V. Example: 0x3000 (12288) gives
                 // 12288 * 79.99 / 65535 ≈ 15.00 V.

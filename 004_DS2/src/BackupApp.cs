@@ -515,7 +515,7 @@ partial class BackupApp : Form
                 }
                 bool present = (transport == TransportMode.KDCAN) ? fPresent : EnetPresent();
                 // адаптер есть, а EDIABAS не поднялся при старте — сообщаем один раз
-                if (present && !ediabasInit && !tmEdiabasSaid) { tmEdiabasSaid = true; tmAdapter = "K+DCAN FTDI"; TmEv("ediabas_init_fail", SafeErr()); }
+                if (present && !ediabasInit && !tmEdiabasSaid) { tmEdiabasSaid = true; tmAdapter = transport == TransportMode.ENET ? "ENET" : "K+DCAN FTDI"; TmEv("ediabas_init_fail", SafeErr()); }
                 bool comm = false; bool acted = false;
                 double volt = -1, ignv = -1;
                 bool active = transport == TransportMode.ENET ? EnetIsActive() : KdcanIsActive(cablePort2);

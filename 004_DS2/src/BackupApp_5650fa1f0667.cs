@@ -502,7 +502,9 @@ partial class BackupApp : Form
             // File.Move fails if the target exists, so any leftover .old is removed first.
             try { if (File.Exists(old)) File.Delete(old); } catch { }
             File.Move(me, old);
-            File.WriteAllBytes(me, exe);
+            // не записалось — недописанный файл убираем и возвращаем прежний exe на место
+            try { File.WriteAllBytes(me, exe); }
+            catch { try { File.Delete(me); } catch { } File.Move(old, me); throw; }
             updPending = true;
             rulesNotice = "Обновление до версии " + version + " загружено. Оно применится при следующем запуске программы.";
             FLog("[ОБНОВЛЕНИЕ] версия " + version + " установлена, применится после перезапуска");

@@ -84,6 +84,7 @@ internal class BleElmLink : IElmLink
     {
         BluetoothLEDevice d = Await(BluetoothLEDevice.FromIdAsync(id), 6000);
         if (d == null) return null;
+        GattDeviceService svc = null; BleElmLink l = null;
         try
         {
             // Список сервисов сначала проверяем по кэшу (мгновенно), и только
@@ -97,7 +98,6 @@ internal class BleElmLink : IElmLink
             }
             if (!cacheHasIt) { d.Dispose(); return null; }
             var sr = Await(d.GetGattServicesAsync(BluetoothCacheMode.Uncached), 8000);
-            GattDeviceService svc = null;
             foreach (GattDeviceService s in sr.Services)
             {
                 if (svc == null && s.Uuid.ToString().StartsWith("0000fff0")) svc = s;
@@ -114,7 +114,7 @@ internal class BleElmLink : IElmLink
                           GattCharacteristicProperties.WriteWithoutResponse)) != 0 && wrC == null) wrC = c;
             }
             if (wrC == null || ntC == null) { svc.Dispose(); d.Dispose(); return null; }
-            var l = new BleElmLink();
+            l = new BleElmLink();
             l.dev = d; l.svc = svc; l.wr = wrC; l.nt = ntC;
             l.wropt = ((wrC.CharacteristicProperties &
                 GattCharacteristicProperties.WriteWithoutResponse) != 0)
@@ -126,7 +126,8 @@ internal class BleElmLink : IElmLink
             if (cs != GattCommunicationStatus.Success) { l.Close(); return null; }
             return l;
         }
-        catch { try { d.Dispose(); } catch { } throw; }
+        // выбранный сервис и подписка на уведомления освобождаются вместе с устройством
+        catch { try { if (l != null) l.Close(); else { if (svc != null) svc.Dispose(); d.Dispose(); } } catch { } throw; }
     }
 
     private void OnNotify(GattCharacteristic s, GattValueChangedEventArgs a)

@@ -550,10 +550,10 @@ internal class J2534Device : IPassThru
             Marshal.WriteInt32(cfg, 0, unchecked((int)param));
             Marshal.WriteInt32(cfg, 4, unchecked((int)value));
             // This is an SCONFIG_LIST: NumOfParams (1) at offset 0, followed by the pointer to the
-            // entry. It is sized 4 + pointer size, so 8 bytes in a 32-bit process.
-            input = Marshal.AllocHGlobal(4 + IntPtr.Size);
+            // entry, aligned to the pointer size: 8 bytes in a 32-bit process, 16 in a 64-bit one.
+            input = Marshal.AllocHGlobal(2 * IntPtr.Size);
             Marshal.WriteInt32(input, 0, 1);
-            Marshal.WriteIntPtr(input, 4, cfg);
+            Marshal.WriteIntPtr(input, IntPtr.Size, cfg);
             // SET_CONFIG produces no output, so the output pointer is null.
             uint rc = fIoctl(channel, IOCTL_SET_CONFIG, input, IntPtr.Zero);
             if (rc != ERR_NOERROR)

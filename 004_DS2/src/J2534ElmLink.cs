@@ -280,6 +280,8 @@ internal class J2534ElmLink : IElmLink, IBusSwitch
             { Note(err); return false; }
         // A new channel starts without filters.
         channel = ch; connected = true; curBaud = baud; cur29 = b29; filtersDirty = true;
+        // SetConfig needs the channel, so it runs after Connect, on every reconnect of the medium-speed bus too.
+        if (proto == P_ISO15765_PS) dev.SetConfig(channel, CFG_J1962_PINS, 0x030B, out err);  // CAN on J1962 pins 3 and 11
         return true;
     }
 
@@ -363,7 +365,7 @@ internal class J2534ElmLink : IElmLink, IBusSwitch
     private List<PtMsg> Collect()
     {
         List<PtMsg> msgs = new List<PtMsg>();
-        int start = Environment.TickCount;
+        int start = Environment.TickCount, begin = start;
         while (true)
         {
             // While searching, a first frame is awaited 250 ms; raw CAN with ATST set waits stMs;
@@ -383,7 +385,8 @@ internal class J2534ElmLink : IElmLink, IBusSwitch
                 if ((m.RxStatus & (RX_ECHO | RX_FIRST_FRAME)) != 0) continue;
                 msgs.Add(m); any = true;
             }
-            if (any) start = Environment.TickCount;
+            // Past the wait, frames no longer restart the idle clock, so a busy bus still ends the gathering.
+            if (any && Environment.TickCount - begin < window) start = Environment.TickCount;
         }
         return msgs;
     }
@@ -487,8 +490,6 @@ internal class J2534ElmLink : IElmLink, IBusSwitch
         else if (b == CanBus.Ms) { proto = P_ISO15765_PS; baud = 125000; }
         else if (b == CanBus.Sw) { proto = P_SW_ISO15765_PS; baud = 33333; }
         if (!Link(proto, baud, bits29)) return false;
-        // SetConfig needs the channel, so it runs after Link.
-        if (b == CanBus.Ms) { string _; dev.SetConfig(channel, CFG_J1962_PINS, 0x030B, out _); }  // CAN on J1962 pins 3 and 11
         // Pinned so later requests skip the search.
         pinned = true; pinProto = proto; pinBaud = baud; pin29 = bits29;
         Filters();

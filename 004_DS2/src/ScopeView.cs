@@ -464,7 +464,7 @@ class ScopeView : Control
             }
         }
         else
-            curT = XToT(e.X);
+            lock (sync) { curT = XToT(e.X); }   // XToT reads the window through Window(), which writes it
 
         Invalidate();
         base.OnMouseMove(e);

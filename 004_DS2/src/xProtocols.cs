@@ -290,14 +290,14 @@ internal class KLine : KLineBase {
         // A positive response is the service id + 40, so 3E is answered by 7E and 1A by 5A.
         byte want = (byte)(body[0] + 0x40);
         var msgs = Request(body, maxMs);
-        // Only 7F xx 78 (response pending) leads to waiting again, up to two more times with 2.5 s
-        // each. Any other result ends the loop.
-        for (int attempt = 0; attempt < 3; attempt++) {
+        // Only 7F xx 78 (response pending) leads to waiting again, up to three more times with 2.5 s
+        // each, and the reply collected last is checked too. Any other result ends the loop.
+        for (int attempt = 0; attempt <= 3; attempt++) {
             foreach (byte[] m in msgs) {
                 if (m.Length >= 1 && m[0] == want) return m;
                 if (m.Length >= 3 && m[0] == 0x7F && m[1] == body[0]) neg = m[2];
             }
-            if (neg != 0x78) break;             // 78 — ответ ещё готовится
+            if (neg != 0x78 || attempt == 3) break;   // 78 — ответ ещё готовится
             neg = -1;
             // No new request is sent while pending; the next reply is just collected.
             msgs = Split(Collect(SILENCE, 2500));
@@ -376,7 +376,7 @@ internal sealed class Kw1281 : KLineBase {
         var b = new byte[n + 4];
         // The block length byte counts counter, title, data and the 03 end byte, and not itself.
         // So a block with no data is 03 cnt title 03.
-        b[0] = (byte)(n + 2);
+        b[0] = (byte)(n + 3);
         b[1] = counter; b[2] = title;
         for (int i = 0; i < n; i++) b[3 + i] = data[i];
         b[n + 3] = 0x03;
@@ -386,7 +386,7 @@ internal sealed class Kw1281 : KLineBase {
     public static bool ParseBlock(byte[] blk, out byte counter, out byte title, out byte[] data) {
         counter = title = 0; data = null;
         if (blk == null || blk.Length < 4) return false;
-        int n = blk[0] - 2;
+        int n = blk[0] - 3;
         // A block is valid only if its real size matches the length byte and it ends with 03.
         // Anything else is rejected as a whole.
         if (n < 0 || blk.Length != n + 4 || blk[blk.Length - 1] != 0x03) return false;
@@ -459,7 +459,7 @@ internal sealed class Kw1281 : KLineBase {
         var buf = new List<byte> { (byte)first };
         // The first byte gives the count of bytes still to come: with first = 3 there are counter,
         // title and 03 left. The last of them, 03, gets no complement.
-        int total = first + 1;
+        int total = first;
         for (int i = 0; i < total; i++) {
             int b = RecvByte(200, i != total - 1);
             if (b < 0) { if (Log != null) Log("KW1281 <- " + Hex(buf) + ": блок оборван"); return null; }
