@@ -264,12 +264,8 @@ partial class BackupApp
                 // every block have blk null and never appear.
                 if (!ReferenceEquals(f.blk, b)) continue;
                 int off = f.addr - b.bas;
-                if (off < 0 || off >= raw.Length) continue;
-                int cur = raw[off] & f.mask;
-                string dec = "?";
-                foreach (CVal v in f.vals)
-                    if ((v.masked & f.mask) == cur) { dec = v.name; break; }
-                part.Append("   " + f.name.PadRight(28) + " = " + dec + "  (" + cur.ToString("X2") + ")\r\n");
+                if (off < 0 || off + (f.len <= 1 ? 1 : f.len) > raw.Length) continue;
+                part.Append("   " + f.name.PadRight(28) + " = " + DecodeCur(f, raw, off) + "\r\n");
                 any = true;
             }
             if (!any) continue;
