@@ -46,6 +46,7 @@ public class BmwJobsTests : IClassFixture<BmwFaultDbApp>
     {
         string text = app.RunCmd("mileage");
         Assert.Contains("Сверка 3 источников:  СОВПАДАЕТ (разброс 14 км)", text);
+        Assert.Contains("152,400 км   ·  CAS", text);   // CAS отдаёт пробег текстом с разделителем тысяч
     }
 
     [Fact]

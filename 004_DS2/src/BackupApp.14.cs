@@ -66,12 +66,12 @@ internal partial class BackupApp : Form {
         try { if (API.apiResultLong(out iv, name, s) && iv > 100 && iv < 5000000) { km = iv; return true; } } catch { }
         string txt;
         if (API.apiResultText(out txt, name, s, "")) {
-            // Spaces are removed and the fractional part is cut off. For example, "45 678,9"
-            // becomes "45678.9", then 45678. "12,345" becomes 12 and is then rejected by the range
-            // check.
+            // Spaces are removed. A separator followed by exactly three digits separates
+            // thousands and is dropped: "123,456" becomes 123456. Otherwise the fractional part is
+            // cut off: "45 678,9" becomes "45678.9", then 45678.
             string t = (txt ?? "").Replace(" ", "").Replace(",", ".").Trim();
             int dot = t.IndexOf('.');
-            if (dot >= 0) t = t.Substring(0, dot);
+            if (dot >= 0) t = t.Length - dot == 4 ? t.Remove(dot, 1) : t.Substring(0, dot);
             long lv; if (long.TryParse(t, out lv) && lv > 100 && lv < 5000000) { km = lv; return true; }
         }
         return false;
