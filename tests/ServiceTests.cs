@@ -39,6 +39,27 @@ public class ServiceTests : IClassFixture<BmwApp>
     }
 
     [Fact]
+    public void Backup_UnwrittenFileIsNotCountedAsSaved()
+    {
+        app.WaitIdle();
+        // на месте CAS.txt в папке бэкапа (VIN и минута запуска) стоит каталог — файл блока не записать
+        var blocked = new string[2];
+        for (int m = 0; m < 2; m++)
+        {
+            blocked[m] = Path.Combine(app.Run, "home", "Desktop", "BMW_Backup", Vin + "_" + DateTime.Now.AddMinutes(m).ToString("yyyy-MM-dd_HHmm"), "CAS.txt");
+            File.Delete(blocked[m]);
+            Directory.CreateDirectory(blocked[m]);
+        }
+        try
+        {
+            string o = app.RunCmd("backup");
+            Assert.Contains("Сохранено: 12 из 13", o);
+            Assert.Contains("CAS — доступ / иммобилайзер (CAS) — нет ответа", o);
+        }
+        finally { foreach (string d in blocked) Directory.Delete(d); }
+    }
+
+    [Fact]
     public void Passport_ListsModulesMileageAndEquipment()
     {
         string o = app.RunCmd("passport");

@@ -159,7 +159,8 @@ internal partial class BackupApp : Form
                     catch (Exception _e) { FLog("[БЭКАП] блочная кодировка " + sgbd + ": " + _e.Message); }
                 }
             }
-            try { File.WriteAllText(Path.Combine(dir, sgbd + ".txt"), sb.ToString(), Encoding.UTF8); } catch { }
+            try { File.WriteAllText(Path.Combine(dir, sgbd + ".txt"), sb.ToString(), Encoding.UTF8); }
+            catch (Exception _e) { FLog("[БЭКАП] " + sgbd + ".txt НЕ ЗАПИСАЛСЯ: " + _e.Message); got = false; }
             if (got) { ok++; Log("    сохранено " + sgbd + (posTxt > 0 ? " (+кодировка, блоков " + posTxt + ")" : hadCoding ? " (+кодировка)" : "")); sumLines.AppendLine(sgbd + " OK" + (hadCoding ? "+COD" : "")); report.Add(new string[] { (string)m[0], sgbd, hadCoding ? "ok+cod" : "ok" }); }
             else { Log("    пропущен"); sumLines.AppendLine(sgbd + " SKIP"); report.Add(new string[] { (string)m[0], sgbd, "skip" }); }
             i++; BusyTick(i, reqMods.Count, (string)m[0]);
