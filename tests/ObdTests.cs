@@ -101,6 +101,38 @@ public class ObdTests : IClassFixture<ObdApp>
     }
 }
 
+// Машина tests/data/obd_silent.txt: двигатель не отвечает на чтение кодов (03 и 07), адаптер говорит NO DATA.
+public class ObdSilentApp : DiagnostApp { public ObdSilentApp() : base("CABLE=0 OBD=tests/data/obd_silent.txt") { } }
+
+public class ObdSilentTests : IClassFixture<ObdSilentApp>
+{
+    readonly ObdSilentApp app;
+    public ObdSilentTests(ObdSilentApp app) { this.app = app; }
+
+    [Fact]
+    public void Errors_NoReplyToBothReads_IsReportedNotNoErrors()
+    {
+        string text = app.RunCmd("errors", "errors");
+        Assert.Contains("Не удалось прочитать ошибки (нет ответа авто).", text);
+        Assert.DoesNotContain("Ошибок двигателя по OBD нет.", text);
+    }
+}
+
+// Машина GM tests/data/obd_gm.txt: коробка 7E2 отдаёт коды только на GMLAN $A9 81 12 (UUDT-кадры на 0x5EA).
+public class ObdGmApp : DiagnostApp { public ObdGmApp() : base("CABLE=0 OBD=tests/data/obd_gm.txt") { } }
+
+public class ObdGmTests : IClassFixture<ObdGmApp>
+{
+    readonly ObdGmApp app;
+    public ObdGmTests(ObdGmApp app) { this.app = app; }
+
+    [Fact]
+    public void UdsScan_GmBlock_ReadsCodesThroughGmlan()
+    {
+        Assert.Contains("[0x7E2 · GMLAN] ───\r\n   P0700", app.RunCmd("elmscan", "errors"));
+    }
+}
+
 // Стирание ошибок по OBD-II: запись со страницы разрешена (testapi=2), подтверждения — в окне программы.
 public class ObdWriteApp : DiagnostApp { public ObdWriteApp() : base("CABLE=0 TESTAPI=2") { } }
 

@@ -81,7 +81,9 @@ internal partial class BackupApp : Form
         try { pending=elm.ReadDtcs(true); } catch{}
         RenderDtcBlock("СОХРАНЁННЫЕ ОШИБКИ", stored, true);
         RenderDtcBlock("НЕПОДТВЕРЖДЁННЫЕ (pending)", pending, false);
-        if ((stored==null || stored.Count==0) && (pending==null || pending.Count==0))
+        if (stored==null && pending==null)
+            AppendStyled("Не удалось прочитать ошибки (нет ответа авто).\r\n", CErrRed(), FontStyle.Bold);
+        else if ((stored==null || stored.Count==0) && (pending==null || pending.Count==0))
             AppendStyled("Ошибок двигателя по OBD нет.\r\n", CErrGreen(), FontStyle.Bold);
         // брендовый комментарий: generic-ELM видит только 0x7DF, BMW-блоки — нет
         if (ElmBrand()=="BMW")

@@ -479,17 +479,19 @@ internal class Elm327 {
   }
 
   // ---- fault codes --------------------------------------------------------------
-  // stored (03) or pending (07) codes, each once
+  // stored (03) or pending (07) codes, each once; null when no line carries the mode byte (no reply, NO DATA)
   public List<string> ReadDtcs(bool pending){
     List<string> list=new List<string>();
     byte ans=(byte)(pending ? 0x47 : 0x43);
     string r=Cmd(pending ? "07" : "03",protoUp?1300:9000);
-    if(r==null) return list;
+    if(r==null) return null;
+    bool got=false;
     foreach(byte[] b in RespLines(r)){
       int at=-1;
       // Only the first mode byte in a line marks where the codes start.
       for(int i=0;i<b.Length;i++) if(b[i]==ans){ at=i; break; }
       if(at<0) continue;
+      got=true;
       int p=at+1;
       int n=b.Length-p;
       // An odd count after the mode byte means a leading count: 43 02 01 33 00 00 skips 02.
@@ -502,7 +504,7 @@ internal class Elm327 {
         if(!list.Contains(code)) list.Add(code);
       }
     }
-    return list;
+    return got?list:null;
   }
 
   static string DecodeDtc(byte b1,byte b2){

@@ -81,7 +81,7 @@ internal static class MbGm
             if (i >= 0)
             {
                 string idx = s.Substring(0, i), data = s.Substring(i + 1);
-                if (idx == "0") run = data;
+                if (idx == "0" && run == null) run = data;   // после F номер снова 0 — то же сообщение
                 else if (run != null) run += data;
             }
             else
@@ -255,12 +255,12 @@ internal static class MbGm
         elm.RawCmd("ATSH" + req, 400);
         try
         {
-            string r = elm.RawCmd("", 1000);
+            string r = elm.RawCmd("03A98112", 1000);   // $A9 81 12; при ATCAF0 байт длины 03 пишем сами
             blk = ParseUudt(r, resp, knownUudt, out uudt, out nrc);
             if (nrc == 120)          // 0x78: блок думает, повторить запрос
             {
                 if (log != null) log("[UDS][GM] " + req + " · 7F A9 78 (блок думает) — повтор запроса");
-                r = elm.RawCmd("", 4000);
+                r = elm.RawCmd("03A98112", 4000);
                 blk = ParseUudt(r, resp, knownUudt, out uudt, out nrc);
             }
             if (log != null)

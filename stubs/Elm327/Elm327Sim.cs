@@ -1,5 +1,5 @@
 // STAND-IN for an ELM327 Wi-Fi OBD-II adapter and the car behind it (a device). Not the chip's firmware:
-// only the AT commands and requests Diagnost sends (Elm327.cs, BackupApp.5/6/7/8.cs, obd.as.cs, Tp20.cs).
+// only the AT commands and requests Diagnost sends (Elm327.cs, BackupApp.5/6/7/8.cs, obd.as.cs, Tp20.cs, MbGm.cs).
 // Usage:  mono Elm327Sim.exe <port> [data file]      listens on 127.0.0.1:<port>; default file sample_obd.txt
 // Diagnost reaches it through WifiElmLink: settings.txt line  wifielm=127.0.0.1:<port>
 //
@@ -23,6 +23,8 @@
 //   [unit 7E2 7EA uds name]      another control unit by request/reply id, protocol uds or kwp
 //   dtc P0A80 2F 00              code, status byte, failure type byte (UDS 19 02; KWP 18 gives code and status)
 //   read 2181 3053 3060 ...      reply to this exact request: SID+40, the request's other bytes, these data bytes
+//   silent 03 07                 exact requests the unit leaves unanswered (none answering: the adapter says NO DATA)
+//   raw 03A98112 5EA:0700002F    with ATCAF0 on the unit's request id: this exact frame gets these id:data frames
 //   ident text                   reply text to KWP 1A 9B
 //   [tp20 1F name]               VAG TP 2.0 unit by logical address (raw CAN: setup on 0x200, channel 0x740+n)
 //   dtc 01314 23                 5-digit VAG code number and status (KWP 18 02 FF 00)
@@ -55,6 +57,8 @@ class Unit
     public List<KeyValuePair<byte[], byte[]>> reads = new List<KeyValuePair<byte[], byte[]>>();
     public string ident;
     public bool nodtc;
+    public List<string> silent = new List<string>();
+    public List<KeyValuePair<byte[], List<KeyValuePair<int, byte[]>>>> raw = new List<KeyValuePair<byte[], List<KeyValuePair<int, byte[]>>>>();
 }
 
 class Car
@@ -135,6 +139,15 @@ class Car
                     case "read": { string[] w = val.Split(new[] { ' ' }, 2); u.reads.Add(new KeyValuePair<byte[], byte[]>(Bytes(w[0]), w.Length > 1 ? Bytes(w[1]) : new byte[0])); break; }
                     case "ident": u.ident = val; break;
                     case "nodtc": u.nodtc = true; break;
+                    case "silent": u.silent.AddRange(Words(val.ToUpperInvariant())); break;
+                    case "raw":
+                    {
+                        string[] w = Words(val);
+                        List<KeyValuePair<int, byte[]>> fs = new List<KeyValuePair<int, byte[]>>();
+                        for (int i = 1; i < w.Length; i++) { string[] f = w[i].Split(':'); fs.Add(new KeyValuePair<int, byte[]>(Hex(f[0]), Bytes(f[1]))); }
+                        u.raw.Add(new KeyValuePair<byte[], List<KeyValuePair<int, byte[]>>>(Bytes(w[0]), fs));
+                        break;
+                    }
                     default: throw new Exception("unknown key " + key);
                 }
             }
@@ -271,6 +284,7 @@ class Session
         {
             if (u.kind == "tp20") continue;
             if (functional ? u.kind != "obd" : u.req != header) continue;
+            if (u.silent.Contains(c)) continue;
             byte[] ans = Service(u, req, functional);
             if (ans == null || (cra >= 0 && cra != u.resp)) continue;
             Format(u.resp, ans, r);
@@ -456,7 +470,7 @@ class Session
         return new byte[] { (byte)(m >> 24), (byte)(m >> 16), (byte)(m >> 8), (byte)m };
     }
 
-    // ---- raw CAN (ATCAF0): VAG TP 2.0 ----
+    // ---- raw CAN (ATCAF0): VAG TP 2.0, the units' 'raw' lines ----
     void RawCan(byte[] d, List<string> r)
     {
         List<KeyValuePair<int, byte[]>> frames = new List<KeyValuePair<int, byte[]>>();
@@ -506,6 +520,8 @@ class Session
                 }
             }
         }
+        foreach (Unit u in car.units)
+            if (u.req == header) foreach (KeyValuePair<byte[], List<KeyValuePair<int, byte[]>>> kv in u.raw) if (Same(kv.Key, d)) frames.AddRange(kv.Value);
         foreach (KeyValuePair<int, byte[]> f in frames)
         {
             if (cra >= 0 && cra != f.Key) continue;
