@@ -133,7 +133,12 @@ public class DiagnostApp : IDisposable
 public class BmwApp : DiagnostApp { public BmwApp() : base("ELM=0 TESTAPI=2") { WaitAutoBackup(); } }
 
 // Один запуск на класс тестов: только ELM327 по Wi-Fi (без кабеля, EDIABAS для активаций остаётся).
-public class ObdApp : DiagnostApp { public ObdApp() : base("CABLE=0") { } }
+public class ObdApp : DiagnostApp
+{
+    public ObdApp() : this("CABLE=0") { }
+    // команды идут, когда программа уже нашла ELM327 (режим OBD-II), а не раньше
+    protected ObdApp(string env) : base(env) { Win.Until(() => Get("/api/status"), s => s.Contains("\"elm\":true")); }
+}
 
 // Окно программы под её Xvfb: кнопки по подписи, «Yes» в окне подтверждения (xdotool).
 static class Win

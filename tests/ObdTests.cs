@@ -102,7 +102,7 @@ public class ObdTests : IClassFixture<ObdApp>
 }
 
 // Машина tests/data/obd_silent.txt: двигатель не отвечает на чтение кодов (03 и 07), адаптер говорит NO DATA.
-public class ObdSilentApp : DiagnostApp { public ObdSilentApp() : base("CABLE=0 OBD=tests/data/obd_silent.txt") { } }
+public class ObdSilentApp : ObdApp { public ObdSilentApp() : base("CABLE=0 OBD=tests/data/obd_silent.txt") { } }
 
 public class ObdSilentTests : IClassFixture<ObdSilentApp>
 {
@@ -119,7 +119,7 @@ public class ObdSilentTests : IClassFixture<ObdSilentApp>
 }
 
 // Машина GM tests/data/obd_gm.txt: коробка 7E2 отдаёт коды только на GMLAN $A9 81 12 (UUDT-кадры на 0x5EA).
-public class ObdGmApp : DiagnostApp { public ObdGmApp() : base("CABLE=0 OBD=tests/data/obd_gm.txt") { } }
+public class ObdGmApp : ObdApp { public ObdGmApp() : base("CABLE=0 OBD=tests/data/obd_gm.txt") { } }
 
 public class ObdGmTests : IClassFixture<ObdGmApp>
 {
@@ -134,7 +134,7 @@ public class ObdGmTests : IClassFixture<ObdGmApp>
 }
 
 // Стирание ошибок по OBD-II: запись со страницы разрешена (testapi=2), подтверждения — в окне программы.
-public class ObdWriteApp : DiagnostApp { public ObdWriteApp() : base("CABLE=0 TESTAPI=2") { } }
+public class ObdWriteApp : ObdApp { public ObdWriteApp() : base("CABLE=0 TESTAPI=2") { } }
 
 public class ObdClearTests : IClassFixture<ObdWriteApp>
 {
