@@ -197,15 +197,14 @@ class CCode
             (f.block != null ? "  блок " + f.block.name + " @" + f.block.baseAddr.ToString("X6") + " len " + f.block.len +
                 (f.block.csumOff >= 0 ? " csum@" + f.block.csumOff : "") : "  (блок не найден)"));
         int off; byte before, after;
-        byte[] newb;
-        newb = Apply(f, v, blockBase, cur, out off, out before, out after);
+        byte[] newb = Apply(f, v, blockBase, cur, out off, out before, out after);
         Console.WriteLine("значение -> " + v.name + " (masked " + v.masked.ToString("X2") + ")");
         Console.WriteLine("БЫЛО:  " + Hex(cur));
         Console.WriteLine("СТАЛО: " + Hex(newb) + "   (байт[" + off + "] " + before.ToString("X2") + "->" + after.ToString("X2") +
             (f.block != null && f.block.csumOff >= 0 ? ", csum пересчитан" : "") + ")");
     }
 
-    static string Names(Func f) { var s = new System.Text.StringBuilder(); foreach(var v in f.vals) s.Append(v.name).Append(' '); return s.ToString().Trim(); }
+    static string Names(Func f) { var s = new StringBuilder(); foreach(var v in f.vals) s.Append(v.name).Append(' '); return s.ToString().Trim(); }
 
     // Живой список: показать все значения текущего состояния
     static void LiveList(string sgbd)
@@ -248,7 +247,7 @@ class CCode
 
         int off; byte before, after;
         byte[] newb = Apply(f, v, f.block.baseAddr, cur, out off, out before, out after);
-        if(before == after && SameCsum(cur, newb))
+        if(before == after && SameBytes(cur, newb))
         { Console.WriteLine(f.name + " уже = " + vn + " — менять нечего."); return; }
         Console.WriteLine("СТАНЕТ: " + Hex(newb) + "  (" + f.name + " -> " + v.name + ", байт[" + off + "] " + before.ToString("X2") + "->" + after.ToString("X2") + ")");
 
@@ -276,7 +275,7 @@ class CCode
         }
     }
 
-    static bool SameCsum(byte[] a, byte[] b) { for(int i = 0; i < a.Length; i++) if(a[i] != b[i]) return false; return true; }
+    static bool SameBytes(byte[] a, byte[] b) { for(int i = 0; i < a.Length; i++) if(a[i] != b[i]) return false; return true; }
 
     // C_C_LESEN: аргумент из Buf (размер в байтах 13-14 LE, адрес в 17-20 LE, DATA заполнена 0xFF). Данные ответа CODIER_DATEN — с позиции 21.
     static byte[] ReadRange(string sgbd, int addr, int count)
