@@ -26,9 +26,9 @@ class CFaults
     static void Run(string[] a)
     {
         string ident = a.Length > 0 ? a[0] : "FRM_70";
-        bool clean = false;
+        bool clear = false;
         // clear flag can be any argument
-        foreach (var arg in a) { var t = (arg ?? "").TrimStart('-').ToLowerInvariant(); if (t == "clear" || t == "c") { clean = true; break; } }
+        foreach (var arg in a) { var t = (arg ?? "").TrimStart('-').ToLowerInvariant(); if (t == "clear" || t == "c") { clear = true; break; } }
 
         bool ok = Ediabas.API.apiInitExt("", "", "CFAULTS", "");
         Console.WriteLine("init=" + ok + (ok ? "" : "  err=" + Ediabas.API.apiErrorText()));
@@ -37,7 +37,7 @@ class CFaults
         bool idOk = Job(ident, "ident");
         Console.WriteLine("ident " + ident + ": " + (idOk ? "OK" : "FAIL " + Ediabas.API.apiErrorText()));
 
-        if (clean)
+        if (clear)
         {
             // Try each erase job until one succeeds.
             string[] cands = { "FS_LOESCHEN", "STEUERN_FS_LOESCHEN", "FS_LOESCHEN_ALLE", "fs_loeschen" };
@@ -47,7 +47,7 @@ class CFaults
                 if (Job(ident, c)) { Console.WriteLine("СТЕРТО заданием " + c); done = true; break; }
             }
             if (!done) Console.WriteLine("стереть не удалось (ни одно задание очистки не сработало): " + Ediabas.API.apiErrorText());
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
         }
 
         // C_C_LESEN — block 3400: word_cnt=16, addr=0x340000
