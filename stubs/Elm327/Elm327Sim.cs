@@ -1,5 +1,5 @@
 // STAND-IN for an ELM327 Wi-Fi OBD-II adapter and the car behind it (a device). Not the chip's firmware:
-// only the AT commands and requests Diagnost sends (Elm327.cs, BackupApp.5/6/7/8.cs, obd.as.cs, Tp20.cs, MbGm.cs).
+// only the AT commands and requests Diagnost sends (Elm327.cs, BackupApp.Obd/Kline/UdsScan/Activations.cs, BackupApp.ObdCatalyst.cs, Tp20.cs, MbGm.cs).
 // Usage:  mono Elm327Sim.exe <port> [data file]      listens on 127.0.0.1:<port>; default file sample_obd.txt
 // Diagnost reaches it through WifiElmLink: settings.txt line  wifielm=127.0.0.1:<port>
 //
