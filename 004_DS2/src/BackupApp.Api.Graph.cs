@@ -53,9 +53,9 @@ internal partial class BackupApp {
         if (q.ContainsKey("to") && double.TryParse(q["to"], System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out d2)) to = d2;
         int mi;
-        // Decimation target is clamped to TM_BATCH..4000; the default is 1200 points when max is
+        // Decimation target is clamped to 100..4000; the default is 1200 points when max is
         // absent or unparsable.
-        if (q.ContainsKey("max") && int.TryParse(q["max"], out mi)) max = Math.Max(TM_BATCH, Math.Min(4000, mi));
+        if (q.ContainsKey("max") && int.TryParse(q["max"], out mi)) max = Math.Max(100, Math.Min(4000, mi));
         string json = scope.WebJson(from, to, max);
         return "{\"ok\":true,\"run\":" + (tripRun ? "true" : "false") + "," + json + "}";
     }

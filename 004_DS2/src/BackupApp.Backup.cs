@@ -291,7 +291,7 @@ internal partial class BackupApp : Form
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            if (JobOk(sgbd, "_JOBS", TP20_BUDGET_MS))
+            if (JobOk(sgbd, "_JOBS", 3000))
             {
                 ushort rs;
                 Ediabas.API.apiResultSets(out rs);

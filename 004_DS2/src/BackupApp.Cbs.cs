@@ -7,7 +7,6 @@ using System.Windows.Forms;
 
 partial class BackupApp : Form {
 
-const int TP20_BUDGET_MS = 3000;   // потолок ОДНОГО блока; главный таймер не прерываем
 const int TM_FIRST_DELAY_S = 30;
 
 volatile bool busy;
@@ -32,7 +31,7 @@ Theme th;
     BbvInfo ReadBbv(string sgbd) {
         // Any exception from the job counts as a failed read, and the method returns null.
         bool checked_ = false;
-        try { checked_ = JobOk(sgbd, "DSC_EEPROM_LESEN", TP20_BUDGET_MS); } catch { }
+        try { checked_ = JobOk(sgbd, "DSC_EEPROM_LESEN", 3000); } catch { }
         if (!checked_) return null;
         var d = new Dictionary<string, string>();
         ushort sets; if (!Ediabas.API.apiResultSets(out sets)) return null;

@@ -198,7 +198,7 @@ internal partial class BackupApp : Form {
         lm.Tag = "dim";  // покраска под тему
         bar.Controls.Add(lm);
         cmbCodeMod = new ComboBox();
-        cmbCodeMod.Width = TM_PERIOD_S; cmbCodeMod.DropDownStyle = ComboBoxStyle.DropDownList;
+        cmbCodeMod.Width = 300; cmbCodeMod.DropDownStyle = ComboBoxStyle.DropDownList;
         cmbCodeMod.FlatStyle = FlatStyle.Flat; cmbCodeMod.Font = new Font(Fx.UI, 10f);
         cmbCodeMod.BackColor = th.Field; cmbCodeMod.ForeColor = th.FieldText;
         foreach (object[] mm in MODS)
@@ -315,7 +315,7 @@ internal partial class BackupApp : Form {
         try {
             API.apiJobData(sgbd, "C_C_LESEN", buf, buf.Length, "");
             int w0 = 0;
-            while (API.apiState() == 0 && w0++ < TP20_BUDGET_MS) Thread.Sleep(5);
+            while (API.apiState() == 0 && w0++ < 3000) Thread.Sleep(5);
         } catch (Exception ex) { FLog("ReadCodingRange искл: " + ex.Message); return null; }
         if (API.apiState() != 1) {
             FLog("C_C_LESEN(@" + addr.ToString("X") + ") state=" + API.apiState() + " err=" + SafeErr()

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 
 partial class BackupApp {
-    // ---------- вкладка «Кодировка» ----------
-    const int TM_PERIOD_S = 300;               // здесь же ширина списка и пауза перед перечитыванием
-
     // ---------- оп. 3: чтение кодировки ----------
     string codeReadSgbd;
     string codeReadFriendly;

@@ -47,7 +47,7 @@ partial class BackupApp {
     int tripMode;
     int tripPreset;
     volatile bool tripRun;
-    const int TM_BATCH = 100;                  // событий в одном POST; он же нижняя граница ?max=
+    const int TM_BATCH = 100;                  // событий в одном POST
 
     // /api/fun
     List<FuncVar> funVars;
@@ -58,6 +58,7 @@ partial class BackupApp {
     string aiKey;
 
     // телеметрия
+    const int TM_PERIOD_S = 300;               // период отправки, с
     static readonly object tmLock;             // статический конструктор
     const string AiPublicToken = "diagnost-public";
     const int AiPort = 443;

@@ -88,7 +88,7 @@ partial class BackupApp
         catch (Exception ex) { Log("  ошибка записи: " + ex.Message + " — ВОССТАНАВЛИВАЮ из бэкапа..."); RestoreBytes(sgbd, cur); EndBusy(); return; }
         if (Ediabas.API.apiState() != 1) { Log("  ЗАПИСЬ НЕ ПОДТВЕРЖДЕНА: " + Ediabas.API.apiErrorText() + " — ВОССТАНАВЛИВАЮ из бэкапа..."); RestoreBytes(sgbd, cur); EndBusy(); return; }
         // Pause before reading back, so the check reads the unit after the write has taken effect.
-        Thread.Sleep(TM_PERIOD_S);
+        Thread.Sleep(300);
 
         bool okV = false;
         if (JobOk(sgbd, "C_C_LESEN"))

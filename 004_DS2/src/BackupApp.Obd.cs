@@ -182,12 +182,12 @@ internal partial class BackupApp : Form
         if (elm==null || !elm.Ready) { AppendStyled("Адаптер не подключён.\r\n", CErrRed(), FontStyle.Bold); EndBusy(); return; }
         // A negative value, including a failed read, is shown as a dash.
         double v=-1; try{ v=elm.Voltage(); }catch{}
-        AppendStyled("  "+"Напряжение (адаптер):".PadRight(TM_FIRST_DELAY_S)+ (v<0?"—":v.ToString("0.0")+" В") +"\r\n\r\n", th.FieldText, FontStyle.Regular);
+        AppendStyled("  "+"Напряжение (адаптер):".PadRight(30)+ (v<0?"—":v.ToString("0.0")+" В") +"\r\n\r\n", th.FieldText, FontStyle.Regular);
         var Found=new Dictionary<string,string[]>();
         ElmCollectLive(Found,false);
         // Sorting on slot 2 restores the table order that the dictionary loses.
         var keys=new List<KeyValuePair<string,string[]>>(Found); keys.Sort(delegate(KeyValuePair<string,string[]> a,KeyValuePair<string,string[]> b){return int.Parse(a.Value[2]).CompareTo(int.Parse(b.Value[2]));});
-        foreach (var k in keys) AppendStyled("  "+(k.Key+":").PadRight(TM_FIRST_DELAY_S)+k.Value[0]+" "+k.Value[1]+"\r\n", th.FieldText, FontStyle.Regular);
+        foreach (var k in keys) AppendStyled("  "+(k.Key+":").PadRight(30)+k.Value[0]+" "+k.Value[1]+"\r\n", th.FieldText, FontStyle.Regular);
         if (keys.Count==0) AppendStyled("Живых параметров не получено — для большинства датчиков нужен ЗАВЕДЁННЫЙ двигатель.\r\n", CErrGray(), FontStyle.Regular);
         else AppendStyled("\r\nПрочитано датчиков: "+keys.Count+". Для динамики (обороты, расход) заведите двигатель.\r\n", CErrGray(), FontStyle.Italic);
         // The readings are stored as a snapshot before the link to continuous mode is added.
@@ -224,7 +224,7 @@ internal partial class BackupApp : Form
             if (((b1>>i)&1)==0) continue;
             bool inc = ((b1>>(i+4))&1)!=0;
             allCnt++; if (!inc) doneCnt++;
-            AppendStyled("  " + (c3base[i]+":").PadRight(TM_FIRST_DELAY_S), th.FieldText, FontStyle.Regular);
+            AppendStyled("  " + (c3base[i]+":").PadRight(30), th.FieldText, FontStyle.Regular);
             AppendStyled((inc?"НЕ готов":"готов") + "\r\n", inc?Color.DarkOrange:CErrGreen(), FontStyle.Bold);
         }
         string[] monNames = diesel ? ReadyMonDiesel : ReadyMonSpark;
@@ -234,7 +234,7 @@ internal partial class BackupApp : Form
             string nm = monNames[i]; if (nm=="—") continue;
             bool inc = ((b3>>i)&1)!=0;
             allCnt++; if (!inc) doneCnt++;
-            AppendStyled("  " + (nm+":").PadRight(TM_FIRST_DELAY_S), th.FieldText, FontStyle.Regular);
+            AppendStyled("  " + (nm+":").PadRight(30), th.FieldText, FontStyle.Regular);
             AppendStyled((inc?"НЕ готов":"готов") + "\r\n", inc?Color.DarkOrange:CErrGreen(), FontStyle.Bold);
         }
         AppendStyled("\r\nИтог: " + doneCnt + " из " + allCnt + " мониторов готовы. ", th.FieldText, FontStyle.Bold);

@@ -374,7 +374,7 @@ internal partial class BackupApp : System.Windows.Forms.Form {
         WM_SHOW_DIAGNOST = RegisterWindowMessage("DiagnostShowWindow_2026");
         _logLock = new object();
         CAccent = System.Drawing.Color.FromArgb(0, 102, 177);
-        CGreen = System.Drawing.Color.FromArgb(30, 158, UPD_FIRST_DELAY_S);
+        CGreen = System.Drawing.Color.FromArgb(30, 158, 90);
         CRed = System.Drawing.Color.FromArgb(226, 0, 26);
         WEB_CHROMIUM = new string[]{"chrome.exe", "msedge.exe", "brave.exe", "vivaldi.exe", "browser.exe", "opera.exe"};
         WEB_TITLES = new string[]{"Diagnost.net", "Diagnost · diagnost.net", "Diagnost"};

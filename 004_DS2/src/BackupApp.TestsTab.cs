@@ -151,12 +151,12 @@ internal partial class BackupApp : Form {
   if (cmbTestMod.Items.Count > 0) cmbTestMod.SelectedIndex = 0;
   Label l2 = new Label { Text = "поиск:", AutoSize = true }; l2.Tag = "dim";
   txtTestKey = new TextBox { Width = 95, Font = new Font(Fx.UI, 9.5f), BackColor = th.Field, ForeColor = th.FieldText, BorderStyle = BorderStyle.FixedSingle };
-  btnFindTests = Mk(Fx.Ico(Fx.IC_SEARCH, Fx.IC_SEARCH_FB) + " НАЙТИ", CAccent, TM_FIRST_DELAY_S); btnFindTests.Width = 92;
+  btnFindTests = Mk(Fx.Ico(Fx.IC_SEARCH, Fx.IC_SEARCH_FB) + " НАЙТИ", CAccent, 30); btnFindTests.Width = 92;
   btnFindTests.Click += (s, e) => StartFindTests();
   cmbFoundJobs = new ComboBox { Width = 210, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Font = new Font("Consolas", 9f), BackColor = th.Field, ForeColor = th.FieldText };
   Label l3 = new Label { Text = "параметр:", AutoSize = true }; l3.Tag = "dim";
   txtTestArg = new TextBox { Width = 95, Font = new Font(Fx.UI, 9.5f), BackColor = th.Field, ForeColor = th.FieldText, BorderStyle = BorderStyle.FixedSingle };
-  btnRunTest = Mk(Fx.Ico(Fx.IC_PLAY, Fx.IC_PLAY_FB) + " ЗАПУСТИТЬ", CRed, TM_FIRST_DELAY_S); btnRunTest.Width = 122;
+  btnRunTest = Mk(Fx.Ico(Fx.IC_PLAY, Fx.IC_PLAY_FB) + " ЗАПУСТИТЬ", CRed, 30); btnRunTest.Width = 122;
   btnRunTest.Click += (s, e) => StartRunTest();
   ExCell(row, l1, 8); ExCell(row, cmbTestMod, 16);
   ExCell(row, l2, 6); ExCell(row, txtTestKey, 8); ExCell(row, btnFindTests, 16);

@@ -44,8 +44,8 @@ internal partial class BackupApp {
                     else {
                         try { up = hit.fast ? kl.FastInit(hit.addr) : kl.SlowInit(hit.addr); } catch { }
                         if (up) {
-                            if (hit.kind != KlProto.Iso) { int _l; dtcOk = kl.Ask(new byte[] { 0x14, 0xFF, 0x00 }, TP20_BUDGET_MS, out _l) != null; }
-                            if (!dtcOk) { int _l; dtcOk = kl.Ask(new byte[] { 0x04 }, TP20_BUDGET_MS, out _l) != null; }
+                            if (hit.kind != KlProto.Iso) { int _l; dtcOk = kl.Ask(new byte[] { 0x14, 0xFF, 0x00 }, 3000, out _l) != null; }
+                            if (!dtcOk) { int _l; dtcOk = kl.Ask(new byte[] { 0x04 }, 3000, out _l) != null; }
                             kl.StopComm();
                         }
                     }

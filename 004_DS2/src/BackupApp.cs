@@ -376,9 +376,9 @@ partial class BackupApp : Form
                 AdapterTick();
                 RenderStatus(lastEdiabas, lastCable, lastComm, lastVolt, lastIgn, PowerNow());
                 ApplyKlUi(); ApplyHeaderMode(true);
-                // The idle wait is TM_FIRST_DELAY_S steps of 100 ms each, and it ends early on
+                // The idle wait is 30 steps of 100 ms each, and it ends early on
                 // stop or on a new operation.
-                for (int w = 0; w < TM_FIRST_DELAY_S && !stop && op == 0; w++) Thread.Sleep(100);
+                for (int w = 0; w < 30 && !stop && op == 0; w++) Thread.Sleep(100);
             }
         }
     }
@@ -669,7 +669,7 @@ partial class BackupApp : Form
                 AdapterTick();
                 RenderStatus(lastEdiabas, lastCable, lastComm, lastVolt, lastIgn, PowerNow());
                 ApplyKlUi(); ApplyHeaderMode(!BmwMode());
-                for (int w = 0; w < TM_FIRST_DELAY_S && !stop && op == 0; w++) Thread.Sleep(100);
+                for (int w = 0; w < 30 && !stop && op == 0; w++) Thread.Sleep(100);
             }
         }
         // The API session is ended once, after the loop stops. An exception here is ignored during
