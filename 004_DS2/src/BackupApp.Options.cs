@@ -18,9 +18,9 @@ internal partial class BackupApp : Form
     private void BuildOptTab(TabPage t)
 	{
 		t.Padding = new Padding(14);
-		Panel panel1 = new Panel();
-		panel1.Dock = DockStyle.Top;
-		panel1.Height = 46;
+		Panel topPanel = new Panel();
+		topPanel.Dock = DockStyle.Top;
+		topPanel.Height = 46;
 		Label lblOM = new Label();
 		lblOM.Text = "Блок:";
 		lblOM.AutoSize = true;
@@ -34,10 +34,10 @@ internal partial class BackupApp : Form
 		cmbOptMod.Font = new Font(Fx.UI, 10f);
 		cmbOptMod.BackColor = this.th.Field;
 		cmbOptMod.ForeColor = this.th.FieldText;
-		object[][] mODS = this.MODS;
-		for (int i = 0; i < mODS.Length; i++)
+		object[][] mods = this.MODS;
+		for (int i = 0; i < mods.Length; i++)
 		{
-			object[] item = mODS[i];
+			object[] item = mods[i];
 			if ((bool)item[2])
 			{
 				cmbOptMod.Items.Add((string)item[0]);
@@ -54,9 +54,9 @@ internal partial class BackupApp : Form
 		{
 			StartOptRead();
 		};
-		panel1.Controls.Add(lblOM);
-		panel1.Controls.Add(cmbOptMod);
-		panel1.Controls.Add(btnOptRead);
+		topPanel.Controls.Add(lblOM);
+		topPanel.Controls.Add(cmbOptMod);
+		topPanel.Controls.Add(btnOptRead);
 		lstOpt = new ListBox();
 		lstOpt.Dock = DockStyle.Fill;
 		lstOpt.Font = new Font("Consolas", 10.5f);
@@ -64,9 +64,9 @@ internal partial class BackupApp : Form
 		lstOpt.ForeColor = this.th.FieldText;
 		lstOpt.BorderStyle = BorderStyle.FixedSingle;
 		lstOpt.IntegralHeight = false;
-		Panel panel2 = new Panel();
-		panel2.Dock = DockStyle.Bottom;
-		panel2.Height = 124;
+		Panel bottomPanel = new Panel();
+		bottomPanel.Dock = DockStyle.Bottom;
+		bottomPanel.Height = 124;
 		lblOptStatus = new Label();
 		lblOptStatus.Dock = DockStyle.Top;
 		lblOptStatus.Height = 24;
@@ -74,10 +74,10 @@ internal partial class BackupApp : Form
 		lblOptStatus.AutoEllipsis = true;
 		lblOptStatus.Padding = new Padding(0, 4, 0, 0);
 		lblOptStatus.Tag = "dim";
-		FlowLayoutPanel flowLayoutPanel = new FlowLayoutPanel();
-		flowLayoutPanel.Dock = DockStyle.Top;
-		flowLayoutPanel.Height = 42;
-		flowLayoutPanel.WrapContents = false;
+		FlowLayoutPanel funcRow = new FlowLayoutPanel();
+		funcRow.Dock = DockStyle.Top;
+		funcRow.Height = 42;
+		funcRow.WrapContents = false;
 			Label lblOF = new Label();
 			lblOF.Text = "Функция:";
 			lblOF.AutoSize = true;
@@ -108,14 +108,14 @@ internal partial class BackupApp : Form
 			cmbOptVal.BackColor = this.th.Field;
 			cmbOptVal.ForeColor = this.th.FieldText;
 			cmbOptVal.Margin = new Padding(6, 8, 0, 0);
-			flowLayoutPanel.Controls.Add(lblOF);
-			flowLayoutPanel.Controls.Add(cmbOptFunc);
-			flowLayoutPanel.Controls.Add(lblOV);
-			flowLayoutPanel.Controls.Add(cmbOptVal);
-		FlowLayoutPanel flowLayoutPanel2 = new FlowLayoutPanel();
-		flowLayoutPanel2.Dock = DockStyle.Top;
-		flowLayoutPanel2.Height = 48;
-		flowLayoutPanel2.WrapContents = false;
+			funcRow.Controls.Add(lblOF);
+			funcRow.Controls.Add(cmbOptFunc);
+			funcRow.Controls.Add(lblOV);
+			funcRow.Controls.Add(cmbOptVal);
+		FlowLayoutPanel buttonRow = new FlowLayoutPanel();
+		buttonRow.Dock = DockStyle.Top;
+		buttonRow.Height = 48;
+		buttonRow.WrapContents = false;
 		btnOptWrite = Mk(RUA.writeNow, CRed, 38);
 		btnOptWrite.Width = 240;
 		btnOptWrite.Click += delegate
@@ -129,11 +129,11 @@ internal partial class BackupApp : Form
 		{
 			LearnFromBackups();
 		};
-		flowLayoutPanel2.Controls.Add(btnOptWrite);
-		flowLayoutPanel2.Controls.Add(btnOptLearn);
-		panel2.Controls.Add(flowLayoutPanel2);
-		panel2.Controls.Add(flowLayoutPanel);
-		panel2.Controls.Add(lblOptStatus);
+		buttonRow.Controls.Add(btnOptWrite);
+		buttonRow.Controls.Add(btnOptLearn);
+		bottomPanel.Controls.Add(buttonRow);
+		bottomPanel.Controls.Add(funcRow);
+		bottomPanel.Controls.Add(lblOptStatus);
 		Label lblOptWarn = new Label();
 		lblOptWarn.Dock = DockStyle.Top;
 		lblOptWarn.AutoSize = false;
@@ -145,8 +145,8 @@ internal partial class BackupApp : Form
 		lblOptWarn.Text = "Кодировка опций по «рецептам» (обучение из бэкапов).\nЗапись — с авто-бэкапом, проверкой чтением и откатом. Только при >=13В.";
 		lblOptWarn.Tag = "warnbox";
 		t.Controls.Add(lstOpt);
-		t.Controls.Add(panel1);
-		t.Controls.Add(panel2);
+		t.Controls.Add(topPanel);
+		t.Controls.Add(bottomPanel);
 		t.Controls.Add(lblOptWarn);
 		cmbOptMod.SelectedIndexChanged += delegate
 		{
@@ -160,24 +160,24 @@ internal partial class BackupApp : Form
 		{
 			return;
 		}
-		String optSgbd = SgbdOf(cmbOptMod.Text);
-		List<CodeFunc> value = null;
-		if (optSgbd != null && codemap != null)
+		String sgbd = SgbdOf(cmbOptMod.Text);
+		List<CodeFunc> mapped = null;
+		if (sgbd != null && codemap != null)
 		{
-			codemap.TryGetValue(optSgbd, out value);
+			codemap.TryGetValue(sgbd, out mapped);
 		}
-		List<string> list = new List<string>();
-		List<CodeFunc> list2 = new List<CodeFunc>();
-		if (value != null)
+		List<string> lines = new List<string>();
+		List<CodeFunc> funcs = new List<CodeFunc>();
+		if (mapped != null)
 		{
-			foreach (CodeFunc item in value)
+			foreach (CodeFunc item in mapped)
 			{
-				list.Add(PadR(item.label, 34) + " = (нажмите ПРОЧИТАТЬ)" + ((!item.verified) ? "  (не проверено)" : ""));
-				list2.Add(item);
+				lines.Add(PadR(item.label, 34) + " = (нажмите ПРОЧИТАТЬ)" + ((!item.verified) ? "  (не проверено)" : ""));
+				funcs.Add(item);
 			}
 		}
-		FillOptList(list, list2, 0);
-		lblOptStatus.Text = ((list2.Count == 0) ? "Для этого блока ещё нет функций — обучите через 2 бэкапа (кнопка ниже)." : ("Функций в карте: " + list2.Count + ". Нажмите «ПРОЧИТАТЬ» — увидите текущие значения с авто."));
+		FillOptList(lines, funcs, 0);
+		lblOptStatus.Text = ((funcs.Count == 0) ? "Для этого блока ещё нет функций — обучите через 2 бэкапа (кнопка ниже)." : ("Функций в карте: " + funcs.Count + ". Нажмите «ПРОЧИТАТЬ» — увидите текущие значения с авто."));
 	}
     private void StartOptRead()
 	{
@@ -204,15 +204,15 @@ internal partial class BackupApp : Form
 		{
 			return;
 		}
-		int selectedIndex = cmbOptFunc.SelectedIndex;
-		int selectedIndex2 = cmbOptVal.SelectedIndex;
-		if (selectedIndex < 0 || selectedIndex >= optFuncChoices.Count)
+		int funcIndex = cmbOptFunc.SelectedIndex;
+		int valIndex = cmbOptVal.SelectedIndex;
+		if (funcIndex < 0 || funcIndex >= optFuncChoices.Count)
 		{
 			SetOptStatus("Сначала выберите функцию.");
 			return;
 		}
-		CodeFunc codeFunc = optFuncChoices[selectedIndex];
-		if (selectedIndex2 < 0 || selectedIndex2 >= codeFunc.states.Count)
+		CodeFunc codeFunc = optFuncChoices[funcIndex];
+		if (valIndex < 0 || valIndex >= codeFunc.states.Count)
 		{
 			SetOptStatus("Выберите значение.");
 		}
@@ -222,7 +222,7 @@ internal partial class BackupApp : Form
 		else
 		{
 			optWriteFunc = codeFunc;
-			optWriteState = codeFunc.states[selectedIndex2];
+			optWriteState = codeFunc.states[valIndex];
 			busy = true;
 			Ui(delegate
 			{
@@ -243,12 +243,12 @@ internal partial class BackupApp : Form
 	}
     private void DoOptRead()
 	{
-		List<CodeFunc> value = null;
+		List<CodeFunc> mapped = null;
 		string sgbd = optSgbd;
 		Log("[Опции] читаю " + sgbd + " ...");
 		if (codemap != null)
 		{
-			codemap.TryGetValue(sgbd, out value);
+			codemap.TryGetValue(sgbd, out mapped);
 		}
 		if (!JobOk(sgbd, "C_C_LESEN"))
 		{
@@ -257,9 +257,9 @@ internal partial class BackupApp : Form
 			EndBusy();
 			return;
 		}
-		string dsc;
-		byte[] array = CaptureCoding(out dsc);
-		if (array == null)
+		string field;
+		byte[] coding = CaptureCoding(out field);
+		if (coding == null)
 		{
 			Log("  кодировка не считалась (другой формат)");
 			SetOptStatus("Кодировка не считалась.");
@@ -268,21 +268,21 @@ internal partial class BackupApp : Form
 		}
 		List<string> lines = new List<string>();
 		List<CodeFunc> funcs = new List<CodeFunc>();
-		if (value != null)
+		if (mapped != null)
 		{
-			foreach (CodeFunc item in value)
+			foreach (CodeFunc item in mapped)
 			{
-				lines.Add(PadR(item.label, 34) + " = " + CurrentStateLabel(item, array) + 
+				lines.Add(PadR(item.label, 34) + " = " + CurrentStateLabel(item, coding) + 
                     (item.verified ? "" : "   (не проверено)"));
 				funcs.Add(item);
 			}
 		}
-		int len = array.Length;
+		int len = coding.Length;
 		Ui(delegate
 		{
 			FillOptList(lines, funcs, len);
 		});
-		Log("  прочитано " + len + " байт; функций в карте: " + ((value == null) ? 0 : value.Count));
+		Log("  прочитано " + len + " байт; функций в карте: " + ((mapped == null) ? 0 : mapped.Count));
 		EndBusy();
 	}
 
@@ -341,17 +341,17 @@ internal partial class BackupApp : Form
 	{
 		foreach (OptState state in f.states)
 		{
-			bool flag = true;
+			bool match = true;
 			for (int i = 0; i < state.offs.Length; i++)
 			{
-				int num = state.offs[i];
-				if (num < 0 || num >= cod.Length || cod[num] != state.vals[i])
+				int off = state.offs[i];
+				if (off < 0 || off >= cod.Length || cod[off] != state.vals[i])
 				{
-					flag = false;
+					match = false;
 					break;
 				}
 			}
-			if (flag)
+			if (match)
 			{
 				return state.label;
 			}
@@ -387,15 +387,15 @@ internal partial class BackupApp : Form
 			EndBusy();
 			return;
 		}
-		double num = CurrentVolt();
-		string text = ((num < 0.0) ? "?" : num.ToString("0.0"));
-		if (num >= 0.0 && num < 13.0)
+		double volt = CurrentVolt();
+		string vTxt = ((volt < 0.0) ? "?" : volt.ToString("0.0"));
+		if (volt >= 0.0 && volt < 13.0)
 		{
-			Log("  напряжение " + text + " В < 13 — ЗАПИСЬ ЗАБЛОКИРОВАНА. Подключите зарядное.");
+			Log("  напряжение " + vTxt + " В < 13 — ЗАПИСЬ ЗАБЛОКИРОВАНА. Подключите зарядное.");
 			EndBusy();
 			return;
 		}
-		if (num < 0.0 && Ask("Не удалось измерить напряжение этим кабелем.\nУбедитесь, что подключено ЗАРЯДНОЕ устройство (>=13 В) и АКБ заряжен.\nПродолжить запись?", "Напряжение неизвестно") != DialogResult.Yes)
+		if (volt < 0.0 && Ask("Не удалось измерить напряжение этим кабелем.\nУбедитесь, что подключено ЗАРЯДНОЕ устройство (>=13 В) и АКБ заряжен.\nПродолжить запись?", "Напряжение неизвестно") != DialogResult.Yes)
 		{
 			Log("  отменено (напряжение неизвестно).");
 			EndBusy();
@@ -407,65 +407,65 @@ internal partial class BackupApp : Form
 			EndBusy();
 			return;
 		}
-		string dsc;
-		byte[] array = CaptureCoding(out dsc);
-		if (array == null)
+		string field;
+		byte[] coding = CaptureCoding(out field);
+		if (coding == null)
 		{
 			Log("  кодировка не считалась — отмена.");
 			EndBusy();
 			return;
 		}
 		var backupName = (vin ?? "novin") + "_" + sgbd + "_BEFORE_" + DateTime.Now.ToString("yyyy-MM-dd_HHmm") + ".cod";
-		string text2 = Path.Combine(CodeRoot(), backupName);
-		if (!SaveCod(sgbd, sgbd, dsc, array, text2))
+		string backupPath = Path.Combine(CodeRoot(), backupName);
+		if (!SaveCod(sgbd, sgbd, field, coding, backupPath))
 		{
 			Log("  ✕ бэкап НЕ ЗАПИСАЛСЯ на диск — запись отменена (без бэкапа не пишем).");
 			EndBusy();
 			return;
 		}
-		Log("  бэкап перед записью: " + Path.GetFileName(text2));
-		byte[] array2 = (byte[])array.Clone();
-		StringBuilder stringBuilder = new StringBuilder();
+		Log("  бэкап перед записью: " + Path.GetFileName(backupPath));
+		byte[] patched = (byte[])coding.Clone();
+		StringBuilder changes = new StringBuilder();
 		for (int i = 0; i < optState.offs.Length; i++)
 		{
-			int num2 = optState.offs[i];
-			if (num2 < 0 || num2 >= array2.Length)
+			int off = optState.offs[i];
+			if (off < 0 || off >= patched.Length)
 			{
-				Log("  смещение " + num2 + " вне диапазона (" + array2.Length + ") — отмена, ничего не записано.");
+				Log("  смещение " + off + " вне диапазона (" + patched.Length + ") — отмена, ничего не записано.");
 				EndBusy();
 				return;
 			}
-			if (array2[num2] != optState.vals[i])
+			if (patched[off] != optState.vals[i])
 			{
-				stringBuilder.Append(" [" + num2 + "] " + array2[num2].ToString("X2") + "->" + optState.vals[i].ToString("X2"));
-				array2[num2] = optState.vals[i];
+				changes.Append(" [" + off + "] " + patched[off].ToString("X2") + "->" + optState.vals[i].ToString("X2"));
+				patched[off] = optState.vals[i];
 			}
 		}
-		if (stringBuilder.Length == 0)
+		if (changes.Length == 0)
 		{
 			Log("  блок уже в нужном состоянии — запись не требуется.");
 			EndBusy();
 			return;
 		}
-		if (Ask("Записать «" + codeFunc.label + "» = «" + optState.label + "» в " + sgbd + "?\nИзменения байтов:" + stringBuilder + "\nНапряжение " + text + " В. Бэкап уже сделан.", "Подтверждение записи") != DialogResult.Yes)
+		if (Ask("Записать «" + codeFunc.label + "» = «" + optState.label + "» в " + sgbd + "?\nИзменения байтов:" + changes + "\nНапряжение " + vTxt + " В. Бэкап уже сделан.", "Подтверждение записи") != DialogResult.Yes)
 		{
 			Log("  отменено пользователем.");
 			EndBusy();
 			return;
 		}
-		string text3 = CodingWriteJob(sgbd);
-		if (text3 == null)
+		string writeJob = CodingWriteJob(sgbd);
+		if (writeJob == null)
 		{
 			Log("  у " + sgbd + " нет задания записи кодировки — запись отменена.");
 			EndBusy();
 			return;
 		}
-		Log("  пишу " + text3 + " ..." + stringBuilder);
+		Log("  пишу " + writeJob + " ..." + changes);
 		try
 		{
-			Ediabas.API.apiJobData(sgbd, text3, array2, array2.Length, "");
-			int num3 = 0;
-			while (Ediabas.API.apiState() == 0 && num3++ < 6000)
+			Ediabas.API.apiJobData(sgbd, writeJob, patched, patched.Length, "");
+			int polls = 0;
+			while (Ediabas.API.apiState() == 0 && polls++ < 6000)
 			{
 				Thread.Sleep(5);
 			}
@@ -473,14 +473,14 @@ internal partial class BackupApp : Form
 		catch (Exception ex)
 		{
 			Log("  ошибка записи: " + ex.Message + " — ВОССТАНАВЛИВАЮ из бэкапа...");
-			RestoreBytes(sgbd, array);
+			RestoreBytes(sgbd, coding);
 			EndBusy();
 			return;
 		}
 		if (Ediabas.API.apiState() != 1)
 		{
 			Log("  ЗАПИСЬ НЕ ПОДТВЕРЖДЕНА: " + SafeErr() + " — ВОССТАНАВЛИВАЮ из бэкапа...");
-			RestoreBytes(sgbd, array);
+			RestoreBytes(sgbd, coding);
 			EndBusy();
 			return;
 		}
@@ -491,28 +491,28 @@ internal partial class BackupApp : Form
 		}
 		else
 		{
-			string dsc2;
-			byte[] array3 = CaptureCoding(out dsc2);
-			bool flag = array3 != null && array3.Length == array2.Length;
-			if (flag)
+			string field2;
+			byte[] readBack = CaptureCoding(out field2);
+			bool same = readBack != null && readBack.Length == patched.Length;
+			if (same)
 			{
-				for (int j = 0; j < array2.Length; j++)
+				for (int j = 0; j < patched.Length; j++)
 				{
-					if (array3[j] != array2[j])
+					if (readBack[j] != patched[j])
 					{
-						flag = false;
+						same = false;
 						break;
 					}
 				}
 			}
-			if (flag)
+			if (same)
 			{
 				Log("  ✓ ПРОВЕРКА ОК: записано и подтверждено чтением.");
 			}
 			else
 			{
 				Log("  (!)ПРОВЕРКА НЕ ПРОШЛА — ВОССТАНАВЛИВАЮ из бэкапа...");
-				RestoreBytes(sgbd, array);
+				RestoreBytes(sgbd, coding);
 			}
 		}
 		Log("=== готово ===");
@@ -521,12 +521,12 @@ internal partial class BackupApp : Form
 
 	private void RestoreBytes(string sgbd, byte[] data)
 	{
-		string text = CodingWriteJob(sgbd) ?? "C_C_SCHREIBEN";
+		string job = CodingWriteJob(sgbd) ?? "C_C_SCHREIBEN";
 		try
 		{
-			Ediabas.API.apiJobData(sgbd, text, data, data.Length, "");
-			int num = 0;
-			while ((Ediabas.API.apiState() == 0) && (num++ < 6000))
+			Ediabas.API.apiJobData(sgbd, job, data, data.Length, "");
+			int polls = 0;
+			while ((Ediabas.API.apiState() == 0) && (polls++ < 6000))
 			{
 				Thread.Sleep(5);
 			}
@@ -548,118 +548,118 @@ internal partial class BackupApp : Form
 			SetOptStatus("Подождите окончания текущей операции.");
 			return;
 		}
-		string text = PickCod("Выберите бэкап ДО изменения");
-		if (text == null)
+		string beforeFile = PickCod("Выберите бэкап ДО изменения");
+		if (beforeFile == null)
 		{
 			return;
 		}
-		string text2 = PickCod("Выберите бэкап ПОСЛЕ изменения");
-		if (text2 == null)
+		string afterFile = PickCod("Выберите бэкап ПОСЛЕ изменения");
+		if (afterFile == null)
 		{
 			return;
 		}
-		Meta meta = ParseCod(text);
-		Meta meta2 = ParseCod(text2);
-		string text3 = meta.Get("SGBD");
-		string text4 = meta2.Get("SGBD");
-		if (text3.Length == 0 || !string.Equals(text3, text4, StringComparison.OrdinalIgnoreCase))
+		Meta beforeMeta = ParseCod(beforeFile);
+		Meta afterMeta = ParseCod(afterFile);
+		string beforeSgbd = beforeMeta.Get("SGBD");
+		string afterSgbd = afterMeta.Get("SGBD");
+		if (beforeSgbd.Length == 0 || !string.Equals(beforeSgbd, afterSgbd, StringComparison.OrdinalIgnoreCase))
 		{
-			MessageBox.Show(this, "Бэкапы от разных блоков (" + text3 + " и " + text4 + ").", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			MessageBox.Show(this, "Бэкапы от разных блоков (" + beforeSgbd + " и " + afterSgbd + ").", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			return;
 		}
-		if (meta.Get("FIELD").StartsWith("MAP@", StringComparison.OrdinalIgnoreCase) || meta2.Get("FIELD").StartsWith("MAP@", StringComparison.OrdinalIgnoreCase))
+		if (beforeMeta.Get("FIELD").StartsWith("MAP@", StringComparison.OrdinalIgnoreCase) || afterMeta.Get("FIELD").StartsWith("MAP@", StringComparison.OrdinalIgnoreCase))
 		{
 			MessageBox.Show(this, "Это блочные бэкапы РЕДАКТОРА (MAP@...) — их смещения не совпадают с полной кодировкой.\nДля обучения используйте бэкапы, снятые кнопкой «СЧИТАТЬ КОДИРОВКУ» (полная кодировка блока).", "Неподходящие файлы", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			return;
 		}
-		byte[] array;
-		byte[] array2;
+		byte[] before;
+		byte[] after;
 		try
 		{
-			array = FromHex(meta.Get("HEX"));
-			array2 = FromHex(meta2.Get("HEX"));
+			before = FromHex(beforeMeta.Get("HEX"));
+			after = FromHex(afterMeta.Get("HEX"));
 		}
 		catch
 		{
 			MessageBox.Show(this, "Не удалось прочитать данные из файлов.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			return;
 		}
-		if (array.Length != array2.Length)
+		if (before.Length != after.Length)
 		{
-			MessageBox.Show(this, "Разная длина кодировки (" + array.Length + " и " + array2.Length + ").", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			MessageBox.Show(this, "Разная длина кодировки (" + before.Length + " и " + after.Length + ").", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			return;
 		}
-		List<int> list = new List<int>();
-		for (int i = 0; i < array.Length; i++)
+		List<int> diffOffs = new List<int>();
+		for (int i = 0; i < before.Length; i++)
 		{
-			if (array[i] != array2[i])
+			if (before[i] != after[i])
 			{
-				list.Add(i);
+				diffOffs.Add(i);
 			}
 		}
-		if (list.Count == 0)
+		if (diffOffs.Count == 0)
 		{
 			MessageBox.Show(this, "Файлы одинаковые — изменений не найдено.", "Обучение", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			return;
 		}
-		StringBuilder stringBuilder = new StringBuilder();
-		foreach (int item in list)
+		StringBuilder changes = new StringBuilder();
+		foreach (int item in diffOffs)
 		{
-			stringBuilder.Append("[" + item + "] " + array[item].ToString("X2") + "->" + array2[item].ToString("X2") + "  ");
+			changes.Append("[" + item + "] " + before[item].ToString("X2") + "->" + after[item].ToString("X2") + "  ");
 		}
-		string text5 = Prompt("Что меняли? (название функции)", "");
-		if (string.IsNullOrEmpty(text5))
+		string funcName = Prompt("Что меняли? (название функции)", "");
+		if (string.IsNullOrEmpty(funcName))
 		{
 			return;
 		}
-		string text6 = Prompt("Подпись состояния ДО (напр. ВКЛ)", "как было");
-		if (text6 == null)
+		string beforeLabel = Prompt("Подпись состояния ДО (напр. ВКЛ)", "как было");
+		if (beforeLabel == null)
 		{
 			return;
 		}
-		string text7 = Prompt("Подпись состояния ПОСЛЕ (напр. ВЫКЛ)", "как стало");
-		if (text7 == null)
+		string afterLabel = Prompt("Подпись состояния ПОСЛЕ (напр. ВЫКЛ)", "как стало");
+		if (afterLabel == null)
 		{
 			return;
 		}
-		text5 = text5.Replace('|', '/').Trim();
-		text6 = text6.Replace('|', '/').Trim();
-		text7 = text7.Replace('|', '/').Trim();
-		if (text6.Length == 0)
+		funcName = funcName.Replace('|', '/').Trim();
+		beforeLabel = beforeLabel.Replace('|', '/').Trim();
+		afterLabel = afterLabel.Replace('|', '/').Trim();
+		if (beforeLabel.Length == 0)
 		{
-			text6 = "состояние1";
+			beforeLabel = "состояние1";
 		}
-		if (text7.Length == 0)
+		if (afterLabel.Length == 0)
 		{
-			text7 = "состояние2";
+			afterLabel = "состояние2";
 		}
 		CodeFunc codeFunc = new CodeFunc();
-		codeFunc.sgbd = text3.ToUpperInvariant();
-		codeFunc.key = Translit(text5);
-		codeFunc.label = text5;
+		codeFunc.sgbd = beforeSgbd.ToUpperInvariant();
+		codeFunc.key = Translit(funcName);
+		codeFunc.label = funcName;
 		codeFunc.verified = true;
 		codeFunc.note = "learned " + DateTime.Now.ToString("yyyy-MM-dd");
-		OptState optState = new OptState();
-		optState.label = text6;
-		OptState optState2 = new OptState();
-		optState2.label = text7;
-		List<int> list2 = new List<int>();
-		List<byte> list3 = new List<byte>();
-		List<int> list4 = new List<int>();
-		List<byte> list5 = new List<byte>();
-		foreach (int item2 in list)
+		OptState beforeState = new OptState();
+		beforeState.label = beforeLabel;
+		OptState afterState = new OptState();
+		afterState.label = afterLabel;
+		List<int> beforeOffs = new List<int>();
+		List<byte> beforeVals = new List<byte>();
+		List<int> afterOffs = new List<int>();
+		List<byte> afterVals = new List<byte>();
+		foreach (int off in diffOffs)
 		{
-			list2.Add(item2);
-			list3.Add(array[item2]);
-			list4.Add(item2);
-			list5.Add(array2[item2]);
+			beforeOffs.Add(off);
+			beforeVals.Add(before[off]);
+			afterOffs.Add(off);
+			afterVals.Add(after[off]);
 		}
-		optState.offs = list2.ToArray();
-		optState.vals = list3.ToArray();
-		optState2.offs = list4.ToArray();
-		optState2.vals = list5.ToArray();
-		codeFunc.states.Add(optState);
-		codeFunc.states.Add(optState2);
+		beforeState.offs = beforeOffs.ToArray();
+		beforeState.vals = beforeVals.ToArray();
+		afterState.offs = afterOffs.ToArray();
+		afterState.vals = afterVals.ToArray();
+		codeFunc.states.Add(beforeState);
+		codeFunc.states.Add(afterState);
 		if (codemap == null)
 		{
 			codemap = new Dictionary<string, List<CodeFunc>>(StringComparer.OrdinalIgnoreCase);
@@ -670,8 +670,8 @@ internal partial class BackupApp : Form
 		}
 		codemap[codeFunc.sgbd].Add(codeFunc);
 		SaveCodeMap();
-		Log("[Обучение] добавлена функция «" + text5 + "» для " + codeFunc.sgbd + ": " + stringBuilder.ToString());
-		MessageBox.Show(this, "Готово! Функция «" + text5 + "» добавлена для " + codeFunc.sgbd + ".\nИзменения: " + stringBuilder.ToString() + "\n\nВыберите блок " + codeFunc.sgbd + " и нажмите «ПРОЧИТАТЬ» — функция появится в списке.", "Обучение", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+		Log("[Обучение] добавлена функция «" + funcName + "» для " + codeFunc.sgbd + ": " + changes.ToString());
+		MessageBox.Show(this, "Готово! Функция «" + funcName + "» добавлена для " + codeFunc.sgbd + ".\nИзменения: " + changes.ToString() + "\n\nВыберите блок " + codeFunc.sgbd + " и нажмите «ПРОЧИТАТЬ» — функция появится в списке.", "Обучение", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 	}
     private string PickCod(string title)
 	{
@@ -729,33 +729,33 @@ internal partial class BackupApp : Form
 			textBox.Text = ((def == null) ? "" : def);
 			textBox.BackColor = this.th.Field;
 			textBox.ForeColor = this.th.FieldText;
-			Button button = new Button();
-			button.Text = "OK";
-			button.DialogResult = DialogResult.OK;
-			button.Left = 224;
-			button.Top = 56;
-			button.Width = 76;
-			button.Height = 30;
-			button.FlatStyle = FlatStyle.Flat;
-			button.BackColor = this.th.Field;
-			button.ForeColor = this.th.Text;
-			Button button2 = new Button();
-			button2.Text = "Отмена";
-			button2.DialogResult = DialogResult.Cancel;
-			button2.Left = 308;
-			button2.Top = 56;
-			button2.Width = 78;
-			button2.Height = 30;
-			button2.FlatStyle = FlatStyle.Flat;
-			button2.BackColor = this.th.Field;
-			button2.ForeColor = this.th.Text;
-			button.FlatAppearance.BorderColor = (button2.FlatAppearance.BorderColor = this.th.Border);
-			button.FlatAppearance.MouseOverBackColor = (button2.FlatAppearance.MouseOverBackColor = this.th.Hover);
+			Button okButton = new Button();
+			okButton.Text = "OK";
+			okButton.DialogResult = DialogResult.OK;
+			okButton.Left = 224;
+			okButton.Top = 56;
+			okButton.Width = 76;
+			okButton.Height = 30;
+			okButton.FlatStyle = FlatStyle.Flat;
+			okButton.BackColor = this.th.Field;
+			okButton.ForeColor = this.th.Text;
+			Button cancelButton = new Button();
+			cancelButton.Text = "Отмена";
+			cancelButton.DialogResult = DialogResult.Cancel;
+			cancelButton.Left = 308;
+			cancelButton.Top = 56;
+			cancelButton.Width = 78;
+			cancelButton.Height = 30;
+			cancelButton.FlatStyle = FlatStyle.Flat;
+			cancelButton.BackColor = this.th.Field;
+			cancelButton.ForeColor = this.th.Text;
+			okButton.FlatAppearance.BorderColor = (cancelButton.FlatAppearance.BorderColor = this.th.Border);
+			okButton.FlatAppearance.MouseOverBackColor = (cancelButton.FlatAppearance.MouseOverBackColor = this.th.Hover);
 			form.Controls.Add(textBox);
-			form.Controls.Add(button);
-			form.Controls.Add(button2);
-			form.AcceptButton = button;
-			form.CancelButton = button2;
+			form.Controls.Add(okButton);
+			form.Controls.Add(cancelButton);
+			form.AcceptButton = okButton;
+			form.CancelButton = cancelButton;
 			return (form.ShowDialog(this) == DialogResult.OK) ? textBox.Text.Trim() : null;
 		}
 	}
