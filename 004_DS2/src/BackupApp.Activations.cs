@@ -44,8 +44,8 @@ partial class BackupApp : Form
                         // MS and SW units need their own bus selected, and any other unit needs
                         // the HS bus restored if a MS/SW unit was handled before it, because the
                         // adapter keeps the last bus.
-                        bool hs = h.mod.bus == CanBus.Ms || h.mod.bus == CanBus.Sw;
-                        if (hs) { if (h.mod.bus != elm.Bus) elm.SelectBus(h.mod.bus, udsIs29); }
+                        bool msOrSw = h.mod.bus == CanBus.Ms || h.mod.bus == CanBus.Sw;
+                        if (msOrSw) { if (h.mod.bus != elm.Bus) elm.SelectBus(h.mod.bus, udsIs29); }
                         else if (elm.Bus == CanBus.Ms || elm.Bus == CanBus.Sw) elm.SelectBus(udsHsBus, udsIs29);
                         UdsSetHeaders(h.mod.req, h.mod.resp);
                         if (h.proto == "kwp")
@@ -422,19 +422,19 @@ partial class BackupApp : Form
         string arg = actArg ?? "";
         if (string.IsNullOrEmpty(arg))
         {
-            string[] ab = null;
-            try { GetJobArgs(sgbd, job, out ab); } catch { }
-            if (ab != null && ab.Length > 0)
+            string[] argInfo = null;
+            try { GetJobArgs(sgbd, job, out argInfo); } catch { }
+            if (argInfo != null && argInfo.Length > 0)
             {
-                var lbl = new string[ab.Length];
-                for (int i = 0; i < ab.Length; i++) lbl[i] = ArgRu(ab[i]);
+                var lbl = new string[argInfo.Length];
+                for (int i = 0; i < argInfo.Length; i++) lbl[i] = ArgRu(argInfo[i]);
                 AppendStyled("  параметры job'а:\r\n", CErrGray(), FontStyle.Italic);
                 foreach (var l in lbl) AppendStyled("    " + l + "\r\n", CErrGray(), FontStyle.Regular);
-                string hint = ab.Length > 1 ? "Значения ВСЕХ " + ab.Length + " параметров — в одну строку через «;» в порядке списка (напр. TACHO;45)." : "Введите одно значение из допустимых (см. комментарий).";
-                string v2 = AskInput("Активация «" + job + "» принимает параметр(ы):\n   " + string.Join("\n   ", lbl) +
+                string hint = argInfo.Length > 1 ? "Значения ВСЕХ " + argInfo.Length + " параметров — в одну строку через «;» в порядке списка (напр. TACHO;45)." : "Введите одно значение из допустимых (см. комментарий).";
+                string entered = AskInput("Активация «" + job + "» принимает параметр(ы):\n   " + string.Join("\n   ", lbl) +
                     "\n\nВ скобках — тип, после тире — комментарий SGBD (в нём обычно и есть допустимые значения).\n" + hint + "\nПусто/Отмена — не запускать.", "Параметр активации", "");
-                if (string.IsNullOrEmpty(v2)) { AppendStyled("  отменено: параметр не задан.\r\n", CErrGray(), FontStyle.Regular); EndBusy(); return; }
-                arg = v2.Trim(); AppendStyled("  параметр: " + arg + "\r\n", CErrGray(), FontStyle.Regular);
+                if (string.IsNullOrEmpty(entered)) { AppendStyled("  отменено: параметр не задан.\r\n", CErrGray(), FontStyle.Regular); EndBusy(); return; }
+                arg = entered.Trim(); AppendStyled("  параметр: " + arg + "\r\n", CErrGray(), FontStyle.Regular);
             }
         }
         bool started = false;

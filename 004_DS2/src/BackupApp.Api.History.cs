@@ -36,11 +36,11 @@ internal partial class BackupApp {
         if (vin != null) {   // одна машина: её события (до 500 последних, свежие сверху)
             if (!HistVinOk(vin)) return "{\"ok\":false,\"error\":\"некорректный VIN\"}";
             System.Text.StringBuilder one = new System.Text.StringBuilder("{\"ok\":true,\"vin\":").Append(JStr(vin)).Append(",\"events\":[");
-            bool f0 = true; int cO = 0;
+            bool firstEvent = true; int eventCount = 0;
             // Scan from the end so the newest events come first, stopping at 500 matches.
-            for (int k = all.Count - 1; k >= 0 && cO < 500; k--)
+            for (int k = all.Count - 1; k >= 0 && eventCount < 500; k--)
                 if (all[k].vin != null && string.Equals(all[k].vin, vin, System.StringComparison.OrdinalIgnoreCase)) {
-                    if (!f0) one.Append(','); f0 = false; cO++;
+                    if (!firstEvent) one.Append(','); firstEvent = false; eventCount++;
                     HistAppendEvent(one, all[k]);
                 }
             return one.Append("]}").ToString();
@@ -64,21 +64,21 @@ internal partial class BackupApp {
         bool first = true;
         foreach (string vv in order) {
             object[] c = cars[vv];
-            int es; string ls; int lf;
-            ErrSnapStats(vv, out es, out ls, out lf);   // снимки машины: число, дата последнего, ошибок в нём
+            int snaps; string lastSnap; int lastFaults;
+            ErrSnapStats(vv, out snaps, out lastSnap, out lastFaults);   // снимки машины: число, дата последнего, ошибок в нём
             if (!first) sb.Append(',');
             first = false;
             sb.Append("{\"vin\":").Append(JStr(vv)).Append(",\"profile\":").Append(JStr((string)c[0]))
               .Append(",\"first\":").Append(JStr((string)c[1])).Append(",\"last\":").Append(JStr((string)c[2]))
               .Append(",\"events\":").Append((int)c[3])
-              .Append(",\"snaps\":").Append(es).Append(",\"lastSnap\":").Append(JStr(ls)).Append(",\"lastFaults\":").Append(lf)
+              .Append(",\"snaps\":").Append(snaps).Append(",\"lastSnap\":").Append(JStr(lastSnap)).Append(",\"lastFaults\":").Append(lastFaults)
               .Append('}');
         }
         sb.Append("],\"feed\":[");
-        bool f1 = true; int cF = 0;
-        for (int k = all.Count - 1; k >= 0 && cF < 120; k--) {   // лента — последние 120, свежие сверху
-            if (!f1) sb.Append(',');
-            f1 = false; cF++;
+        bool firstFeed = true; int feedCount = 0;
+        for (int k = all.Count - 1; k >= 0 && feedCount < 120; k--) {   // лента — последние 120, свежие сверху
+            if (!firstFeed) sb.Append(',');
+            firstFeed = false; feedCount++;
             sb.Append("{\"t\":").Append(JStr(all[k].t)).Append(",\"vin\":").Append(JStr(all[k].vin))
               .Append(",\"kind\":").Append(JStr(all[k].kind)).Append(",\"note\":").Append(JStr(all[k].note)).Append('}');
         }
@@ -201,7 +201,7 @@ internal partial class BackupApp {
         System.Text.StringBuilder sb = new System.Text.StringBuilder("{\"ok\":true,\"vin\":").Append(JStr(vin))
             .Append(",\"id\":").Append(JStr(id)).Append(",\"date\":").Append(JStr(SnapDateOf(id)))
             .Append(",\"prev\":").Append(prevDate == null ? "null" : JStr(SnapDateOf(prevDate))).Append(",\"mods\":[");
-        bool f0 = true;
+        bool firstMod = true;
         foreach (SnapMod m in cur) {   // ситуация на момент снимка (порядок файла)
             SnapMod pm = prev == null ? null : prev.Find(delegate(SnapMod mm) { return string.Equals(mm.sgbd, m.sgbd, System.StringComparison.OrdinalIgnoreCase); });
             // New or cleared faults are marked only when the module answered in both snapshots;
@@ -209,19 +209,19 @@ internal partial class BackupApp {
             bool cmp = m.resp && pm != null && pm.resp;   // модуль отвечал в обоих снимках — сравнение честное
             System.Collections.Generic.HashSet<string> oldKeys = new System.Collections.Generic.HashSet<string>();
             if (cmp) foreach (string[] pf in pm.faults) oldKeys.Add(SnapKey(pf));
-            if (!f0) sb.Append(','); f0 = false;
+            if (!firstMod) sb.Append(','); firstMod = false;
             sb.Append("{\"sgbd\":").Append(JStr(m.sgbd)).Append(",\"label\":").Append(JStr(m.label))
               .Append(",\"resp\":").Append(m.resp ? "true" : "false").Append(",\"cmp\":").Append(cmp ? "true" : "false").Append(",\"faults\":[");
-            bool f1 = true;
+            bool firstFault = true;
             foreach (string[] f in m.faults) {
-                if (!f1) sb.Append(','); f1 = false;
+                if (!firstFault) sb.Append(','); firstFault = false;
                 sb.Append("{\"code\":").Append(JStr(f[0])).Append(",\"text\":").Append(JStr(f[1])).Append(",\"extra\":").Append(JStr(f[2]))
                   .Append(",\"isNew\":").Append((cmp && !oldKeys.Contains(SnapKey(f))) ? "true" : "false").Append('}');
             }
             sb.Append("]}");
         }
         sb.Append("],\"gone\":[");   // ушло: было в прошлом снимке этого модуля, нет в этом
-        bool f2 = true;
+        bool firstGone = true;
         if (prev != null) foreach (SnapMod pm in prev) {
             SnapMod m = cur.Find(delegate(SnapMod mm) { return string.Equals(mm.sgbd, pm.sgbd, System.StringComparison.OrdinalIgnoreCase); });
             // Modules absent now or silent in either snapshot are skipped, so their faults are
@@ -231,7 +231,7 @@ internal partial class BackupApp {
             foreach (string[] f in m.faults) curKeys.Add(SnapKey(f));
             foreach (string[] pf in pm.faults) {
                 if (curKeys.Contains(SnapKey(pf))) continue;
-                if (!f2) sb.Append(','); f2 = false;
+                if (!firstGone) sb.Append(','); firstGone = false;
                 sb.Append("{\"sgbd\":").Append(JStr(pm.sgbd)).Append(",\"label\":").Append(JStr(pm.label))
                   .Append(",\"code\":").Append(JStr(pf[0])).Append(",\"text\":").Append(JStr(pf[1])).Append('}');
             }

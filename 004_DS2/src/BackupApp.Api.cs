@@ -151,11 +151,11 @@ partial class BackupApp : Form
                     if (!BmwMode())
                     {
                         // OBD-II-режим: выбирается марка, профиль шасси не применяется.
-                        string red;
-                        // ElmBrandPick returns the resolved brand in red. A null elmBrandManual
+                        string brand;
+                        // ElmBrandPick returns the resolved brand. A null elmBrandManual
                         // means the brand comes from the VIN, as the log line shows.
-                        if (!ElmBrandPick(q["profile"], out red)) return "{\"ok\":false,\"error\":\"нет такой марки (см. /profiles)\"}";
-                        elmBrandManual = red;
+                        if (!ElmBrandPick(q["profile"], out brand)) return "{\"ok\":false,\"error\":\"нет такой марки (см. /profiles)\"}";
+                        elmBrandManual = brand;
                         Ui(delegate { UpdateVehicleLine(); if (btnElmHv != null) btnElmHv.Visible = elmUiOn && ElmHybridFamily(); });
                         FLog("[ВЕБ] марка выбрана вручную: " + (elmBrandManual ?? "(по VIN)"));
                         applied.Add("profile=" + q["profile"]);
@@ -351,9 +351,9 @@ partial class BackupApp : Form
                     if (!JobWait(WaitRead, true, sgbd + "/" + job)) { err = "нет ответа: " + SafeErr(); break; }
                     jstat = LastJobStatus();
                     if (jstat != null && jstat.IndexOf("ERROR_ECU", StringComparison.OrdinalIgnoreCase) >= 0) {
-                        string U = jstat.ToUpperInvariant();
-                        bool ok12 = U.Contains("INCORRECT_RESPONSE") || U.Contains("BUSY") || U.Contains("REPEAT");
-                        if (ok12 && at < 1 && !scanStop) { FLog("[ВЕБ] " + sgbd + "/" + job + ": переходный отказ (" + jstat + ") — повторяю"); Thread.Sleep(150); continue; }
+                        string up = jstat.ToUpperInvariant();
+                        bool transient = up.Contains("INCORRECT_RESPONSE") || up.Contains("BUSY") || up.Contains("REPEAT");
+                        if (transient && at < 1 && !scanStop) { FLog("[ВЕБ] " + sgbd + "/" + job + ": переходный отказ (" + jstat + ") — повторяю"); Thread.Sleep(150); continue; }
                         // Other ECU refusals set err but fall through, so the sets the ECU did
                         // return still go into the reply and the log.
                         err = "ЭБУ ответил отказом: " + jstat;

@@ -11,15 +11,15 @@ internal partial class BackupApp : Form
 {
     void BuildBackupTab(TabPage t)
     {
-        var a = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 4, Padding = new Padding(16), BackColor = th.Bg };
-        a.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-        a.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        a.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        a.RowStyles.Add(new RowStyle(SizeType.Absolute, 178f));    // список — фикс
-        a.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        a.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+        var lay = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 4, Padding = new Padding(16), BackColor = th.Bg };
+        lay.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+        lay.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        lay.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        lay.RowStyles.Add(new RowStyle(SizeType.Absolute, 178f));    // список — фикс
+        lay.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        lay.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
-        a.Controls.Add(new Label { Text = "Блоки для резервной копии", AutoSize = true, Font = new Font(Fx.UI_SB, 10f, FontStyle.Bold) }, 0, 0);
+        lay.Controls.Add(new Label { Text = "Блоки для резервной копии", AutoSize = true, Font = new Font(Fx.UI_SB, 10f, FontStyle.Bold) }, 0, 0);
 
         clb = new CheckedListBox
         {
@@ -33,13 +33,13 @@ internal partial class BackupApp : Form
         };
         foreach (object[] m in MODS) clb.Items.Add((string)m[0], true);
         clb.ItemCheck += delegate { BeginInvoke((Action)(delegate { UpdateToggle(); UpdateBackupEnabled(); })); };
-        a.Controls.Add(clb, 0, 1);
+        lay.Controls.Add(clb, 0, 1);
 
         btnToggle = MkOutline("Отменить все", 32);
         btnToggle.Width = 134;
         btnToggle.Dock = DockStyle.Top;
         btnToggle.Click += delegate { ToggleAll(); };
-        a.Controls.Add(btnToggle, 1, 1);
+        lay.Controls.Add(btnToggle, 1, 1);
 
         var row = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, BackColor = th.Bg, Margin = new Padding(0, 6, 0, 0) };
         btnBackup = Mk("Сделать резервную копию", CAccent, 46);
@@ -51,8 +51,8 @@ internal partial class BackupApp : Form
         btnOpen.Click += delegate { try { Process.Start(lastDir.Length > 0 ? lastDir : DesktopRoot()); } catch { } };
         row.Controls.Add(btnBackup);
         row.Controls.Add(btnOpen);
-        a.Controls.Add(row, 0, 2);
-        a.SetColumnSpan(row, 2);
+        lay.Controls.Add(row, 0, 2);
+        lay.SetColumnSpan(row, 2);
 
         var logP = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = th.Bg, Margin = new Padding(0, 8, 0, 0) };
         logP.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -62,9 +62,9 @@ internal partial class BackupApp : Form
         logP.Controls.Add(logL, 0, 0);
         txtLog = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = th.Field, ForeColor = th.FieldText, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 9.5f) };
         logP.Controls.Add(txtLog, 0, 1);
-        a.Controls.Add(logP, 0, 3);
-        a.SetColumnSpan(logP, 2);
-        t.Controls.Add(a);
+        lay.Controls.Add(logP, 0, 3);
+        lay.SetColumnSpan(logP, 2);
+        t.Controls.Add(lay);
     }
     // Куда складывать бэкапы: Desktop\BMW_Backup; если он недоступен для записи — локальный AppData.
     static string DesktopRoot()
@@ -134,7 +134,7 @@ internal partial class BackupApp : Form
                 sb.AppendLine("\n--- " + jn + " -> " + (y ? "OK" : "нет ответа") + " ---");
                 if (y) { got = true; DumpResults(sb); }
             }
-            bool hadCoding = false; int posTxt = 0;
+            bool hadCoding = false; int blocksSaved = 0;
             if ((bool)m[2] && got)
             {
                 try { if (JobOk(sgbd, "C_C_LESEN")) { string cfld; var cd = CaptureCoding(out cfld); if (cd != null) { sb.AppendLine("\n--- CODING (" + cfld + ", " + cd.Length + " байт) ---\r\n" + Hex(cd)); hadCoding = SaveCod(sgbd, (string)m[0], cfld, cd, Path.Combine(dir, sgbd + ".cod")); } } } catch { }
@@ -151,17 +151,17 @@ internal partial class BackupApp : Form
                             if (bd != null)
                             {
                                 sb.AppendLine("\n--- CODING BLOCK " + cb.bas.ToString("X") + " " + cb.name + " (" + bd.Length + " байт) ---\r\n" + Hex(bd));
-                                if (SaveCod(sgbd, (string)m[0], "BLOCK_" + cb.name + "@" + cb.bas.ToString("X"), bd, Path.Combine(dir, sgbd + "_" + cb.bas.ToString("X") + ".cod"))) posTxt++;
+                                if (SaveCod(sgbd, (string)m[0], "BLOCK_" + cb.name + "@" + cb.bas.ToString("X"), bd, Path.Combine(dir, sgbd + "_" + cb.bas.ToString("X") + ".cod"))) blocksSaved++;
                             }
                         }
-                        if (posTxt > 0) hadCoding = true;
+                        if (blocksSaved > 0) hadCoding = true;
                     }
                     catch (Exception _e) { FLog("[БЭКАП] блочная кодировка " + sgbd + ": " + _e.Message); }
                 }
             }
             try { File.WriteAllText(Path.Combine(dir, sgbd + ".txt"), sb.ToString(), Encoding.UTF8); }
             catch (Exception _e) { FLog("[БЭКАП] " + sgbd + ".txt НЕ ЗАПИСАЛСЯ: " + _e.Message); got = false; }
-            if (got) { ok++; Log("    сохранено " + sgbd + (posTxt > 0 ? " (+кодировка, блоков " + posTxt + ")" : hadCoding ? " (+кодировка)" : "")); sumLines.AppendLine(sgbd + " OK" + (hadCoding ? "+COD" : "")); report.Add(new string[] { (string)m[0], sgbd, hadCoding ? "ok+cod" : "ok" }); }
+            if (got) { ok++; Log("    сохранено " + sgbd + (blocksSaved > 0 ? " (+кодировка, блоков " + blocksSaved + ")" : hadCoding ? " (+кодировка)" : "")); sumLines.AppendLine(sgbd + " OK" + (hadCoding ? "+COD" : "")); report.Add(new string[] { (string)m[0], sgbd, hadCoding ? "ok+cod" : "ok" }); }
             else { Log("    пропущен"); sumLines.AppendLine(sgbd + " SKIP"); report.Add(new string[] { (string)m[0], sgbd, "skip" }); }
             i++; BusyTick(i, reqMods.Count, (string)m[0]);
         }

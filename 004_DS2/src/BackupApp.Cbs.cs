@@ -30,9 +30,9 @@ Theme th;
     // Толщины накладок, пробег комплекта и счётчики замен — из DSC_EEPROM_LESEN.
     BbvInfo ReadBbv(string sgbd) {
         // Any exception from the job counts as a failed read, and the method returns null.
-        bool checked_ = false;
-        try { checked_ = JobOk(sgbd, "DSC_EEPROM_LESEN", 3000); } catch { }
-        if (!checked_) return null;
+        bool got = false;
+        try { got = JobOk(sgbd, "DSC_EEPROM_LESEN", 3000); } catch { }
+        if (!got) return null;
         var d = new Dictionary<string, string>();
         ushort sets; if (!Ediabas.API.apiResultSets(out sets)) return null;
         for (ushort g = 1; g <= sets; g++) {

@@ -545,10 +545,10 @@ partial class BackupApp : Form
         if (!up.StartsWith("D_") && !up.StartsWith("G_")) { engineSgbd = sg; FLog("[ДВИГАТЕЛЬ] отвечает " + sg + " — остальные моторные SGBD профиля опрашивать не буду"); return; }
         if (MODS == null || string.IsNullOrEmpty(variant)) return;
         foreach (object[] mm in MODS) {
-            string msg = (string)mm[1];
-            if (string.Equals(msg, variant, StringComparison.OrdinalIgnoreCase)) {
-                engineSgbd = msg;
-                FLog("[ДВИГАТЕЛЬ] группа " + sg + " -> " + msg + " (по VARIANTE) — остальные моторные SGBD профиля опрашивать не буду");
+            string modSgbd = (string)mm[1];
+            if (string.Equals(modSgbd, variant, StringComparison.OrdinalIgnoreCase)) {
+                engineSgbd = modSgbd;
+                FLog("[ДВИГАТЕЛЬ] группа " + sg + " -> " + modSgbd + " (по VARIANTE) — остальные моторные SGBD профиля опрашивать не буду");
                 return;
             }
         }

@@ -19,11 +19,11 @@ partial class BackupApp
             if (v2 > 0) atrv = v2;
         }
         catch { }
-        bool carAsks;
-        try { carAsks = elm.CarResponds(); }
-        catch { carAsks = false; }
+        bool carResponds;
+        try { carResponds = elm.CarResponds(); }
+        catch { carResponds = false; }
         // ATRV отвечает и без зажигания — машину считаем на связи только по её ответу.
-        if (carAsks && ecuVoltState != 2)
+        if (carResponds && ecuVoltState != 2)
         {
             // Напряжение от ЭБУ по PID 42; по разнице с ATRV запоминаем смещение адаптера.
             double eb = -1;
@@ -63,10 +63,10 @@ partial class BackupApp
         }
 
         // Машина долго не отвечает — одно событие на 10-м тике.
-        if (carAsks) elmNoCarTicks = 0;
+        if (carResponds) elmNoCarTicks = 0;
         else if (++elmNoCarTicks == 10)
             TmEv("elm_no_car", (elmVer ?? "?") + (volt > 0 ? " · " + volt.ToString("0.0") + " В" : " · напряжения нет"));
-        return carAsks;
+        return carResponds;
     }
 
     // VIN с адаптера; неудача — в телеметрию.

@@ -152,9 +152,9 @@ internal partial class BackupApp : Form
             }
             string v = ResTxt(nm, s);
             if (v.Length == 0) continue;
-            string[] l2 = UwLabelOf(u.Substring(4));
-            string e2 = ResTxt(nm + "_EINH", s);
-            res.Add(new string[] { l2 != null ? l2[0] : nm, UwValue(v), e2.Length > 0 ? e2 : (l2 != null ? l2[1] : "") });
+            string[] label = UwLabelOf(u.Substring(4));
+            string unit = ResTxt(nm + "_EINH", s);
+            res.Add(new string[] { label != null ? label[0] : nm, UwValue(v), unit.Length > 0 ? unit : (label != null ? label[1] : "") });
         }
         return res;
     }

@@ -61,11 +61,11 @@ partial class BackupApp
         if (Ask("Записать кодировку в " + sgbd + "?\nПеред записью будет сделан бэкап текущей. Напряжение " + vs + " В.", "Подтверждение записи") != DialogResult.Yes) { Log("  отменено."); EndBusy(); return; }
 
         // Бэкап текущей: без него не пишем.
-        string savek;
+        string field;
         // C_C_LESEN must run just before CaptureCoding. The capture reads the results of the last
         // job run.
         if (!JobOk(sgbd, "C_C_LESEN")) { Log("  не удалось прочитать текущую кодировку — запись отменена."); EndBusy(); return; }
-        byte[] cur = CaptureCoding(out savek);
+        byte[] cur = CaptureCoding(out field);
         if (cur == null) { Log("  кодировка не считалась — запись отменена."); EndBusy(); return; }
         // The file must have the same length as the coding in the unit. A wrong-length .cod is
         // never written, even partly.
@@ -74,7 +74,7 @@ partial class BackupApp
         string backupP = Path.Combine(CodeRoot(), (vin ?? "novin") + "_" + sgbd + "_BEFORE_" + DateTime.Now.ToString("yyyy-MM-dd_HHmm") + ".cod");
         // The write is refused unless the pre-write backup is on disk. The in-memory copy cur is
         // also what RestoreBytes uses after a failed write or check.
-        if (!SaveCod(sgbd, sgbd, savek, cur, backupP)) { Log("  ✕ бэкап НЕ ЗАПИСАЛСЯ на диск — запись отменена (без бэкапа не пишем)."); EndBusy(); return; }
+        if (!SaveCod(sgbd, sgbd, field, cur, backupP)) { Log("  ✕ бэкап НЕ ЗАПИСАЛСЯ на диск — запись отменена (без бэкапа не пишем)."); EndBusy(); return; }
         Log("  бэкап перед записью: " + Path.GetFileName(backupP));
 
         string wj = CodingWriteJob(sgbd);
@@ -466,27 +466,27 @@ partial class BackupApp
             }
         }
         Ui(delegate { bar.Maximum = cands.Count; bar.Value = 0; });
-        string sgbd = null, jobB = null;
+        string sgbd = null, dpfJob = null;
         Dictionary<string, string> fields = new Dictionary<string, string>();
         int di;
         for (di = 0; di < cands.Count; di++)
         {
             BusyTick(di, cands.Count, "Сажевый (DPF): " + cands[di]);
-            foreach (string _j in DpfJobs)
+            foreach (string job in DpfJobs)
             {
                 // A job is tried up to 4 times, and only a BUSY/REPEAT status causes a retry after
                 // 250 ms. A failed job, or one with no DPF fields, moves on to the next job.
-                for (int _r = 0; _r < 4; _r++)
+                for (int attempt = 0; attempt < 4; attempt++)
                 {
-                    bool _g = false;
-                    try { _g = JobOk(cands[di], _j, 1500); } catch { }
-                    if (!_g) break;
+                    bool ok = false;
+                    try { ok = JobOk(cands[di], job, 1500); } catch { }
+                    if (!ok) break;
                     if (DpfBusy()) { Thread.Sleep(250); continue; }
                     if (!ScanDpfResult(fields)) break;
                     // The first module that yields fields is kept, and all of its jobs are still
-                    // run. jobB ends up as the last job that added fields.
+                    // run. dpfJob ends up as the last job that added fields.
                     if (sgbd == null) sgbd = cands[di];
-                    jobB = _j;
+                    dpfJob = job;
                     break;
                 }
             }
@@ -501,7 +501,7 @@ partial class BackupApp
         }
         double volt = -1; try { volt = CurrentVolt(); } catch { }
         FLog("[DPF] напряжение " + volt.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " В, обороты " + (double.IsNaN(rpm) ? "не прочитаны" : rpm.ToString("0", System.Globalization.CultureInfo.InvariantCulture)));
-        RenderDpf(sgbd, jobB, fields, volt, rpm);
+        RenderDpf(sgbd, dpfJob, fields, volt, rpm);
         HistoryAdd("dpf", sgbd == null ? "не прочитан" : sgbd + " · полей " + fields.Count);
         EndBusy();
     }

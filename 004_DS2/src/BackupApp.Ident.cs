@@ -16,13 +16,13 @@ internal partial class BackupApp : Form {
     // СВЕРКА ПРОБЕГА между блоками — детектор скрутки: разные блоки должны давать тот же пробег;
     // расхождение = одометр открутили.
     private bool ScanMileageInResults(MileRow r, string srcJob) {
-        ushort SETS;
-        if (!API.apiResultSets(out SETS)) return false;
+        ushort sets;
+        if (!API.apiResultSets(out sets)) return false;
         ushort s, cnt, j;
         string nm = null;
-        // The loop runs from set 0 through SETS inclusive, so the first set is scanned along with
+        // The loop runs from set 0 through sets inclusive, so the first set is scanned along with
         // the numbered result sets.
-        for (s = 0; s <= SETS; s++) {
+        for (s = 0; s <= sets; s++) {
             if (!API.apiResultNumber(out cnt, s)) continue;
             for (j = 1; j <= cnt; j++) {
                 if (!API.apiResultName(out nm, j, s)) continue;
@@ -303,11 +303,11 @@ internal partial class BackupApp : Form {
     }
     
     private string IdentScanContains(string[] include, string[] exclude) {
-        ushort SETS;
-        if (!API.apiResultSets(out SETS)) return "";
+        ushort sets;
+        if (!API.apiResultSets(out sets)) return "";
         ushort s, cnt, j;
         string nm = null;
-        for (s = 0; s <= SETS; s++) {
+        for (s = 0; s <= sets; s++) {
             if (!API.apiResultNumber(out cnt, s)) continue;
             for (j = 1; j <= cnt; j++) {
                 if (!API.apiResultName(out nm, j, s)) continue;

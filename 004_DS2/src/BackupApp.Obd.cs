@@ -183,15 +183,15 @@ internal partial class BackupApp : Form
         // A negative value, including a failed read, is shown as a dash.
         double v=-1; try{ v=elm.Voltage(); }catch{}
         AppendStyled("  "+"Напряжение (адаптер):".PadRight(30)+ (v<0?"—":v.ToString("0.0")+" В") +"\r\n\r\n", th.FieldText, FontStyle.Regular);
-        var Found=new Dictionary<string,string[]>();
-        ElmCollectLive(Found,false);
+        var found=new Dictionary<string,string[]>();
+        ElmCollectLive(found,false);
         // Sorting on slot 2 restores the table order that the dictionary loses.
-        var keys=new List<KeyValuePair<string,string[]>>(Found); keys.Sort(delegate(KeyValuePair<string,string[]> a,KeyValuePair<string,string[]> b){return int.Parse(a.Value[2]).CompareTo(int.Parse(b.Value[2]));});
+        var keys=new List<KeyValuePair<string,string[]>>(found); keys.Sort(delegate(KeyValuePair<string,string[]> a,KeyValuePair<string,string[]> b){return int.Parse(a.Value[2]).CompareTo(int.Parse(b.Value[2]));});
         foreach (var k in keys) AppendStyled("  "+(k.Key+":").PadRight(30)+k.Value[0]+" "+k.Value[1]+"\r\n", th.FieldText, FontStyle.Regular);
         if (keys.Count==0) AppendStyled("Живых параметров не получено — для большинства датчиков нужен ЗАВЕДЁННЫЙ двигатель.\r\n", CErrGray(), FontStyle.Regular);
         else AppendStyled("\r\nПрочитано датчиков: "+keys.Count+". Для динамики (обороты, расход) заведите двигатель.\r\n", CErrGray(), FontStyle.Italic);
         // The readings are stored as a snapshot before the link to continuous mode is added.
-        LiveStore(Found,null,"snap",0);
+        LiveStore(found,null,"snap",0);
         Ui(delegate { AppendStyled("\r\n", th.FieldText, FontStyle.Regular); AppendLink("»  Обновлять непрерывно (живой режим)", "http://diagnost/livemon"); AppendStyled("   — значения будут обновляться, с мин/макс.\r\n", CErrGray(), FontStyle.Italic); });
         EndBusy();
     }
@@ -203,13 +203,13 @@ internal partial class BackupApp : Form
         if (!ok || d==null || d.Length<4) { AppendStyled("Данные готовности не прочитаны (нужен включённый зажигание/заведённый двигатель).\r\n", CErrRed(), FontStyle.Bold); EndBusy(); return; }
         // Byte B carries the common monitors, C the supported set and D the incomplete flags; the
         // length check above guarantees four bytes.
-        int b=d[0], b1=d[1], b2=d[2], b3=d[3];
-        bool mil=(b & 0x80)!=0; int nCodes=b & 0x7F;
+        int byteA=d[0], byteB=d[1], byteC=d[2], byteD=d[3];
+        bool mil=(byteA & 0x80)!=0; int nCodes=byteA & 0x7F;
         AppendStyled("  Лампа Check Engine (MIL): ", th.FieldText, FontStyle.Bold);
         AppendStyled((mil?"ГОРИТ":"не горит") + (mil && nCodes>0 ? "  · кодов "+nCodes : "") + "\r\n\r\n", mil?CErrRed():CErrGreen(), FontStyle.Bold);
         // Bit 3 of byte B chooses the compression-ignition monitor set; the name table below
         // follows this bit, not the fuel-type reply.
-        bool diesel = (b1 & 0x08)!=0; string ignKind=diesel?"дизель":"бензин";
+        bool diesel = (byteB & 0x08)!=0; string ignKind=diesel?"дизель":"бензин";
         try { // реальный топливный вид ЭБУ — PID 01 51 Fuel type
             // PID 01 51 only changes the label when the fuel type disagrees with the monitor set;
             // on any failure the label from bit 3 stays.
@@ -217,22 +217,22 @@ internal partial class BackupApp : Form
         } catch {}
         AppendStyled("─── МОНИТОРЫ ГОТОВНОСТИ (" + ignKind + ") ───\r\n", CErrGreen(), FontStyle.Bold);
         int doneCnt=0, allCnt=0;
-        string[] c3base = {"Пропуски воспламенения","Топливная система","Компоненты"};
+        string[] commonMonNames = {"Пропуски воспламенения","Топливная система","Компоненты"};
         for (int i=0;i<3;i++) {
             // Bits 0..2 of B mark misfire, fuel system and components as supported; bits 4..6 are
             // their incomplete flags, four places higher.
-            if (((b1>>i)&1)==0) continue;
-            bool inc = ((b1>>(i+4))&1)!=0;
+            if (((byteB>>i)&1)==0) continue;
+            bool inc = ((byteB>>(i+4))&1)!=0;
             allCnt++; if (!inc) doneCnt++;
-            AppendStyled("  " + (c3base[i]+":").PadRight(30), th.FieldText, FontStyle.Regular);
+            AppendStyled("  " + (commonMonNames[i]+":").PadRight(30), th.FieldText, FontStyle.Regular);
             AppendStyled((inc?"НЕ готов":"готов") + "\r\n", inc?Color.DarkOrange:CErrGreen(), FontStyle.Bold);
         }
         string[] monNames = diesel ? ReadyMonDiesel : ReadyMonSpark;
         for (int i=0;i<8;i++) {
-            if (((b2>>i)&1)==0) continue;
+            if (((byteC>>i)&1)==0) continue;
             // An entry named "—" is skipped, so it counts neither as ready nor as total.
             string nm = monNames[i]; if (nm=="—") continue;
-            bool inc = ((b3>>i)&1)!=0;
+            bool inc = ((byteD>>i)&1)!=0;
             allCnt++; if (!inc) doneCnt++;
             AppendStyled("  " + (nm+":").PadRight(30), th.FieldText, FontStyle.Regular);
             AppendStyled((inc?"НЕ готов":"готов") + "\r\n", inc?Color.DarkOrange:CErrGreen(), FontStyle.Bold);
@@ -273,15 +273,15 @@ internal partial class BackupApp : Form
         AppendStyled("  "+"Протокол шины:".PadRight(28) + protoName + "\r\n", th.FieldText, FontStyle.Regular);
         AppendStyled("  "+"Адаптер:".PadRight(28) + (elmVer??"ELM327") + " · " + (elmComPort??"") +"\r\n", th.FieldText, FontStyle.Regular);
         BusyTick(2,4,"ЭБУ двигателя (Mode 09)");
-        string eum=null, calid=null, cvn=null;
-        try { eum=elm.ReadInfoText(0x0A); } catch {}
+        string ecuName=null, calid=null, cvn=null;
+        try { ecuName=elm.ReadInfoText(0x0A); } catch {}
         try { calid=elm.ReadInfoText(0x04); } catch {}
         try { cvn=elm.ReadInfoHex(0x06); } catch {}
         AppendStyled("\r\n─── ЭБУ ДВИГАТЕЛЯ (по стандарту OBD-II) ───\r\n", CErrGreen(), FontStyle.Bold);
         // The section falls back to one note only when all three Mode 09 reads came back empty.
-        if (eum==null && calid==null && cvn==null) AppendStyled("  ЭБУ не отдаёт сведения о себе (Mode 09) — так бывает у машин до ~2008 и у части азиатских марок.\r\n", CErrGray(), FontStyle.Regular);
+        if (ecuName==null && calid==null && cvn==null) AppendStyled("  ЭБУ не отдаёт сведения о себе (Mode 09) — так бывает у машин до ~2008 и у части азиатских марок.\r\n", CErrGray(), FontStyle.Regular);
         else {
-            if (eum!=null) AppendStyled("  "+"Имя блока:".PadRight(28) + eum +"\r\n", th.FieldText, FontStyle.Regular);
+            if (ecuName!=null) AppendStyled("  "+"Имя блока:".PadRight(28) + ecuName +"\r\n", th.FieldText, FontStyle.Regular);
             if (calid!=null) AppendStyled("  "+"Калибровка ПО (CALID):".PadRight(28) + calid +"\r\n", th.FieldText, FontStyle.Regular);
             if (cvn!=null) AppendStyled("  "+"Контрольная сумма (CVN):".PadRight(28) + cvn + "   (меняется при перепрошивке / чип-тюнинге)\r\n", th.FieldText, FontStyle.Regular);
         }
@@ -293,9 +293,9 @@ internal partial class BackupApp : Form
             foreach (UdsHit h in mods) { string nm = (h.mod.name!=null ? h.mod.name : "Блок "+h.mod.req+"/"+h.mod.resp);
                 // For tp20 hits the request is shown from character 5 on with "0x" in front; this
                 // assumes the request string is at least that long.
-                string idv = (h.proto=="tp20") ? (("0x"+h.mod.req.Substring(5))) : h.mod.req;
-                string pv = (h.proto=="kwp") ? ("KWP") : (h.proto=="gmlan") ? ("GMLAN") : (h.proto=="tp20") ? ("TP2.0") : ("UDS");
-                AppendStyled("  "+(nm+":").PadRight(28) + "[" + idv + " · " + pv + "]" + (h.codes.Count>0 ? ("   ошибок "+h.codes.Count) : "   чисто") +"\r\n", th.FieldText, FontStyle.Regular); }
+                string idStr = (h.proto=="tp20") ? (("0x"+h.mod.req.Substring(5))) : h.mod.req;
+                string protoLabel = (h.proto=="kwp") ? ("KWP") : (h.proto=="gmlan") ? ("GMLAN") : (h.proto=="tp20") ? ("TP2.0") : ("UDS");
+                AppendStyled("  "+(nm+":").PadRight(28) + "[" + idStr + " · " + protoLabel + "]" + (h.codes.Count>0 ? ("   ошибок "+h.codes.Count) : "   чисто") +"\r\n", th.FieldText, FontStyle.Regular); }
             AppendStyled("  (по последней полной проверке)\r\n", CErrGray(), FontStyle.Italic);
         } else AppendStyled("  Список блоков даёт ПОЛНАЯ ПРОВЕРКА — скан по CAN (машины ~2008+).\r\n", CErrGray(), FontStyle.Regular);
         AppendStyled("\r\nПробег и комплектация по OBD-II не читаются — это марочные протоколы (у BMW их даёт кабель K+DCAN / ENET).\r\n", CErrGray(), FontStyle.Italic);

@@ -118,8 +118,8 @@ partial class BackupApp
         AppendStyled("  Кратковременная: " + (double.IsNaN(stft) ? "—" : stft.ToString("+0.0;-0.0") + " %") + "\r\n", th.FieldText, FontStyle.Regular);
         AppendStyled("  Долговременная:  " + (double.IsNaN(ltft) ? "—" : ltft.ToString("+0.0;-0.0") + " %") + "\r\n", th.FieldText, FontStyle.Regular);
         // Only long-term trim decides this: short-term trim swings all the time in closed loop.
-        bool ufOut = !double.IsNaN(ltft) && Math.Abs(ltft) > 10;
-        if (ufOut)
+        bool trimOut = !double.IsNaN(ltft) && Math.Abs(ltft) > 10;
+        if (trimOut)
             AppendStyled("  Коррекция ушла больше чем на 10 % — смесь неправильная сама по себе.\r\n", Color.DarkOrange, FontStyle.Bold);
         AppendStyled("\r\n", th.FieldText, FontStyle.Regular);
 
@@ -129,12 +129,12 @@ partial class BackupApp
         // from the sensors alone.
         try { codes = elm.ReadDtcs(false); }
         catch { }
-        bool misfire = false, o2err = false, lean = false;
+        bool misfire = false, catCode = false, o2Code = false;
         if (codes != null) foreach (string c in codes)
         {
             if (c.StartsWith("P030")) misfire = true;
-            if (c == "P0420" || c == "P0430") o2err = true;
-            if (c.StartsWith("P013") || c.StartsWith("P014") || c.StartsWith("P015") || c.StartsWith("P2A")) lean = true;
+            if (c == "P0420" || c == "P0430") catCode = true;
+            if (c.StartsWith("P013") || c.StartsWith("P014") || c.StartsWith("P015") || c.StartsWith("P2A")) o2Code = true;
         }
         if (codes != null && codes.Count > 0)
         {
@@ -151,11 +151,11 @@ partial class BackupApp
 
         // The raised-RPM zone is preferred, with idle as the fallback when that zone produced no
         // score.
-        double issue = !double.IsNaN(sWot) ? sWot : sIdle;
+        double score = !double.IsNaN(sWot) ? sWot : sIdle;
         AppendStyled("═══ ВЫВОД ═══\r\n", th.FieldText, FontStyle.Bold);
         // The verdict order matters: misfires, sensor codes and bad mixture each make the catalyst
         // score unreliable, so they are checked before the score thresholds.
-        if (double.IsNaN(issue))
+        if (double.IsNaN(score))
         {
             AppendStyled("Данных нужной зоны оборотов не набралось. Повторите тест, подержав 2000–2500 об/мин.\r\n",
                 Color.DarkOrange, FontStyle.Bold);
@@ -165,22 +165,22 @@ partial class BackupApp
             AppendStyled("Сначала лечить пропуски зажигания.\r\n", Color.DarkOrange, FontStyle.Bold);
             AppendStyled("Несгоревшее топливо дожигается в катализаторе и перегревает его — пока есть пропуски,\r\nсудить о катализаторе рано, а менять его бессмысленно: новый убьёт так же.\r\n", th.FieldText, FontStyle.Regular);
         }
-        else if (lean)
+        else if (o2Code)
         {
             AppendStyled("Сначала разобраться с лямбда-зондом.\r\n", Color.DarkOrange, FontStyle.Bold);
             AppendStyled("В памяти есть код по самому зонду — его показаниям верить нельзя, а именно по ним\r\nЭБУ судит о катализаторе.\r\n", th.FieldText, FontStyle.Regular);
         }
-        else if (ufOut)
+        else if (trimOut)
         {
             AppendStyled("Сначала смесь, потом катализатор.\r\n", Color.DarkOrange, FontStyle.Bold);
             AppendStyled("Долговременная коррекция уехала — есть подсос воздуха, слабая подача топлива или врущий\r\nрасходомер. Это и само по себе даёт P0420.\r\n", th.FieldText, FontStyle.Regular);
         }
-        else if (issue > 0.55)
+        else if (score > 0.55)
         {
             AppendStyled("Похоже, катализатор действительно не работает.\r\n", CErrRed(), FontStyle.Bold);
             AppendStyled("Задний зонд повторяет колебания переднего — выхлоп проходит насквозь необработанным.\r\n", th.FieldText, FontStyle.Regular);
         }
-        else if (issue > 0.25)
+        else if (score > 0.25)
         {
             AppendStyled("Катализатор ослаб, но ещё работает.\r\n", Color.DarkOrange, FontStyle.Bold);
             AppendStyled("Задний зонд заметно шевелится. Стоит повторить тест после прогретой поездки —\r\nи проверить выпуск на подсос перед задним зондом.\r\n", th.FieldText, FontStyle.Regular);
@@ -190,7 +190,7 @@ partial class BackupApp
             AppendStyled("Катализатор работает нормально.\r\n", CErrGreen(), FontStyle.Bold);
             AppendStyled("Задний зонд держится ровно — значит катализатор дожигает смесь как положено.\r\n", th.FieldText, FontStyle.Regular);
             // Код P0420/P0430 при ровном заднем зонде: причина не в самом катализаторе.
-            if (o2err)
+            if (catCode)
                 AppendStyled("\r\nПри этом в памяти висит код катализатора. Причину искать не в самом катализаторе:\r\nчаще всего это подсос в выпуске перед задним зондом, состарившийся задний зонд\r\nили ошибка, оставшаяся с прошлой неисправности и не стёртая.\r\n",
                     Color.DarkOrange, FontStyle.Regular);
         }
@@ -215,7 +215,7 @@ partial class BackupApp
         catch { }
 
         // The history entry is recorded even when no zone produced a score.
-        HistoryAdd("obd-cat", double.IsNaN(issue) ? "нет данных" : issue.ToString("0.00"));
+        HistoryAdd("obd-cat", double.IsNaN(score) ? "нет данных" : score.ToString("0.00"));
         EndBusy();
     }
 

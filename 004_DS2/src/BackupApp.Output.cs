@@ -214,12 +214,12 @@ internal partial class BackupApp : Form
     void TrayStopOp() // один пункт для всех операций
     {
         if (!busy) { TrayBalloon("Сейчас нечего останавливать — операция не идёт."); return; }
-        int op = lastOp;
+        int curOp = lastOp;
         // These flags are only requests; each running loop checks its own flag, so the stop takes
         // effect after the current block finishes.
         scanStop = true; liveMonRun = false; tripRun = false; // спросит каждая операция в своём цикле
         Ui(delegate { if (btnStop != null) btnStop.Enabled = false; if (lblActivity != null) lblActivity.Text = "останавливаю — дожидаюсь текущего блока…"; });
-        FLog("[СТОП] из меню значка (операция " + op + ")");
+        FLog("[СТОП] из меню значка (операция " + curOp + ")");
     }
     protected override void WndProc(ref Message m)
     {

@@ -596,9 +596,9 @@ internal partial class BackupApp : Form
         {
             if (!tripRun || stop || scanStop) break;
             BusyTick(ci++, cands.Count, "Графики · поиск: " + c[0] + " · " + c[1]);
-            Dictionary<string, string[]> f1 = new Dictionary<string, string[]>();
-            try { if (!CollectLiveJob(c[0], c[1], f1)) continue; } catch { continue; }
-            foreach (KeyValuePair<string, string[]> kv in f1)
+            Dictionary<string, string[]> found = new Dictionary<string, string[]>();
+            try { if (!CollectLiveJob(c[0], c[1], found)) continue; } catch { continue; }
+            foreach (KeyValuePair<string, string[]> kv in found)
                 if (kv.Value[3] != null && !keyJob.ContainsKey(kv.Key)) { keyJob[kv.Key] = c; first[kv.Key] = kv.Value; }
         }
         List<string> cols = new List<string>(keyJob.Keys);

@@ -217,14 +217,14 @@ internal partial class BackupApp : Form {
   TLog("Поиск в " + mod + (testKey.Length > 0 ? " по слову '" + testKey + "'" : " (тест-функции)") + " ...");
   if (!JobOk(mod, "_JOBS")) { TLog("  не удалось: " + API.apiErrorText() + "  (нужен подключённый кабель)"); EndBusy(); return; }
   ushort rc; API.apiResultSets(out rc);
-  string[] paternen = { "STEUERN", "STELL", "AKTIV", "ANSTEU", "STG_", "_TEST", "TEST_", "SCHALT", "STEUER", "RESET", "ABGLEICH", "ANLERN", "KALIBR" };
+  string[] patterns = { "STEUERN", "STELL", "AKTIV", "ANSTEU", "STG_", "_TEST", "TEST_", "SCHALT", "STEUER", "RESET", "ABGLEICH", "ANLERN", "KALIBR" };
   List<string> hits = new List<string>();
   for (ushort i = 1; i <= rc; i++) {
     string nm;
     if (!API.apiResultText(out nm, "JOBNAME", i, "")) continue;
     string up = nm.ToUpper();
     bool m = (testKey.Length > 0) ? up.Contains(testKey) : false;
-    if (!m && testKey.Length == 0) { foreach (string p in paternen) { if (up.Contains(p)) { m = true; break; } } }
+    if (!m && testKey.Length == 0) { foreach (string p in patterns) { if (up.Contains(p)) { m = true; break; } } }
     if (m) hits.Add(nm.Trim());
   }
   hits.Sort();

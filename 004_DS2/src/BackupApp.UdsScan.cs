@@ -16,8 +16,8 @@ internal partial class BackupApp {
         if (yn != DialogResult.Yes) { AppendStyled("\r\nОтменено.\r\n", CErrGray(), FontStyle.Regular); EndBusy(); return; }
         AppendStyled("\r\n", th.FieldText, FontStyle.Regular);
         string why;
-        string pp = KlPort(out why);
-        if (pp == null) { AppendStyled(why + "\r\n", CErrRed(), FontStyle.Bold); EndBusy(); return; }
+        string port = KlPort(out why);
+        if (port == null) { AppendStyled(why + "\r\n", CErrRed(), FontStyle.Bold); EndBusy(); return; }
         if (File.Exists(WRAP)) KlEdiabasStop();
         int done = 0;
         KLine kl = null;
@@ -31,7 +31,7 @@ internal partial class BackupApp {
                 if (hit.kind == KlProto.Kw1281) {
                     if (kl != null) { kl.Close(); kl = null; }
                     if (kw != null && kwBaud != hit.baud) { kw.Close(); kw = null; }
-                    if (kw == null) { kw = Kw1281.Open(pp, KlLog(), hit.baud, KlDtr(), KlRts()); kwBaud = hit.baud; }
+                    if (kw == null) { kw = Kw1281.Open(port, KlLog(), hit.baud, KlDtr(), KlRts()); kwBaud = hit.baud; }
                     if (kw == null) noPort = true;
                     else {
                         try { up = kw.Init(hit.addr); if (up) dtcOk = kw.ClearDtc(); }
@@ -39,13 +39,13 @@ internal partial class BackupApp {
                     }
                 } else {
                     if (kw != null) { kw.Close(); kw = null; }
-                    if (kl == null) kl = KLine.Open(pp, KlLog(), KlDtr(), KlRts());
+                    if (kl == null) kl = KLine.Open(port, KlLog(), KlDtr(), KlRts());
                     if (kl == null) noPort = true;
                     else {
                         try { up = hit.fast ? kl.FastInit(hit.addr) : kl.SlowInit(hit.addr); } catch { }
                         if (up) {
-                            if (hit.kind != KlProto.Iso) { int _l; dtcOk = kl.Ask(new byte[] { 0x14, 0xFF, 0x00 }, 3000, out _l) != null; }
-                            if (!dtcOk) { int _l; dtcOk = kl.Ask(new byte[] { 0x04 }, 3000, out _l) != null; }
+                            if (hit.kind != KlProto.Iso) { int nrc; dtcOk = kl.Ask(new byte[] { 0x14, 0xFF, 0x00 }, 3000, out nrc) != null; }
+                            if (!dtcOk) { int nrc; dtcOk = kl.Ask(new byte[] { 0x04 }, 3000, out nrc) != null; }
                             kl.StopComm();
                         }
                     }
@@ -116,8 +116,8 @@ internal partial class BackupApp {
 
     private static bool UdsSilent(string raw) {
         if (raw == null) return true;
-        var U = raw.ToUpper();
-        return U.Contains("NO DATA") || U.Contains("NODATA") || U.Contains("CAN ERROR") || U.Contains("BUS INIT") || UdsMsgs(raw).Count == 0;
+        var up = raw.ToUpper();
+        return up.Contains("NO DATA") || up.Contains("NODATA") || up.Contains("CAN ERROR") || up.Contains("BUS INIT") || UdsMsgs(raw).Count == 0;
     }
 
     // DTC → код: 01 13 → P0113; третий байт (FTB) выводится отдельно
@@ -240,7 +240,7 @@ internal partial class BackupApp {
         if (elm == null || !elm.Ready) { AppendStyled("Адаптер не подключён.\r\n", CErrRed(), FontStyle.Bold); EndBusy(); return; }
         int proto = 0;
         for (int tryP = 0; tryP < 2 && proto < 6; tryP++) {
-            if (tryP > 0) { try { byte[] _b; elm.ReadMode01(0x00, out _b); } catch { } }
+            if (tryP > 0) { try { byte[] reply; elm.ReadMode01(0x00, out reply); } catch { } }
             string dp = elm.RawCmd("ATDPN", 600);
             if (dp != null) { var mm = Regex.Match(dp.ToUpper(), @"([0-9A-C])\s*$"); if (mm.Success) proto = Convert.ToInt32(mm.Groups[1].Value, 16); }
             FLog("[UDS] ATDPN → " + (dp == null ? "(нет ответа)" : dp.Trim()) + " · proto " + proto);

@@ -242,8 +242,8 @@ internal partial class BackupApp : Form
                     // The result is tried both as text and as binary, and a failure in either is
                     // swallowed so the other still runs. A packed text counts as a hit even though
                     // it adds no codes.
-                    try { string fa; if (Ediabas.API.apiResultText(out fa, nm, s, "") && !string.IsNullOrEmpty(fa)) { int da = sas.Count; ParseFaTextInto(fa, sas); if (sas.Count > da || faPacked) any = true; } } catch { }
-                    try { byte[] fb; ushort fl; if (Ediabas.API.apiResultBinary(out fb, out fl, nm, s) && fl > 0) { int db = sas.Count; ParseFaBinaryInto(fb, fl, sas); if (sas.Count > db) any = true; } } catch { }
+                    try { string fa; if (Ediabas.API.apiResultText(out fa, nm, s, "") && !string.IsNullOrEmpty(fa)) { int countBefore = sas.Count; ParseFaTextInto(fa, sas); if (sas.Count > countBefore || faPacked) any = true; } } catch { }
+                    try { byte[] fb; ushort fl; if (Ediabas.API.apiResultBinary(out fb, out fl, nm, s) && fl > 0) { int countBefore = sas.Count; ParseFaBinaryInto(fb, fl, sas); if (sas.Count > countBefore) any = true; } } catch { }
                 }
             }
         }
@@ -353,7 +353,7 @@ internal partial class BackupApp : Form
             AppendStyled("источник: " + sgbd + " / " + job + "\r\n\r\n", CErrGray(), FontStyle.Regular);
             // шапка авто — только непустая, без дублей разных имён-синонимов поля (TYP_SCHL / TYPSCHL)
             List<string> shown = new List<string>();
-            StringBuilder meta2 = new StringBuilder();
+            StringBuilder metaText = new StringBuilder();
             foreach (KeyValuePair<string, string> kv in meta)
             {
                 string h = FaFieldRu(kv.Key);
@@ -361,12 +361,12 @@ internal partial class BackupApp : Form
                 // given label is shown.
                 if (shown.Contains(h)) continue;
                 shown.Add(h);
-                meta2.Append("   " + h.PadRight(20) + " : " + kv.Value + "\r\n");
+                metaText.Append("   " + h.PadRight(20) + " : " + kv.Value + "\r\n");
             }
-            if (meta2.Length > 0)
+            if (metaText.Length > 0)
             {
                 AppendStyled("─── АВТОМОБИЛЬ ───\r\n", CErrGreen(), FontStyle.Bold);
-                AppendStyled(meta2.ToString(), th.FieldText, FontStyle.Regular);
+                AppendStyled(metaText.ToString(), th.FieldText, FontStyle.Regular);
                 AppendStyled("\r\n", th.FieldText, FontStyle.Regular);
             }
             else if (sas.Count > 0)

@@ -183,9 +183,9 @@ partial class BackupApp : Form {
         ApplyProfile(p);
     }
     void OnBrandChanged(object s, EventArgs e) {
-        string ignition;
-        ElmBrandPick(cmbBrand.SelectedItem as string, out ignition);
-        elmBrandManual = ignition;
+        string brand;
+        ElmBrandPick(cmbBrand.SelectedItem as string, out brand);
+        elmBrandManual = brand;
         UpdateVehicleLine();
     }
     void OnDetectClick(object s, EventArgs e) { DetectNow(); }

@@ -25,16 +25,16 @@ partial class BackupApp : Form
         // An empty or unmapped current profile skips this step, and only other bodies' anchors can
         // decide.
         if (!string.IsNullOrEmpty(cur) && map.ContainsKey(cur))
-            foreach (string defSgbd in map[cur])
+            foreach (string anchorSgbd in map[cur])
             {
                 // Several bodies can share an anchor block, so each block is probed once at most
                 // across both steps.
-                if (!tried.Add(defSgbd)) continue;
+                if (!tried.Add(anchorSgbd)) continue;
                 // Any reply (result of 1 or more) from an own anchor confirms the selected body.
                 // The longer 1500 ms timeout is used here because this is the expected case.
-                try { if (AnchorProbe(defSgbd, 1500, out why) >= 1)
+                try { if (AnchorProbe(anchorSgbd, 1500, out why) >= 1)
                     { chassisAnchorWhy = why;
-                      FLog("[КУЗОВ] якорь выбранного " + cur + " (" + defSgbd + ") подтверждён: " + why + " — совпадает");
+                      FLog("[КУЗОВ] якорь выбранного " + cur + " (" + anchorSgbd + ") подтверждён: " + why + " — совпадает");
                       // A throwing probe counts as no answer, and the next anchor is tried.
                       return cur; } } catch { }
             }
@@ -48,14 +48,14 @@ partial class BackupApp : Form
             // Only bodies on the same transport are probed, because the others could not answer on
             // the current link anyway.
             if (TransportForChassis(kv.Key) != transport) continue;
-            foreach (string defSgbd in kv.Value)
+            foreach (string anchorSgbd in kv.Value)
             {
-                if (!tried.Add(defSgbd)) continue;
+                if (!tried.Add(anchorSgbd)) continue;
                 // A foreign body is only declared from a reply the KMM reference can check.
                 // Without that data the block is not probed at all.
-                if (!KmmHasSgbd(defSgbd))
+                if (!KmmHasSgbd(anchorSgbd))
                 {
-                    FLog("[КУЗОВ] якорь " + defSgbd + " (" + kv.Key + ") пропущен: нет данных KMM для подтверждения");
+                    FLog("[КУЗОВ] якорь " + anchorSgbd + " (" + kv.Key + ") пропущен: нет данных KMM для подтверждения");
                     continue;
                 }
                 try
@@ -63,26 +63,26 @@ partial class BackupApp : Form
                     // The shorter 600 ms timeout keeps the scan of many foreign anchors short. A
                     // result of 0 means no reply, 1 means a reply whose part is not in the
                     // reference, and 2 means the reply was identified.
-                    int r = AnchorProbe(defSgbd, 600, out why);
+                    int r = AnchorProbe(anchorSgbd, 600, out why);
                     if (r == 0) continue;
                     bool isOwn = false;
                     string[] ownAnchors;
                     if (!string.IsNullOrEmpty(cur) && map.TryGetValue(cur, out ownAnchors))
-                        foreach (string c in ownAnchors) if (string.Equals(c, defSgbd, StringComparison.OrdinalIgnoreCase)) { isOwn = true; break; }
+                        foreach (string c in ownAnchors) if (string.Equals(c, anchorSgbd, StringComparison.OrdinalIgnoreCase)) { isOwn = true; break; }
                     // An anchor shared with the selected body confirms that body even on a weak
                     // result of 1.
                     if (isOwn)
                     {
                         // якорь принадлежит и выбранному кузову — это НАШ кузов
                         chassisAnchorWhy = why;
-                        FLog("[КУЗОВ] общий якорь " + defSgbd + " подтверждён и выбранному " + cur + " (" + why + ") — совпадает");
+                        FLog("[КУЗОВ] общий якорь " + anchorSgbd + " подтверждён и выбранному " + cur + " (" + why + ") — совпадает");
                         return cur;
                     }
                     // An unidentified reply is not enough to claim another body, so the search
                     // moves on.
-                    if (r < 2) { FLog("[КУЗОВ] " + defSgbd + " (" + kv.Key + ") ответил, но деталь справочнику не известна — чужой кузов НЕ объявляю"); continue; }
+                    if (r < 2) { FLog("[КУЗОВ] " + anchorSgbd + " (" + kv.Key + ") ответил, но деталь справочнику не известна — чужой кузов НЕ объявляю"); continue; }
                     chassisAnchorWhy = why;
-                    FLog("[КУЗОВ] подтверждён якорь " + kv.Key + " (" + defSgbd + ": " + why + "), а выбран " + cur);
+                    FLog("[КУЗОВ] подтверждён якорь " + kv.Key + " (" + anchorSgbd + ": " + why + "), а выбран " + cur);
                     return kv.Key;
                 }
                 catch { }
@@ -500,17 +500,17 @@ partial class BackupApp : Form
                     });
                 }
                 // 1) железо: кабель (ENET — просто есть ли локальный интерфейс) + напряжение/зажигание
-                string cablePort2 = null;
+                string detectedPort = null;
                 bool fPresent = false;
                 if (transport == TransportMode.KDCAN)
                 {
-                    try { fPresent = KdcanPortPresent(out cablePort2); } catch { }
-                    if (!busy && cablePort2 != null && !string.Equals(cablePort2, cablePort, StringComparison.OrdinalIgnoreCase))
+                    try { fPresent = KdcanPortPresent(out detectedPort); } catch { }
+                    if (!busy && detectedPort != null && !string.Equals(detectedPort, cablePort, StringComparison.OrdinalIgnoreCase))
                     {
-                        FLog("Кабель на другом порту: " + cablePort2 + " (был " + (cablePort ?? "—") + ") — переподключаюсь");
+                        FLog("Кабель на другом порту: " + detectedPort + " (был " + (cablePort ?? "—") + ") — переподключаюсь");
                         // The car state is cleared before the restart, because the session on the
                         // old port is no longer valid.
-                        if (WriteObdPortApp(cablePort2)) { cablePort = cablePort2; ResetCarState(); EdiabasRestart("порт кабеля сменился на " + cablePort2); }
+                        if (WriteObdPortApp(detectedPort)) { cablePort = detectedPort; ResetCarState(); EdiabasRestart("порт кабеля сменился на " + detectedPort); }
                     }
                 }
                 bool present = (transport == TransportMode.KDCAN) ? fPresent : EnetPresent();
@@ -518,7 +518,7 @@ partial class BackupApp : Form
                 if (present && !ediabasInit && !tmEdiabasSaid) { tmEdiabasSaid = true; tmAdapter = transport == TransportMode.ENET ? "ENET" : "K+DCAN FTDI"; TmEv("ediabas_init_fail", SafeErr()); }
                 bool comm = false; bool acted = false;
                 double volt = -1, ignv = -1;
-                bool active = transport == TransportMode.ENET ? EnetIsActive() : KdcanIsActive(cablePort2);
+                bool active = transport == TransportMode.ENET ? EnetIsActive() : KdcanIsActive(detectedPort);
                 // An exact EDIABAS probe runs only when the adapter is idle and free. If another
                 // adapter is talking, it runs only on every fifth adapter tick.
                 bool precise = ediabasInit && present && !busy && !KlMode && (active || !AnyAdapterComm() || (adapterTick % 5) == 0);
@@ -665,7 +665,7 @@ partial class BackupApp : Form
                 // 2) состояние адаптера
                 bmwProbeComm = !acted ? 0 : comm ? 1 : 2;
                 bmwProbeVolt = volt; bmwProbeIgn = ignv;
-                bmwProbeId = !acted ? null : transport == TransportMode.ENET ? (enetAdapterIp == null ? null : "net:" + enetAdapterIp) : (cablePort2 == null ? null : "ftdi:" + cablePort2);
+                bmwProbeId = !acted ? null : transport == TransportMode.ENET ? (enetAdapterIp == null ? null : "net:" + enetAdapterIp) : (detectedPort == null ? null : "ftdi:" + detectedPort);
                 AdapterTick();
                 RenderStatus(lastEdiabas, lastCable, lastComm, lastVolt, lastIgn, PowerNow());
                 ApplyKlUi(); ApplyHeaderMode(!BmwMode());
