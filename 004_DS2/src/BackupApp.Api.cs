@@ -137,14 +137,14 @@ partial class BackupApp : Form
                     // Only probe=0 pauses; any other value, empty included, resumes. Logging and
                     // the tray refresh happen only on a real change, but "applied" always reports
                     // the value.
-                    bool pp = q["probe"] == "0";
-                    if (probePaused != pp)
+                    bool pause = q["probe"] == "0";
+                    if (probePaused != pause)
                     {
-                        probePaused = pp;
-                        FLog("[ВЕБ] опрос шины " + (pp ? "поставлен на паузу" : "возобновлён") + " из браузера");
+                        probePaused = pause;
+                        FLog("[ВЕБ] опрос шины " + (pause ? "поставлен на паузу" : "возобновлён") + " из браузера");
                         Ui(delegate { TrayUpdateProbeItem(); });
                     }
-                    applied.Add("probe=" + (pp ? "0" : "1"));
+                    applied.Add("probe=" + (pause ? "0" : "1"));
                 }
                 if (q.ContainsKey("profile"))
                 {
@@ -372,7 +372,7 @@ partial class BackupApp : Form
                         {
                             string nm = null;
                             if (!Ediabas.API.apiResultName(out nm, ri, q)) continue;
-                            string fv = FormatWakeValue(nm, q);
+                            string fv = ResultValueText(nm, q);
                             if (fv == null) continue;
                             if (!ffirst) sets.Append(',');
                             ffirst = false;

@@ -44,7 +44,7 @@ partial class BackupApp
             if (brandWrap != null) brandWrap.Visible = multi;
             // Manual brand choice is disabled once the VIN already identifies the brand.
             if (cmbBrand != null) cmbBrand.Enabled = multi && CarDb.BrandFromVin(vin) == null;
-            LayoutHeaderButtons();
+            LayoutHeader();
             UpdateVehicleLine();
         });
     }

@@ -40,7 +40,7 @@ Theme th;
             if (!Ediabas.API.apiResultNumber(out fields, g)) continue;
             for (ushort k = 1; k <= fields; k++) {
                 string nm = null; if (!Ediabas.API.apiResultName(out nm, k, g)) continue;
-                string v = FormatWakeValue(nm, g); if (string.IsNullOrEmpty(v)) continue;
+                string v = ResultValueText(nm, g); if (string.IsNullOrEmpty(v)) continue;
                 d[nm.ToUpper()] = v;
             }
         }
@@ -85,7 +85,7 @@ Theme th;
             var d = new Dictionary<string, string>();
             for (ushort k = 1; k <= fields; k++) {
                 string nm = null; if (!Ediabas.API.apiResultName(out nm, k, g)) continue;
-                string v = FormatWakeValue(nm, g); if (string.IsNullOrEmpty(v)) continue;
+                string v = ResultValueText(nm, g); if (string.IsNullOrEmpty(v)) continue;
                 // _BOS_ names are folded into _CBS_ so one set of keys covers both naming schemes.
                 d[nm.ToUpper().Replace("_BOS_", "_CBS_")] = v;
             }
@@ -151,7 +151,7 @@ Theme th;
             var d = new Dictionary<string, string>();
             for (ushort k = 1; k <= fields; k++) {
                 string nm = null; if (!Ediabas.API.apiResultName(out nm, k, g)) continue;
-                string v = FormatWakeValue(nm, g); if (string.IsNullOrEmpty(v)) continue;
+                string v = ResultValueText(nm, g); if (string.IsNullOrEmpty(v)) continue;
                 d[nm.ToUpper()] = v;
             }
             string act   = Pick(d, "STAT_SERVICE_TEXT", "STAT_SERVICE_ART");
@@ -175,7 +175,7 @@ Theme th;
         string unit = SiaUnit(string.IsNullOrEmpty(limitUnit) ? usedUnit : limitUnit);
         // The remainder is only computed when both numbers parse. Otherwise the line falls back to
         // the limit alone, then to the used amount alone, and then to no line at all.
-        double lim = DpfParse(limit), sp = DpfParse(used);
+        double lim = ParseNum(limit), sp = ParseNum(used);
         if (!double.IsNaN(lim) && !double.IsNaN(sp))
             return title + ": осталось " + FmtNum((lim - sp).ToString(CultureInfo.InvariantCulture), 0) + unit + "   (израсходовано " + FmtNum(used, 0) + unit + " из " + FmtNum(limit, 0) + unit + ")";
         if (!string.IsNullOrEmpty(limit)) return title + ": интервал " + FmtNum(limit, 0) + unit;

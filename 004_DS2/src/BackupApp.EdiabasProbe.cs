@@ -65,7 +65,7 @@ partial class BackupApp : Form
     }
 
     // прописывает порт в OBD.INI, остальные строки файла сохраняются
-    bool WriteObdPortApp(string com) {
+    bool WriteObdPort(string com) {
         string path = @"C:\EDIABAS\BIN\OBD.INI";
         try {
             Encoding enc = Encoding.Default;

@@ -121,7 +121,7 @@ internal partial class BackupApp : Form
     string ResTxt(string name, ushort s)
     {
         string v = null;
-        try { v = FormatWakeValue(name, s); } catch { }
+        try { v = ResultValueText(name, s); } catch { }
         return (v ?? "").Trim();
     }
 

@@ -542,7 +542,7 @@ partial class BackupApp
                 if (u == "JOB_STATUS" || u == "VARIANTE") continue;
                 if (!(u.Contains("RUSS") || u.Contains("ASCHE") || u.Contains("DPF") || u.Contains("PARTIKEL") || u.Contains("REGENERATION")
                     || u.Contains("REGEN_") || u.Contains("ABBRAND") || u.Contains("PRTKL") || u.Contains("CSF") || u.Contains("BELADUNG") || u.Contains("RUSSMASSE"))) continue;
-                string valTxt = FormatWakeValue(nm, s);
+                string valTxt = ResultValueText(nm, s);
                 // The first non-empty value for a name wins, so later jobs do not overwrite
                 // earlier fields.
                 if (string.IsNullOrEmpty(valTxt) || fields.ContainsKey(nm)) continue;
@@ -569,7 +569,7 @@ partial class BackupApp
                     // Names with DREHZAHL that are units (EINH) or setpoints (SOLL) are skipped.
                     // The first parseable value is returned.
                     if (!u.Contains("DREHZAHL") || u.Contains("EINH") || u.Contains("SOLL")) continue;
-                    double v = DpfParse(FormatWakeValue(nm, s));
+                    double v = ParseNum(ResultValueText(nm, s));
                     if (!double.IsNaN(v)) return v;
                 }
             }
@@ -577,7 +577,7 @@ partial class BackupApp
         catch { }
         return double.NaN;
     }
-    static double DpfParse(string raw)
+    static double ParseNum(string raw)
     {
         double v;
         // A comma is turned into a dot, then parsed with the invariant culture. Text that does not
@@ -588,7 +588,7 @@ partial class BackupApp
     }
     static string FmtNum(string raw, int dec)
     {
-        double v = DpfParse(raw);
+        double v = ParseNum(raw);
         // Unparseable input is returned unchanged, and null becomes "".
         if (double.IsNaN(v)) return raw ?? "";
         // The number is rounded and grouped with spaces. Example: "12345,6" with dec 0 gives "12

@@ -227,7 +227,7 @@ internal partial class BackupApp : Form {
             // The raw value is preferred for statistics, and the formatted one is used only when
             // there is no raw value. Values that do not parse as numbers get no trend and no
             // min/max.
-            double dv = (o[4] != null ? DpfParse(o[4]) : DpfParse(o[2]));
+            double dv = (o[4] != null ? ParseNum(o[4]) : ParseNum(o[2]));
             if (double.IsNaN(dv)) continue;
             double[] mmv;
             // mm is keyed by parameter name and lives across cycles. Element 0 is min, element 1

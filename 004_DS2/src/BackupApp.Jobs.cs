@@ -95,7 +95,7 @@ partial class BackupApp
 
     /// <summary>
     /// Every result of every set of the last job, one "NAME = value" line each, under a header per
-    /// set ("[набор 0]" holds the system results). Values come from FormatWakeValue; results
+    /// set ("[набор 0]" holds the system results). Values come from ResultValueText; results
     /// without a value are left out.
     /// </summary>
     void DumpResults(StringBuilder sb)
@@ -111,7 +111,7 @@ partial class BackupApp
             {
                 string nm;
                 if (!Ediabas.API.apiResultName(out nm, i, s)) continue;
-                string v = FormatWakeValue(nm, s);
+                string v = ResultValueText(nm, s);
                 if (v != null) sb.Append("  ").Append(nm).Append(" = ").Append(v).Append("\r\n");
             }
         }

@@ -37,7 +37,7 @@ partial class BackupApp
             {
                 // Raw word scaled so that 65535 maps to 79.99 V. Example: 0x3000 (12288) gives
                 // 12288 * 79.99 / 65535 ≈ 15.00 V.
-                double v = W(body, i * 2) * 79.99 / 65535.0;
+                double v = HexWord(body, i * 2) * 79.99 / 65535.0;
                 // Only values between 5 and 25 V count as a plausible block; zeros, padding and
                 // unrelated words are dropped, so volts may hold fewer entries than blocks.
                 if (v > 5.0 && v < 25.0) volts.Add(v);
@@ -64,7 +64,7 @@ partial class BackupApp
             {
                 // Offset encoding: raw / 100 minus 327.68. Example: raw 34268 gives 342.68 −
                 // 327.68 = 15.00 V.
-                double v = W(body, i) / 100.0 - 327.68;
+                double v = HexWord(body, i) / 100.0 - 327.68;
                 if (v > 5.0 && v < 25.0) volts.Add(v);
             }
             if (volts.Count >= 4)

@@ -319,6 +319,6 @@ internal partial class BackupApp : Form
     /// Reads a 16-bit big-endian word at byte p of a hex string, i.e. characters 2p..2p+3; "0A3C"
     /// at p=0 → 2620.
     /// </summary>
-    private static int W(string body, int p) { return Convert.ToInt32(body.Substring(p*2,4), 16); }
+    private static int HexWord(string body, int p) { return Convert.ToInt32(body.Substring(p*2,4), 16); }
     private string HvBody(string pid, string echoMarker, int timeout) { string resp=elm.RawCmd(pid, timeout); return UdsFind(resp, echoMarker); }
 }

@@ -47,7 +47,7 @@ internal partial class BackupApp : Form
 		{
 			cmbOptMod.SelectedIndex = 0;
 		}
-		btnOptRead = Mk(RUA.codingRead, CAccent, 34);
+		btnOptRead = Mk(UiText.codingRead, CAccent, 34);
 		btnOptRead.Width = 170;
 		btnOptRead.Location = new Point(360, 6);
 		btnOptRead.Click += delegate
@@ -116,7 +116,7 @@ internal partial class BackupApp : Form
 		buttonRow.Dock = DockStyle.Top;
 		buttonRow.Height = 48;
 		buttonRow.WrapContents = false;
-		btnOptWrite = Mk(RUA.writeNow, CRed, 38);
+		btnOptWrite = Mk(UiText.writeNow, CRed, 38);
 		btnOptWrite.Width = 240;
 		btnOptWrite.Click += delegate
 		{

@@ -427,7 +427,7 @@ internal partial class BackupApp : Form
                 if (!Ediabas.API.apiResultName(out nm, i, s)) continue;
                 // The job status and names starting with "_" are bookkeeping, not monitor values.
                 if (nm.ToUpper() == "JOB_STATUS" || nm.StartsWith("_")) continue;
-                string val = FormatWakeValue(nm, s);
+                string val = ResultValueText(nm, s);
                 if (string.IsNullOrEmpty(val)) continue;
                 string nmu = nm.ToUpper();
                 // Only the first MIL-like value is kept. A name with both "MIL" and "READY" is

@@ -13,8 +13,8 @@ using Ediabas;
 internal partial class BackupApp : Form
 {
     // Текст значения результата последнего job'а: текст, иначе число (DWord/Long) в инвариантной записи, иначе null.
-    // Без единиц и украшений — вызывающие разбирают его через IntOf/RealOf/DpfParse.
-    string FormatWakeValue(string name, ushort set)
+    // Без единиц и украшений — вызывающие разбирают его через IntOf/RealOf/ParseNum.
+    string ResultValueText(string name, ushort set)
     {
         string s;
         try { if (API.apiResultText(out s, name, set, "")) return (s ?? "").Trim(); } catch { }
@@ -124,7 +124,7 @@ internal partial class BackupApp : Form
                 string[] row = null;
                 foreach (string[] r in LiveMap) if (u.Contains(r[0])) { row = r; break; }
                 if (row == null || (u.EndsWith("_TEXT") && !row[0].Contains("TEXT"))) continue;
-                string v = FormatWakeValue(nm, s);
+                string v = ResultValueText(nm, s);
                 if (string.IsNullOrEmpty(v)) continue;
                 string label = row[1];
                 string suf = LiveSuffix(u, row[0]);
@@ -132,7 +132,7 @@ internal partial class BackupApp : Form
                 if (!mine.Add(label)) continue;
                 string unit = row[2];
                 if (unit.Length == 0 && u.EndsWith("_WERT")) unit = ResTxt(nm.Substring(0, nm.Length - 5) + "_EINH", s);
-                double d = DpfParse(v);
+                double d = ParseNum(v);
                 string shown = v, raw = null;
                 if (!double.IsNaN(d))
                 {
@@ -325,7 +325,7 @@ internal partial class BackupApp : Form
     {
         string t = (v ?? "").Trim();
         if (t.Length == 0 || t == "-" || t == "--") return true;
-        double d = DpfParse(t);
+        double d = ParseNum(t);
         if (!double.IsNaN(d)) return d == 0;
         if (t.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
         {
@@ -352,7 +352,7 @@ internal partial class BackupApp : Form
             if (!API.apiResultName(out nm, k, set)) continue;
             string u = nm.ToUpperInvariant();
             if (u == "JOB_STATUS" || u.EndsWith("_EINH")) continue;
-            string v = FormatWakeValue(nm, set);
+            string v = ResultValueText(nm, set);
             if (string.IsNullOrEmpty(v)) continue;
             any = true;
             bool empty = WakeEmpty(v);
@@ -360,7 +360,7 @@ internal partial class BackupApp : Form
             if (u.Contains("GRUND") || u.Contains("REASON") || u.Contains("URSACHE") || u.Contains("QUELLE"))
             { if (!empty && (reason == null || u.EndsWith("_TEXT"))) reason = v; }
             if ((u.Contains("ZEIT") || u.Contains("TIME") || u.Contains("TIMER")) && !empty)
-            { double d = DpfParse(v); if (!double.IsNaN(d) && (long)d > t) t = (long)d; }
+            { double d = ParseNum(v); if (!double.IsNaN(d) && (long)d > t) t = (long)d; }
             switch (kind)
             {
                 case WakeKind.ActiveSignals:
@@ -371,7 +371,7 @@ internal partial class BackupApp : Form
                     }
                     break;
                 case WakeKind.Counters:
-                    if (!empty || DpfParse(v) == 0) rep.counters[WakeFriendly(nm)] = v;
+                    if (!empty || ParseNum(v) == 0) rep.counters[WakeFriendly(nm)] = v;
                     break;
                 case WakeKind.History:
                     if (v.IndexOf('|') >= 0) { ElvEvent e = ParseElvLine(v); if (e != null) rep.elvEvents.Add(e); }
@@ -521,7 +521,7 @@ internal partial class BackupApp : Form
                 shownKeys.Add(key);
                 string val = fields[key], unit = r[1], eu;
                 if (key.ToUpper().EndsWith("_WERT") && fields.TryGetValue(key.Substring(0, key.Length - 5) + "_EINH", out eu) && eu.Length > 0) unit = eu;
-                double d = DpfParse(val);
+                double d = ParseNum(val);
                 string txt = double.IsNaN(d) ? val : r[1].Length == 0 ? (d != 0 ? "да" : "нет") : FmtNum(val, Math.Abs(d) >= 100 || d == Math.Floor(d) ? 0 : 1);
                 Color col = th.FieldText;
                 // оценка только по загрузке в процентах: у пределов в граммах своё значение у каждого мотора
@@ -531,7 +531,7 @@ internal partial class BackupApp : Form
             }
             if (rowsShown == 0) AppendStyled("  (известных полей нет — см. все поля ниже)\r\n", CErrGray(), FontStyle.Italic);
             string load = DpfField(fields, "BELADUNG");
-            double ld = DpfParse(load);
+            double ld = ParseNum(load);
             if (!double.IsNaN(ld) && ld >= 80) AppendStyled("\r\nФильтр почти полон — нужна регенерация (поездка по трассе 20+ мин или принудительный прожиг).\r\n", CErrRed(), FontStyle.Bold);
             AppendStyled("\r\n─── ВСЕ ПОЛЯ (" + fields.Count + ") ───\r\n", CErrGray(), FontStyle.Bold);
             List<string> names = new List<string>(fields.Keys);
@@ -668,7 +668,7 @@ internal partial class BackupApp : Form
             {
                 line.Append(';');
                 string[] v; double d;
-                if (!chk.Contains(k) || !vals.TryGetValue(k, out v) || v[3] == null || double.IsNaN(d = DpfParse(v[3]))) continue;
+                if (!chk.Contains(k) || !vals.TryGetValue(k, out v) || v[3] == null || double.IsNaN(d = ParseNum(v[3]))) continue;
                 line.Append(v[3]);
                 scope.Feed(k, first[k][1] ?? "", t, d);
                 got++;

@@ -118,7 +118,7 @@ internal partial class BackupApp : Form
             if (btnErrors != null) { btnErrors.Enabled = true; btnErrors.Text = "ЧИТАТЬ ОШИБКИ"; }
             if (btnCodeRead != null) { btnCodeRead.Enabled = true; btnCodeRead.Text = "ПРОЧИТАТЬ КОДИРОВКУ"; }
             if (btnCodeWrite != null) btnCodeWrite.Enabled = codeWriteFile != null;
-            if (btnOptRead != null) { btnOptRead.Enabled = true; btnOptRead.Text = RUA.codingRead; }
+            if (btnOptRead != null) { btnOptRead.Enabled = true; btnOptRead.Text = UiText.codingRead; }
             if (btnOptWrite != null) btnOptWrite.Enabled = true;
             if (btnFindTests != null) { btnFindTests.Enabled = true; btnFindTests.Text = Fx.Ico(Fx.IC_SEARCH, Fx.IC_SEARCH_FB) + " НАЙТИ"; }
             if (btnRunTest != null) btnRunTest.Enabled = true;
@@ -214,7 +214,7 @@ internal partial class BackupApp : Form
     }
 
     // Шапка: слева «Кузов/Марка» + список, затем строка авто; кнопки — справа (hdrBtns).
-    void LayoutHeaderButtons()
+    void LayoutHeader()
     {
         if (lblCh == null || lblCh.Parent == null) return;
         Control hdr = lblCh.Parent;
@@ -239,6 +239,6 @@ internal partial class BackupApp : Form
             int w = Math.Max(Dpi.I(96), Math.Min(Dpi.I(180), (ClientSize.Width - Dpi.I(24)) / navBtns.Length - Dpi.I(6)));
             foreach (RoundBtn b in navBtns) if (b != null) b.Width = w;
         }
-        LayoutHeaderButtons();
+        LayoutHeader();
     }
 }

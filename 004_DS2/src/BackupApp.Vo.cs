@@ -43,7 +43,7 @@ internal partial class BackupApp : Form
             string[] f = lines[li].Split(';');
             // Rows with fewer than 3 fields and comment rows starting with '#' are skipped.
             if (f.Length < 3 || f[0].StartsWith("#")) continue;
-            double t = DpfParse(f[0]);
+            double t = ParseNum(f[0]);
             if (double.IsNaN(t)) continue;
             if (t > maxT) maxT = t;
             // Extra cells beyond the header width are ignored, as are empty cells and values that
@@ -51,7 +51,7 @@ internal partial class BackupApp : Form
             for (int c = 2; c < f.Length && c < keys.Length; c++)
             {
                 if (f[c].Length == 0) continue;
-                double v = DpfParse(f[c]);
+                double v = ParseNum(f[c]);
                 if (double.IsNaN(v)) continue;
                 scope.Feed(keys[c], units[c], t, v); pts++;
                 // Each key is registered in the list and the maps only on its first valid value,
@@ -200,7 +200,7 @@ internal partial class BackupApp : Form
                 string nm;
                 if (!Ediabas.API.apiResultName(out nm, k, s)) continue;
                 string u = nm.ToUpper();
-                string sv = FormatWakeValue(nm, s);
+                string sv = ResultValueText(nm, s);
                 if (string.IsNullOrEmpty(sv)) continue;
                 // краткие данные авто (серия, выпуск, тип и т.п.)
                 if (u.Contains("BAUREIHE") || u.Contains("FG_NR") || u.Contains("TYP_SCHL") || u.Contains("TYPSCHL") ||

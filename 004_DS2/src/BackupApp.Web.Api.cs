@@ -189,7 +189,7 @@ partial class BackupApp : Form {
         UpdateVehicleLine();
     }
     void OnDetectClick(object s, EventArgs e) { DetectNow(); }
-    void OnHeaderResize(object s, EventArgs e) { LayoutHeaderButtons(); }
+    void OnHeaderResize(object s, EventArgs e) { LayoutHeader(); }
     void OnStopClick(object s, EventArgs e) {
         int curOp = lastOp;
         // This only raises flags; the running operation stops at its next check, which is why the

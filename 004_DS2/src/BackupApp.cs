@@ -400,7 +400,7 @@ partial class BackupApp : Form
         {
             // кабель на ДРУГОМ порту, чем в OBD.INI (Windows переназначила после перезагрузки)
             // — пока OBD.INI не обновлён, связь не оживёт
-            try { string p = FtdiComLive(); FLog("FTDI-кабель: " + (p == null ? "(не подключён)" : p)); if (p != null) tmAdapter = "K+DCAN FTDI"; if (p != null && !string.Equals(p, cablePort, StringComparison.OrdinalIgnoreCase) && WriteObdPortApp(p)) { cablePort = p; FLog("OBD.INI Port обновлён -> " + p); } }
+            try { string p = FtdiComLive(); FLog("FTDI-кабель: " + (p == null ? "(не подключён)" : p)); if (p != null) tmAdapter = "K+DCAN FTDI"; if (p != null && !string.Equals(p, cablePort, StringComparison.OrdinalIgnoreCase) && WriteObdPort(p)) { cablePort = p; FLog("OBD.INI Port обновлён -> " + p); } }
             catch (Exception ex) { FLog("FTDI detect ошибка: " + ex.Message); }
         }
         else { enetAdapterIp = DetectEnetAdapter(); FLog("ENET адаптер: " + (enetAdapterIp ?? "(не найден — подключи ENET-кабель к OBD)")); }
@@ -510,7 +510,7 @@ partial class BackupApp : Form
                         FLog("Кабель на другом порту: " + detectedPort + " (был " + (cablePort ?? "—") + ") — переподключаюсь");
                         // The car state is cleared before the restart, because the session on the
                         // old port is no longer valid.
-                        if (WriteObdPortApp(detectedPort)) { cablePort = detectedPort; ResetCarState(); EdiabasRestart("порт кабеля сменился на " + detectedPort); }
+                        if (WriteObdPort(detectedPort)) { cablePort = detectedPort; ResetCarState(); EdiabasRestart("порт кабеля сменился на " + detectedPort); }
                     }
                 }
                 bool present = (transport == TransportMode.KDCAN) ? fPresent : EnetPresent();

@@ -91,7 +91,7 @@ internal class WebResp {
 // ---------- оформление ----------
 
 // Надписи интерфейса.
-internal static class RUA {
+internal static class UiText {
     public const string codingRead = "ПРОЧИТАТЬ";
     public const string writeNow = "ЗАПИСАТЬ СЕЙЧАС";
 }
