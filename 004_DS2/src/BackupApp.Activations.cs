@@ -350,7 +350,7 @@ partial class BackupApp : Form
         foreach (var kv in ACT_QUAL) if (ju.Contains(kv[0])) return kv[1];
         // Both "ZYL3" and "ZYLINDER_3" yield "цилиндр 3"; ACT_QUAL entries take priority over
         // this.
-        var zy = System.Text.RegularExpressions.Regex.Match(ju, @"ZYL(?:INDER)?_?(\d+)");
+        var zy = Regex.Match(ju, @"ZYL(?:INDER)?_?(\d+)");
         if (zy.Success) return "цилиндр " + zy.Groups[1].Value;
         return null;
     }

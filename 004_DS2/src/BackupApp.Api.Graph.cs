@@ -3,7 +3,7 @@ using System.Drawing;
 
 internal partial class BackupApp {
     // ===================================================================
-    //  ВЕБ-ИНТЕРФЕЙС — график (Т2)
+    //  ВЕБ-ИНТЕРФЕЙС — график
     // ===================================================================
     private string ApiGraphJson() {
         try {
@@ -40,7 +40,7 @@ internal partial class BackupApp {
         } catch (System.Exception ex) { return "{\"ok\":false,\"error\":" + JStr(ex.Message) + "}"; }
     }
 
-    // все измерения окна (или ?from=<сек>, ?to=<сек>); прореживание до ?max= точек (Т2)
+    // все измерения окна (или ?from=<сек>, ?to=<сек>); прореживание до ?max= точек
     private string ApiGraphData(System.Collections.Generic.Dictionary<string, string> q) {
         if (scope == null) return "{\"ok\":false,\"error\":\"график не построен\"}";
         // to = -1 is the default meaning no upper bound; from is clamped to 0 so a negative start
@@ -60,7 +60,7 @@ internal partial class BackupApp {
         return "{\"ok\":true,\"run\":" + (tripRun ? "true" : "false") + "," + json + "}";
     }
 
-    // список прошлых логов Т2 — CSV из «Рабочий стол\graphs», до 40 самых свежих;
+    // список прошлых логов графиков — CSV из «Рабочий стол\graphs», до 40 самых свежих;
     // имя потом передаётся в ?triplog= (путь собирается свой)
     private string ApiGraphLogs() {
         System.Text.StringBuilder sb = new System.Text.StringBuilder("{\"ok\":true,\"logs\":[");
@@ -92,7 +92,7 @@ internal partial class BackupApp {
             !q.ContainsKey("tripsolo") && !q.ContainsKey("tripgroup") && !q.ContainsKey("tripall") && !q.ContainsKey("triplog")) return null;
         string err = null;
         IAsyncResult ia;
-        bool posted = UiPost(new System.Action(delegate() {
+        bool posted = UiPost(delegate() {
             try {
                 if (q.ContainsKey("tripmode")) {
                     int mj;
@@ -152,7 +152,7 @@ internal partial class BackupApp {
                     catch (System.Exception ex) { err = "лог не открылся: " + ex.Message; }
                 }
             } catch (System.Exception ex) { err = ex.Message; }
-        }), out ia);
+        }, out ia);
         if (!posted) return "{\"ok\":false,\"error\":\"окно программы недоступно\"}";
         // The wait is capped at 5 s; a slow CSV load still running then is reported as not finished,
         // and err and done are no longer read.

@@ -195,7 +195,7 @@ internal partial class BackupApp : Form
         // switch.
         if (aiBusy) return "{\"ok\":false,\"error\":\"диагност занят — дождитесь ответа\"}";
         IAsyncResult ar;
-        if (!UiPost(new Action(delegate { AiSwitchSession(key, "Открыт сохранённый разговор: " + AiDialogTitle(key), false); }), out ar))
+        if (!UiPost(delegate { AiSwitchSession(key, "Открыт сохранённый разговор: " + AiDialogTitle(key), false); }, out ar))
             return "{\"ok\":false,\"error\":\"окно программы недоступно\"}";
         // Waits up to two seconds for the UI to apply the switch, then answers ok either way. A
         // slow UI may therefore still show the old session briefly.
@@ -267,7 +267,7 @@ internal partial class BackupApp : Form
         if (text.Length > 4000) return "{\"ok\":false,\"error\":\"слишком длинный вопрос\"}";
         if (aiBusy) return "{\"ok\":false,\"error\":\"диагност ещё отвечает на прошлый вопрос\"}";
         IAsyncResult ar;
-        if (!UiPost(new Action(delegate { AiAsk(text); }), out ar))
+        if (!UiPost(delegate { AiAsk(text); }, out ar))
             return "{\"ok\":false,\"error\":\"окно программы недоступно\"}";
         // Waits up to two seconds only for the question to be queued. The answer is fetched later
         // through /api/ai.
@@ -282,7 +282,7 @@ internal partial class BackupApp : Form
         IAsyncResult ar;
         // Clearing runs entirely on the window thread so the chat box, history and file change
         // together.
-        bool ok = UiPost(new Action(delegate
+        bool ok = UiPost(delegate
         {
             if (txtAiChat != null) txtAiChat.Clear();
             aiHist.Clear();
@@ -290,7 +290,7 @@ internal partial class BackupApp : Form
             try { File.Delete(AiHistFile(aiKey)); } catch { }
             AiGreeting();
             AiSys("Диалог очищен — память об этой машине стёрта.");
-        }), out ar);
+        }, out ar);
         if (!ok) return "{\"ok\":false,\"error\":\"окно программы недоступно\"}";
         if (ar != null) ar.AsyncWaitHandle.WaitOne(2000);
         FLog("[ИИ] диалог очищен из браузера");

@@ -14,7 +14,7 @@ internal partial class BackupApp {
         IAsyncResult ia;
         // Control access has to happen on the window thread, so the whole edit is posted there and
         // err is filled in from that thread.
-        bool posted = UiPost(new System.Action(delegate() {
+        bool posted = UiPost(delegate() {
             try {
                 if (q.ContainsKey("funmod")) {
                     string want = q["funmod"];
@@ -54,7 +54,7 @@ internal partial class BackupApp {
                     done.Add("fun=" + fj);
                 }
             } catch (System.Exception ex) { err = ex.Message; }
-        }), out ia);
+        }, out ia);
         if (!posted) return "{\"ok\":false,\"error\":\"окно программы недоступно\"}";
         // The wait is capped at 3 s; an edit still running then is reported as not finished, and
         // err and done are no longer read.

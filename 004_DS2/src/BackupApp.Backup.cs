@@ -168,14 +168,14 @@ internal partial class BackupApp : Form
         try { File.WriteAllText(Path.Combine(dir, "_summary.txt"), sumLines.ToString(), Encoding.UTF8); } catch { }
         Log("=== Готово " + ok + "/" + reqMods.Count + " ===");
         HistoryAdd("backup", ok + "/" + reqMods.Count + " блоков · " + folder + (scanStop ? " · ОСТАНОВЛЕН" : ""));
-        int okN = ok, totN = reqMods.Count; bool stopN = stopped;
+        int totN = reqMods.Count;
         Ui(delegate
         {
             _out = txtInfo; txtInfo.Clear(); linkRangesInfo.Clear(); styleRangesInfo.Clear();
             AppendStyled("БЭКАП БЛОКОВ · " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + (vin != null ? " · VIN " + vin : "") + "\r\n", th.FieldText, FontStyle.Bold);
             AppendStyled("Папка: " + dir + "\r\n", CErrGray(), FontStyle.Regular);
-            AppendStyled("Сохранено: " + okN + " из " + totN + (stopN ? "   · ОСТАНОВЛЕН пользователем" : "") + "\r\n\r\n",
-                okN > 0 ? CErrGreen() : CErrRed(), FontStyle.Bold);
+            AppendStyled("Сохранено: " + ok + " из " + totN + (stopped ? "   · ОСТАНОВЛЕН пользователем" : "") + "\r\n\r\n",
+                ok > 0 ? CErrGreen() : CErrRed(), FontStyle.Bold);
             foreach (string[] r in report)
             {
                 if (r[2] == "ok" || r[2] == "ok+cod")

@@ -20,7 +20,7 @@ partial class BackupApp
     {
         string b = CarDb.BrandFromVin(vin);
         // A brand detected from the VIN always takes priority over the manual choice.
-        if (b == null) { if (!string.IsNullOrEmpty(elmBrandManual)) return elmBrandManual; b = null; }
+        if (b == null) { if (!string.IsNullOrEmpty(elmBrandManual)) return elmBrandManual; }
         return b;
     }
 

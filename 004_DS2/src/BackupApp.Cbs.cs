@@ -338,7 +338,7 @@ Theme th;
             string A = an.ToUpperInvariant(), v;
             if (A.Contains("KENNUNG"))                   v = code;
             else if (A.Contains("VERFUEG"))               v = "100";
-            else if (A.Contains("ANZAHL"))                { int prev = cur.count; v = (prev + 1).ToString(); }
+            else if (A.Contains("ANZAHL"))                { v = (cur.count + 1).ToString(); }
             else if (A.Contains("ZIEL") && A.Contains("MONAT")) v = timed ? mo.ToString() : "255";
             else if (A.Contains("ZIEL") && A.Contains("JAHR"))  v = timed ? (cur.zielYY > 0 && cur.zielYY < 100 ? yy % 100 : yy).ToString() : "255";
             else if (A.StartsWith("RMM")) { if (way <= 0) return null; v = way.ToString(); }
@@ -406,20 +406,18 @@ Theme th;
             break;
         }
         // перечитать сводку
-        string aAddr = cbsSgbd;
+        string aAddr;
         int aKind;
         // Re-read the whole summary so the screen shows the state after the write. The stored
         // address and kind are only replaced when the read found a unit.
         lastCbs = ReadCbs(out aAddr, out aKind);
         if (aAddr != null) { cbsSgbd = aAddr; cbsKind = aKind; }
         RenderCbs();
-        // Copy the values into locals so the UI delegate captures final values.
-        bool wok2 = wok, imp2 = imp; string used2 = used, why2 = why;
         Ui(delegate {
             _out = txtInfo;
-            if (wok2 && imp2) AppendStyled("\r\n✓ Сброс «" + ru + "» выполнен в " + used2 + " — остаток/дата выросли.\r\n", CErrGreen(), FontStyle.Bold);
-            else if (wok2) {
-                AppendStyled("\r\n(!)CBS_RESET принят блоком " + used2 + ", но счётчик не изменился.\r\n", Color.DarkOrange, FontStyle.Bold);
+            if (wok && imp) AppendStyled("\r\n✓ Сброс «" + ru + "» выполнен в " + used + " — остаток/дата выросли.\r\n", CErrGreen(), FontStyle.Bold);
+            else if (wok) {
+                AppendStyled("\r\n(!)CBS_RESET принят блоком " + used + ", но счётчик не изменился.\r\n", Color.DarkOrange, FontStyle.Bold);
                 // Самый частый случай для накладок: цепь датчика разомкнута — блок игнорирует сброс.
                 if (code != null && code.StartsWith("Br_", StringComparison.OrdinalIgnoreCase)) {
                     AppendStyled("Для накладок это типично при РАЗОМКНУТОЙ ЦЕПИ датчика износа: блок не применяет сброс, пока видит обрыв.\r\n" +
@@ -428,7 +426,7 @@ Theme th;
                 } else {
                     AppendStyled("Проверьте на приборке; при необходимости скорректируем алгоритм значений.\r\n", CErrGray(), FontStyle.Regular);
                 }
-            } else AppendStyled("\r\n✕ CBS_RESET не выполнен: " + (why2 ?? SafeErr()) + ". Блок ничего не записал.\r\n", CErrRed(), FontStyle.Bold);
+            } else AppendStyled("\r\n✕ CBS_RESET не выполнен: " + (why ?? SafeErr()) + ". Блок ничего не записал.\r\n", CErrRed(), FontStyle.Bold);
         });
         HistoryAdd("cbsreset", code + (used != null ? " · " + used : "") + (wok ? (imp ? " · OK" : " · принят?") : " · FAIL"));
         EndBusy();

@@ -482,7 +482,7 @@ partial class BackupApp : Form
         }
         int iv;
         if (Ediabas.API.apiResultLong(out iv, name, set)) {
-            double nv = NormVolt((double)iv);
+            double nv = NormVolt(iv);
             if (nv > 0) { volts = nv; return true; }
         }
         return false;

@@ -18,7 +18,7 @@ partial class BackupApp
         {
             if (!JobOk(sgbd, "_JOBS")) { FLog("_JOBS не прошёл для " + sgbd + ": " + SafeErr()); return; }
             ushort rs; Ediabas.API.apiResultSets(out rs);
-            System.Collections.Generic.List<string> codJ = new System.Collections.Generic.List<string>();
+            List<string> codJ = new List<string>();
             for (ushort i = 1; i <= rs; i++)
             {
                 string j;

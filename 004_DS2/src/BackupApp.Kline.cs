@@ -139,7 +139,7 @@ partial class BackupApp
 
     void ApplyKlUi()
     {
-        Ui(new Action(ApplyKlUiCore));
+        Ui(ApplyKlUiCore);
     }
 
     // Видимость плашек меняется только при смене состояния.
@@ -169,7 +169,7 @@ partial class BackupApp
         if (busy) return;
         busy = true;
         klDeepReq = deep;
-        Ui(new Action(delegate { ShowPage(1); _out = txtErrors; txtErrors.Clear(); linkRanges.Clear(); styleRanges.Clear(); }));
+        Ui(delegate { ShowPage(1); _out = txtErrors; txtErrors.Clear(); linkRanges.Clear(); styleRanges.Clear(); });
         // The op code is set last, after busy and the page reset, so the worker picks up the scan
         // only once the output target is ready.
         op = 36;
@@ -182,7 +182,7 @@ partial class BackupApp
         // without taking the busy flag.
         if (lastKline == null || lastKline.Count == 0) return;
         busy = true;
-        Ui(new Action(delegate { ShowPage(1); _out = txtErrors; }));
+        Ui(delegate { ShowPage(1); _out = txtErrors; });
         op = 37;
     }
 
@@ -440,7 +440,7 @@ partial class BackupApp
             foreach (byte dst in KlSsmDst)
             {
                 if (stop || scanStop) break;
-                BusyTick(done++, total, "SSM2 · " + (dst == 0x10 ? "двигатель" : "АКПП"));
+                BusyTick(done++, total, "SSM2 · " + (dst == Ssm2.EcuDst ? "двигатель" : "АКПП"));
                 bool ok = false;
                 try { ok = k.Init(dst); } catch (Exception xe) { FLog("[KLINE] SSM2 " + dst.ToString("X2") + ": " + xe.Message); }
                 if (!ok) continue;
@@ -458,7 +458,7 @@ partial class BackupApp
     {
         FLog("[KLINE] === скан блоков K-line " + DateTime.Now + (klDeepReq ? " (глубокий)" : "") + " ===");
         _out = txtErrors;
-        Ui(new Action(delegate { txtErrors.Clear(); linkRanges.Clear(); styleRanges.Clear(); }));
+        Ui(delegate { txtErrors.Clear(); linkRanges.Clear(); styleRanges.Clear(); });
         lastKline = null;
         AppendStyled("K-LINE · СКАН БЛОКОВ НАПРЯМУЮ ЧЕРЕЗ КАБЕЛЬ" + (klDeepReq ? " · глубокий перебор" : "") + "\r\n\r\n", th.FieldText, FontStyle.Bold);
         AppendStyled("Для машин K-line-эпохи любых марок (≈1996–2007): программа сама инициализирует линию по каждому адресу\r\nи читает ошибки у всех ответивших блоков. Зажигание — включено, двигатель запускать не нужно.\r\n\r\n", CErrGray(), FontStyle.Regular);

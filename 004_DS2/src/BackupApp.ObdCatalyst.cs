@@ -201,7 +201,7 @@ partial class BackupApp
         {
             string d0 = LogDir();
             string p = Path.Combine(d0, "cat-test-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".csv");
-            var sb = new StringBuilder("ms;rpm;front;rear" + "\r\n");
+            var sb = new StringBuilder("ms;rpm;front;rear\r\n");
             foreach (O2Pt r in recs)
                 sb.Append(r.ms).Append(';')
                   .Append(r.rpm.ToString("0")).Append(';')

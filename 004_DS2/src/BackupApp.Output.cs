@@ -395,9 +395,7 @@ internal partial class BackupApp : Form
         Panel p = new Panel { Dock = DockStyle.Fill, BackColor = th.Bg, Margin = new Padding(0) };
         box.Dock = DockStyle.Fill;  // the outer panel (sized by its host) drives geometry — no manual Left/Width
         RoundBtn btn = new RoundBtn { Outline = true, OutlineColor = CAccent, Text = Fx.Ico("📤", "↑"), Font = new Font(Fx.EMOJI, 10.5F), Width = 40, Height = 30, Cursor = Cursors.Hand, Anchor = (AnchorStyles.Top | AnchorStyles.Right) };
-        // capture holds the box for the click handler, so each export button exports its own box.
-        RichTextBox capture = box;
-        btn.Click += delegate { ExportReport(capture); };
+        btn.Click += delegate { ExportReport(box); };
         _expTip.SetToolTip(btn, "Экспорт отчёта в файл (HTML)");
         p.Controls.Add(box); p.Controls.Add(btn); btn.BringToFront();
         // Keeps the button 20 px from the right edge; Math.Max keeps it from going left of 0 on

@@ -18,7 +18,7 @@ internal partial class BackupApp : Form
     {
         // Rendering runs on the UI thread through Ui; the caller works off it. _out is switched to
         // txtInfo first so every AppendStyled below writes into the «ИНФО» console.
-        Ui(new Action(() =>
+        Ui(() =>
         {
             // Link and style ranges are cleared with the text; ranges left from an earlier report
             // would point at offsets that no longer exist.
@@ -88,7 +88,7 @@ internal partial class BackupApp : Form
             // Scrolling back to the top is cosmetic; an exception here must not abort the rest of
             // the report.
             try { txtInfo.SelectionStart = 0; txtInfo.ScrollToCaret(); } catch { }
-        }));
+        });
     }
 
     /// <summary>
@@ -100,7 +100,7 @@ internal partial class BackupApp : Form
     {
         FLog("[ПАСПОРТ+] === " + DateTime.Now + " ===");
         // ---- progress per module ----
-        Ui(new Action(() => { bar.Maximum = MODS.Length; bar.Value = 0; }));
+        Ui(() => { bar.Maximum = MODS.Length; bar.Value = 0; });
         List<ModId> idList = new List<ModId>();
         int total = 0;
         // These sets are shared across the whole loop so IsDupModule can spot the same physical
@@ -121,7 +121,7 @@ internal partial class BackupApp : Form
         RenderPassport(idList);
         // ---- mileage: always from the car, never cached ----
         List<object[]> mods = OrderedMileageMods();
-        Ui(new Action(() => { bar.Maximum = mods.Count; bar.Value = 0; }));
+        Ui(() => { bar.Maximum = mods.Count; bar.Value = 0; });
         List<MileRow> mileRows = new List<MileRow>();
         int mi = 0;
         HashSet<string> mileSeen = new HashSet<string>();
@@ -147,7 +147,7 @@ internal partial class BackupApp : Form
         // mfound counts found rows after de-duplication, so the history entry matches what the
         // report lists.
         int mfound = CountFound(mileRows);
-        Ui(new Action(() =>
+        Ui(() =>
         {
             AppendStyled("\r\n─── ПРОБЕГ ───\r\n", CErrGreen(), FontStyle.Bold);
             if (mfound == 0)
@@ -159,7 +159,7 @@ internal partial class BackupApp : Form
                 foreach (MileRow pr in mileRows)
                     if (pr.found) AppendStyled("   " + pr.km.ToString("#,##0").PadLeft(10) + " км   ·  " + pr.label + "  (" + pr.source + ")\r\n", th.FieldText, FontStyle.Regular);
             }
-        }));
+        });
         // ---- VO: append the «Комплектация» section into the same report ----
         EnsureSaCodes();
         // faPacked is reset before the equipment search so a value left from an earlier run does
@@ -169,7 +169,7 @@ internal partial class BackupApp : Form
         // Modules listed in VoModHints are tried first; the rest of the modules are appended after
         // them so the search can still reach the whole car.
         AppendRemainingMods(cands);                     // every module, so PASSPORT+ covers the whole car
-        Ui(new Action(() => { bar.Maximum = cands.Count; bar.Value = 0; }));
+        Ui(() => { bar.Maximum = cands.Count; bar.Value = 0; });
         string foundSgbd = null; string foundJob = null;
         List<string> saCodes = new List<string>();
         Dictionary<string, string> saKnown = new Dictionary<string, string>();
@@ -194,7 +194,7 @@ internal partial class BackupApp : Form
             if (foundSgbd != null) break;
         }
         RenderVo(foundSgbd, foundJob, saCodes, saKnown, false);
-        Ui(new Action(() => { try { txtInfo.SelectionStart = 0; txtInfo.ScrollToCaret(); } catch { } }));
+        Ui(() => { try { txtInfo.SelectionStart = 0; txtInfo.ScrollToCaret(); } catch { } });
         HistoryAdd("passport", "полный · ident=" + idList.Count + " · пробег=" + mfound + " · SA=" + saCodes.Count);
         EndBusy();
     }
@@ -210,7 +210,7 @@ internal partial class BackupApp : Form
     private void StartPlan()
     {
         if (busy) return; busy = true;
-        Ui(new Action(() => { _out = txtInfo; txtInfo.Clear(); linkRangesInfo.Clear(); styleRangesInfo.Clear(); if (btnPlan != null) { btnPlan.Enabled = false; btnPlan.Text = "ВЫПОЛНЯЮ ПЛАН..."; } }));
+        Ui(() => { _out = txtInfo; txtInfo.Clear(); linkRangesInfo.Clear(); styleRangesInfo.Clear(); if (btnPlan != null) { btnPlan.Enabled = false; btnPlan.Text = "ВЫПОЛНЯЮ ПЛАН..."; } });
         // 14 is the op code that leads to DoPlan being run.
         op = 14;
     }
@@ -221,12 +221,12 @@ internal partial class BackupApp : Form
         HistoryAdd("plan", "начало");
         // The console is cleared a second time here, on the worker side, before the step headers
         // are written.
-        Ui(new Action(() => { _out = txtInfo; txtInfo.Clear(); linkRangesInfo.Clear(); styleRangesInfo.Clear(); }));
+        Ui(() => { _out = txtInfo; txtInfo.Clear(); linkRangesInfo.Clear(); styleRangesInfo.Clear(); });
         StringBuilder part = new StringBuilder();
 
         // STEP 1/3 — PASSPORT: skip an SGBD sharing a block with an already-asked module — don't identify the same block twice.
-        Ui(new Action(() => { AppendStyled("• ШАГ 1/3 — ПАСПОРТ\r\n\r\n", CAccent, FontStyle.Bold); }));
-        Ui(new Action(() => { bar.Maximum = MODS.Length; bar.Value = 0; }));
+        Ui(() => { AppendStyled("• ШАГ 1/3 — ПАСПОРТ\r\n\r\n", CAccent, FontStyle.Bold); });
+        Ui(() => { bar.Maximum = MODS.Length; bar.Value = 0; });
         List<ModId> idList = new List<ModId>();
         int ti = 0;
         HashSet<string> pSgbdSeen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -267,12 +267,12 @@ internal partial class BackupApp : Form
             if (!string.IsNullOrEmpty(m.made)) part.AppendLine("       произведён: " + m.made);
         }
         string partId = part.ToString(); part.Length = 0;
-        Ui(new Action(() => { AppendStyled(partId, th.FieldText, FontStyle.Regular); }));
+        Ui(() => { AppendStyled(partId, th.FieldText, FontStyle.Regular); });
 
         // STEP 2/3 — MILEAGE: always from the car, never cached
-        Ui(new Action(() => { AppendStyled("\r\n• ШАГ 2/3 — ПРОБЕГ\r\n", CAccent, FontStyle.Bold); bar.Value = 0; }));
+        Ui(() => { AppendStyled("\r\n• ШАГ 2/3 — ПРОБЕГ\r\n", CAccent, FontStyle.Bold); bar.Value = 0; });
         List<object[]> mods = OrderedMileageMods();
-        Ui(new Action(() => { bar.Maximum = mods.Count; bar.Value = 0; }));
+        Ui(() => { bar.Maximum = mods.Count; bar.Value = 0; });
         List<MileRow> mileRows = new List<MileRow>();
         int mtot = 0;
         HashSet<string> mileSeen = new HashSet<string>();
@@ -301,12 +301,12 @@ internal partial class BackupApp : Form
         if (mfound == 0) part.AppendLine("   ни один модуль не вернул читаемый пробег");
         else foreach (MileRow pr in mileRows) if (pr.found) part.AppendLine("   " + pr.km.ToString("#,##0").PadLeft(10) + " км   ·  " + pr.label + "  (" + pr.source + ")");
         string partMi = part.ToString();
-        Ui(new Action(() => { AppendStyled(partMi, th.FieldText, FontStyle.Regular); }));
+        Ui(() => { AppendStyled(partMi, th.FieldText, FontStyle.Regular); });
 
         // STEP 3/3 — ERRORS: every module that answers, as a structured list (no duplicate read from another SGBD)
-        Ui(new Action(() => { AppendStyled("\r\n• ШАГ 3/3 — ОШИБКИ\r\n", CAccent, FontStyle.Bold); bar.Value = 0; }));
+        Ui(() => { AppendStyled("\r\n• ШАГ 3/3 — ОШИБКИ\r\n", CAccent, FontStyle.Bold); bar.Value = 0; });
         EnsureFaultDb();
-        Ui(new Action(() => { bar.Maximum = MODS.Length; }));
+        Ui(() => { bar.Maximum = MODS.Length; });
         List<ScanRow> rows = new List<ScanRow>();
         int bi = 0;
         foreach (object[] m in MODS)
@@ -338,7 +338,7 @@ internal partial class BackupApp : Form
         // neither count.
         foreach (ScanRow r in rows) if (r.responded) { if (r.faults.Count > 0) { mWithFaults++; totFaults += r.faults.Count; } else if (r.confirmed) clean++; else unkn++; }
 
-        Ui(new Action(() => RenderErrors(rows, dupMentions)));
+        Ui(() => RenderErrors(rows, dupMentions));
         // The identification total is MODS.Length, so duplicates and modules skipped after a stop
         // still count in the denominator.
         HistoryAdd("plan", "ok · ident=" + identOk + "/" + MODS.Length + " · пробег=" + mfound + " · ошибок=" + totFaults);
@@ -372,7 +372,7 @@ internal partial class BackupApp : Form
     private void StartReadiness()
     {
         if (busy) return; busy = true;
-        Ui(new Action(() => { ShowPage(1); _out = txtErrors; txtErrors.Clear(); linkRanges.Clear(); styleRanges.Clear(); if (btnObd != null) { btnObd.Enabled = false; btnObd.Text = "ЧИТАЮ OBD…"; } }));
+        Ui(() => { ShowPage(1); _out = txtErrors; txtErrors.Clear(); linkRanges.Clear(); styleRanges.Clear(); if (btnObd != null) { btnObd.Enabled = false; btnObd.Text = "ЧИТАЮ OBD…"; } });
         // 23 is the op code that leads to DoReadiness being run.
         op = 23;
     }
@@ -387,7 +387,7 @@ internal partial class BackupApp : Form
         Dictionary<string, string> mons = new Dictionary<string, string>();
         string mil = null; string foundSgbd = null; string foundJob = null;
         int bi = 0;
-        Ui(new Action(() => { bar.Maximum = cands.Count; bar.Value = 0; }));
+        Ui(() => { bar.Maximum = cands.Count; bar.Value = 0; });
         foreach (string sgbd in cands)
         {
             BusyTick(bi, cands.Count, "OBD: " + sgbd);
@@ -450,7 +450,7 @@ internal partial class BackupApp : Form
 
     private void RenderReadiness(string sgbd, string job, Dictionary<string, string> mons, string mil)
     {
-        Ui(new Action(() =>
+        Ui(() =>
         {
             _out = txtErrors; txtErrors.Clear(); linkRanges.Clear(); styleRanges.Clear();
             string head = "OBD · ГОТОВНОСТЬ К ТЕХОСМОТРУ · ";
@@ -495,7 +495,7 @@ internal partial class BackupApp : Form
                          "все «готовы», на инструментальном контроле (техосмотре) могут не принять.\r\n", CErrGray(), FontStyle.Italic);
             AppendStyled("источник: " + sgbd + " / " + (job ?? "—") + "\r\n", CErrGray(), FontStyle.Italic);
             try { txtErrors.SelectionStart = 0; txtErrors.ScrollToCaret(); } catch { }
-        }));
+        });
     }
 
     #endregion

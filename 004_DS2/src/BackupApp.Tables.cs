@@ -39,7 +39,7 @@ internal partial class BackupApp : System.Windows.Forms.Form {
         KlSlowCandidates = new byte[]{51, 16, 17, 18, 19, 23, 24, 26, 40, 41, 44, 54, 64, 81, 88, 104};
         KlVagAddrs = new byte[]{1, 2, 3, 8, 21, 23, 25, 37, 53, 70, 86};
         KlVagBauds = new int[]{10400, 9600};
-        KlSsmDst = new byte[]{16, 24};
+        KlSsmDst = new byte[]{Ssm2.EcuDst, Ssm2.TcuDst};
         TP20_ADDR = new int[]{1, 2, 3, 8, 9, 21, 22, 23, 25, 37, 53, 55, 70, 71, 83, 85, 86};
         // Each row holds a German name fragment, a Russian title, a short action text, a
         // one-letter code and the state the car must be in ("зажигание" or "двигатель"). Longer

@@ -259,14 +259,14 @@ internal partial class BackupApp {
         if (udsSweepReq && !i29) {
             var seen = new Dictionary<string, bool>();
             foreach (var m in mods) seen[m.req] = true;
-            for (int t = 0x700; t <= 0x7FF; t++) { string rq = t.ToString("X3"); if (seen.ContainsKey(rq)) continue; if (t >= 0x7E8 && t <= 0x7EF) continue; string rp = (t + 8 <= 0x7FF ? t + 8 : 0x7FF).ToString("X3"); mods.Add(new CarDb.Mod(rq, rp, (string)null)); }
+            for (int t = 0x700; t <= 0x7FF; t++) { string rq = t.ToString("X3"); if (seen.ContainsKey(rq)) continue; if (t >= 0x7E8 && t <= 0x7EF) continue; string rp = (t + 8 <= 0x7FF ? t + 8 : 0x7FF).ToString("X3"); mods.Add(new CarDb.Mod(rq, rp, null)); }
         }
 
         // ступень Mercedes: поиск пар адресов от 0x600
         if (!i29 && MbGm.MbBrand(brand)) {
             var ext = new List<CarDb.Mod>();
             try {
-                ext = MbGm.MbDiscover(elm, brand, mods, new Action<string>(s => FLog(s)),
+                ext = MbGm.MbDiscover(elm, brand, mods, s => FLog(s),
                     (n, cnt) => { BusyTick(n, cnt, "Mercedes: поиск блоков " + (0x600 + n).ToString("X3")); return !stop; });
             } finally { udsHdrDirty = true; UdsResetHeaders(); }
             if (ext.Count > 0) {

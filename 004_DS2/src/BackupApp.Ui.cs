@@ -221,7 +221,7 @@ internal partial class BackupApp : Form
         int x = Dpi.I(14);
         lblCh.Location = new Point(x, (hdr.ClientSize.Height - lblCh.Height) / 2);
         x = lblCh.Right + Dpi.I(8);
-        Control wrap = hdrMulti ? (Control)brandWrap : cmbWrap;
+        Control wrap = hdrMulti ? brandWrap : cmbWrap;
         if (wrap != null) { wrap.Location = new Point(x, (hdr.ClientSize.Height - wrap.Height) / 2); x = wrap.Right + Dpi.I(14); }
         int right = hdrBtns != null ? hdrBtns.Left : hdr.ClientSize.Width;
         if (lblVehicle != null)

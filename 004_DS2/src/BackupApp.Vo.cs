@@ -273,7 +273,7 @@ internal partial class BackupApp : Form
         if (string.IsNullOrEmpty(raw)) return;
         // если не меньше четверти символов непечатные или '?' — заказ упакован, текстом не разбираем
         int sym = 0;
-        foreach (char c in raw) if (c == '\x3f' || c < 32 || c > 126) sym++;
+        foreach (char c in raw) if (c == '?' || c < 32 || c > 126) sym++;
         // A packed order is detected when at least a quarter of the characters are non-printable
         // or '?', and only for strings of 8 or more characters. For example, 3 such characters out
         // of 12 gives 3*4=12 >= 12, so the string is treated as packed. Shorter strings are always
@@ -376,7 +376,7 @@ internal partial class BackupApp : Form
                 if (faPacked)
                 {
                     // FA хранится в упакованном (бинарном) виде — текстом список опций не отдаётся.
-                    AppendStyled("Заводской заказ (FA) прочитан, но на этом кузове список опций хранится в УПАКОВАННОМ (бинарном)\r\nвиде — расшифровка отдельных опций требует декодера структуры FA и пока недоступна.\r\n", System.Drawing.Color.DarkOrange, FontStyle.Regular);
+                    AppendStyled("Заводской заказ (FA) прочитан, но на этом кузове список опций хранится в УПАКОВАННОМ (бинарном)\r\nвиде — расшифровка отдельных опций требует декодера структуры FA и пока недоступна.\r\n", Color.DarkOrange, FontStyle.Regular);
                     AppendStyled("(Особенность E-серии: FA не отдаётся текстом. Идентификация авто — в «Паспорте». На F/G список опций читается.)\r\n", CErrGray(), FontStyle.Italic);
                     return;
                 }

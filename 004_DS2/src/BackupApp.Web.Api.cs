@@ -136,7 +136,7 @@ partial class BackupApp : Form {
         lock (_busyLock) { if (busy || op != 0) return "{\"ok\":false,\"error\":\"занято: идёт операция\",\"busy\":true}"; busy = true; }
         string err = null; List<string> found = new List<string>();
         string[] sig = { "STEUERN", "STELL", "AKTIV", "ANSTEU", "STG_", "_TEST", "TEST_", "SCHALT", "STEUER", "RESET", "ABGLEICH", "ANLERN", "KALIBR" };
-        Ui(new Action(() => { ShowBusy("Ищу job'ы " + sgbd + (kw.Length > 0 ? " по слову " + kw : "") + "…"); }));
+        Ui(() => { ShowBusy("Ищу job'ы " + sgbd + (kw.Length > 0 ? " по слову " + kw : "") + "…"); });
         try {
             // The wait is limited to 8 seconds so that a long background poll produces an error
             // message instead of blocking the web request indefinitely.

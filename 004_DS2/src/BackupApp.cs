@@ -330,7 +330,7 @@ partial class BackupApp : Form
                 if (AdapterGateOk(o, elmOp))
                 {
                     lastOp = o;
-                    scanStop = false; FLog("--- операция " + o + " (OBD-II) ---"); int o2 = o; Ui(delegate { ShowBusy(TitleForOp(o2)); });
+                    scanStop = false; FLog("--- операция " + o + " (OBD-II) ---"); Ui(delegate { ShowBusy(TitleForOp(o)); });
                     try
                     {
                         if (o == 2) DoErrorsElm();
@@ -418,7 +418,7 @@ partial class BackupApp : Form
                 if (AdapterGateOk(o, false))
                 {
                     lastOp = o;
-                    scanStop = false; FLog("--- операция " + o + " ---"); int o2 = o; Ui(delegate { ShowBusy(TitleForOp(o2)); });
+                    scanStop = false; FLog("--- операция " + o + " ---"); Ui(delegate { ShowBusy(TitleForOp(o)); });
                     try
                     {
                         if (o == 1) DoBackup();
