@@ -860,9 +860,9 @@ internal static class CarDbData {
             if (MbGm.MbBrand(brand)) {
                 // The mb flag is set after construction and before the entry is added, so every
                 // entry in this group carries it.
-                CarDb.Mod am1 = new CarDb.Mod("612", "482", "EZS / EIS (замок зажигания)"); am1.mb = true; res.Add(am1);
-                CarDb.Mod am2 = new CarDb.Mod("632", "486", "ESP / ABR (тормоза)");          am2.mb = true; res.Add(am2);
-                CarDb.Mod am3 = new CarDb.Mod("6B2", "496", "Электроусилитель руля (EPS)");  am3.mb = true; res.Add(am3);
+                CarDb.Mod ezs = new CarDb.Mod("612", "482", "EZS / EIS (замок зажигания)"); ezs.mb = true; res.Add(ezs);
+                CarDb.Mod esp = new CarDb.Mod("632", "486", "ESP / ABR (тормоза)");          esp.mb = true; res.Add(esp);
+                CarDb.Mod eps = new CarDb.Mod("6B2", "496", "Электроусилитель руля (EPS)");  eps.mb = true; res.Add(eps);
                 return;
             }
 

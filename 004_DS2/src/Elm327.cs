@@ -228,11 +228,10 @@ internal class Elm327 {
 
   string Cmd(string s,int timeout){
     bool got=false; string ret;
-    object l_cmd=cmdLock;
     // The ref overload sets got only once the lock is held, so finally never exits a lock it
     // lacks.
-    try{ Monitor.Enter(l_cmd,ref got); ret=CmdLocked(s,timeout); }
-    finally{ if(got) Monitor.Exit(l_cmd); }
+    try{ Monitor.Enter(cmdLock,ref got); ret=CmdLocked(s,timeout); }
+    finally{ if(got) Monitor.Exit(cmdLock); }
     return ret;
   }
 
@@ -317,7 +316,7 @@ internal class Elm327 {
     // "SEARCHING..." appears during automatic protocol search; without removing it its A, C and E
     // would be read as hex digits.
     raw=raw.ToUpper().Replace("SEARCHING"," ").Replace(">"," ");
-    StringBuilder slip=new StringBuilder();
+    StringBuilder segments=new StringBuilder();
     foreach(string lnRaw in raw.Split(new[]{ '\r','\n' })){
       string ln=lnRaw;
       int colon=lnRaw.IndexOf(':');
@@ -334,14 +333,14 @@ internal class Elm327 {
       // Everything but hex digits is dropped, so text such as "NO DATA" still leaves its
       // hex-looking letters.
       foreach(char c in ln) if((c>='0'&&c<='9')||(c>='A'&&c<='F')) sb.Append(c);
-      if(isHeader) slip.Append(sb);
+      if(isHeader) segments.Append(sb);
       else {
         // A line with fewer than two hex digits adds no message.
         byte[] b=HexBytes(sb);
         if(b!=null) lines.Add(b);
       }
     }
-    { byte[] s=HexBytes(slip); if(s!=null) lines.Add(s); }
+    { byte[] s=HexBytes(segments); if(s!=null) lines.Add(s); }
     return lines;
   }
   static byte[] HexBytes(StringBuilder hex){

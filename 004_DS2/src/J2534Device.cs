@@ -65,7 +65,7 @@ internal class J2534Device : IPassThru
 
     // PassThruReadMsgs пишет кадры по 4 152 байта: 24 байта каркаса +
     // 4 128 байт данных (J2534 v04.04).
-    public const int MSG_BYTES = 24 + MSG_DATA_MAX;
+    public const int MSG_BYTES = MSG_HEAD + MSG_DATA_MAX;
     public const int MSG_DATA_MAX = 4128;
     public const int MSG_HEAD = 24;
     private const int TEXT_BYTES = 256;   // буфер PassThruGetLastError
@@ -660,20 +660,20 @@ internal class J2534Device : IPassThru
     {
         switch (protocolId)
         {
-            case 1: return "J1850VPW";
-            case 2: return "J1850PWM";
-            case 3: return "ISO9141";
-            case 4: return "ISO14230";
-            case 5: return "CAN";
-            case 6: return "ISO15765";
-            case 7: return "SCI_A_ENGINE";
-            case 8: return "SCI_A_TRANS";
-            case 9: return "SCI_B_ENGINE";
-            case 10: return "SCI_B_TRANS";
-            case 32772: return "CAN_PS";
-            case 32773: return "ISO15765_PS";
-            case 32775: return "SW_ISO15765_PS";
-            case 32776: return "SW_CAN_PS";
+            case PROTO_J1850VPW: return "J1850VPW";
+            case PROTO_J1850PWM: return "J1850PWM";
+            case PROTO_ISO9141: return "ISO9141";
+            case PROTO_ISO14230: return "ISO14230";
+            case PROTO_CAN: return "CAN";
+            case PROTO_ISO15765: return "ISO15765";
+            case PROTO_SCI_A_ENGINE: return "SCI_A_ENGINE";
+            case PROTO_SCI_A_TRANS: return "SCI_A_TRANS";
+            case PROTO_SCI_B_ENGINE: return "SCI_B_ENGINE";
+            case PROTO_SCI_B_TRANS: return "SCI_B_TRANS";
+            case PROTO_CAN_PS: return "CAN_PS";
+            case PROTO_ISO15765_PS: return "ISO15765_PS";
+            case PROTO_SW_ISO15765_PS: return "SW_ISO15765_PS";
+            case PROTO_SW_CAN_PS: return "SW_CAN_PS";
             default: return null;
         }
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using EdiabasLib;
 
-// PassThruLink  -  IElmLink on top of a J2534 pass-through box, answering like a genuine ELM327
+// J2534ElmLink  -  IElmLink on top of a J2534 pass-through box, answering like a genuine ELM327
 // so Diagnost's diagnostic code is unchanged.
 //
 // J2534 is not a serial device: there is no AT language.  AT is interpreted locally and hex requests are
@@ -176,7 +176,7 @@ internal class J2534ElmLink : IElmLink, IBusSwitch
         uint pb = v.Length >= 2 ? ParseId(v.Substring(0, 2)) : 0;
         uint bd = v.Length >= 4 ? ParseId(v.Substring(2, 2)) : 1;
         if (bd == 0) bd = 1;
-        rawVarDlc = (pb & TX_PAD) != 0; raw29 = (pb & 0x80) == 0; rawBaud = 500000 / bd;
+        rawVarDlc = (pb & 0x40) != 0; raw29 = (pb & 0x80) == 0; rawBaud = 500000 / bd;
         if (spRawCan) { pinBaud = rawBaud; pin29 = raw29; Drop(); }  // take the channel down so it reopens at the new speed
     }
 
@@ -276,7 +276,7 @@ internal class J2534ElmLink : IElmLink, IBusSwitch
     private bool Link(uint proto, uint baud, bool b29)
     {
         Drop(); string err; uint ch;
-        if (!dev.Connect(proto, (uint)(b29 ? TX_29BIT : 0), baud, out ch, out err))
+        if (!dev.Connect(proto, b29 ? TX_29BIT : 0, baud, out ch, out err))
             { Note(err); return false; }
         // A new channel starts without filters.
         channel = ch; connected = true; curBaud = baud; cur29 = b29; filtersDirty = true;
@@ -301,28 +301,28 @@ internal class J2534ElmLink : IElmLink, IBusSwitch
         string err;
         if (RawCan)                                              // raw: every CAN frame, or only the ATCRA id
         {
-            uint featLen = cur29 ? 0x1FFFFFFFu : 0x7FFu;
+            uint rawIdMask = cur29 ? 0x1FFFFFFFu : 0x7FFu;
             // Mask 0 with pattern 0 passes every frame; with ATCRA the mask covers every ID bit,
             // so only that ID gets through.
-            uint eR = rxId != null ? ParseId(rxId) : 0, mR = rxId != null ? featLen : 0;
-            dev.StartMsgFilter(channel, 1, Id4(mR), Id4(eR), null, cur29 ? TX_29BIT : 0, out err);
+            uint pattern = rxId != null ? ParseId(rxId) : 0, mask = rxId != null ? rawIdMask : 0;
+            dev.StartMsgFilter(channel, FLT_PASS, Id4(mask), Id4(pattern), null, cur29 ? TX_29BIT : 0, out err);
             filtersDirty = false;
             return;
         }
-        uint feat = cur29 ? 0x1FFFFFFFu : 0x7FFu;
+        uint idMask = cur29 ? 0x1FFFFFFFu : 0x7FFu;
         // With ATCRA, flow control frames carry the ATSH header.
         if (rxId != null)
-            dev.StartMsgFilter(channel, FLT_FLOW_CONTROL, Id4(feat), Id4(ParseId(rxId)), Id4(Tx()), (uint)(TX_PAD | (cur29 ? TX_29BIT : 0)), out err);
+            dev.StartMsgFilter(channel, FLT_FLOW_CONTROL, Id4(idMask), Id4(ParseId(rxId)), Id4(Tx()), TX_PAD | (cur29 ? TX_29BIT : 0), out err);
         else
         {
             // no ATCRA: the eight standard responders, each with its flow control ID
             for (uint i = 0; i < 8; i++)
             {
-                uint rx = cur29 ? (uint)(0x18DAF110 + i) : (uint)(0x7E8 + i);
+                uint rx = cur29 ? 0x18DAF110 + i : 0x7E8 + i;
                 // For i = 2: 11-bit listens on 7EA with flow control 7E2, 29-bit on 18DAF112 with
                 // 18DA12F1.
-                uint flw = cur29 ? (uint)(0x18DA10F1 + (i << 8)) : (uint)(0x7E0 + i);
-                dev.StartMsgFilter(channel, FLT_FLOW_CONTROL, Id4(feat), Id4(rx), Id4(flw), (uint)(TX_PAD | (cur29 ? TX_29BIT : 0)), out err);
+                uint flw = cur29 ? 0x18DA10F1 + (i << 8) : 0x7E0 + i;
+                dev.StartMsgFilter(channel, FLT_FLOW_CONTROL, Id4(idMask), Id4(rx), Id4(flw), TX_PAD | (cur29 ? TX_29BIT : 0), out err);
             }
         }
         filtersDirty = false;

@@ -59,9 +59,9 @@ internal static class PnpInfo
             if (set == IntPtr.Zero || set == new IntPtr(-1)) return new string[0];
             // One buffer serves both the instance id and the description: 2048 bytes, or 1024
             // UTF-16 characters.
-            buf = System.Runtime.InteropServices.Marshal.AllocHGlobal(BUF_BYTES);
+            buf = Marshal.AllocHGlobal(BUF_BYTES);
             SP_DEVINFO_DATA did = new SP_DEVINFO_DATA();
-            int cbDid = System.Runtime.InteropServices.Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
+            int cbDid = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
             for (int idx = 0; ; idx++)
             {
                 // cbSize must equal the marshalled struct size before every call; SizeOf covers
@@ -79,7 +79,7 @@ internal static class PnpInfo
         }
         finally
         {
-            if (buf != IntPtr.Zero) { try { System.Runtime.InteropServices.Marshal.FreeHGlobal(buf); } catch { } }
+            if (buf != IntPtr.Zero) { try { Marshal.FreeHGlobal(buf); } catch { } }
             if (set != IntPtr.Zero && set != new IntPtr(-1)) { try { SetupDiDestroyDeviceInfoList(set); } catch { } }
         }
         // After an exception the devices gathered so far are still returned.
@@ -104,7 +104,7 @@ internal static class PnpInfo
         {
             int need;
             return SetupDiGetDeviceInstanceIdW(set, ref did, buf, 1024, out need)
-                ? System.Runtime.InteropServices.Marshal.PtrToStringUni(buf) : null;
+                ? Marshal.PtrToStringUni(buf) : null;
         }
         catch { return null; }
     }
@@ -123,7 +123,7 @@ internal static class PnpInfo
             // Only a string-typed property is used; a whitespace-only value counts as no
             // description.
             if (t != DEVPROP_TYPE_STRING) return null;
-            string s = System.Runtime.InteropServices.Marshal.PtrToStringUni(buf);
+            string s = Marshal.PtrToStringUni(buf);
             if (s == null) return null;
             s = s.Trim();
             return s.Length == 0 ? null : s;

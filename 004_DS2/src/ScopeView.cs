@@ -498,10 +498,9 @@ class ScopeView : Control
     static string FmtV(double v)
     {
         double a = Math.Abs(v);
-        string s = a >= 100 ? v.ToString("0", CultureInfo.InvariantCulture)
+        return a >= 100 ? v.ToString("0", CultureInfo.InvariantCulture)
             : a >= 10 ? v.ToString("0.#", CultureInfo.InvariantCulture)
             : v.ToString("0.##", CultureInfo.InvariantCulture);
-        return s;
     }
 
     internal static string FmtT(double t)
@@ -511,9 +510,8 @@ class ScopeView : Control
         int h = s / 3600;
         int m = (s / 60) % 60;
         int ss = s % 60;
-        // Under an hour the format is m:ss, then h:mm:ss; h is 0 in the first branch, so m + h*60
-        // is just m. For example 75.9 s gives "1:15".
-        return h == 0 ? string.Format("{0}:{1:00}", m + h * 60, ss) : string.Format("{0}:{1:00}:{2:00}", h, m, ss);
+        // Under an hour the format is m:ss, then h:mm:ss. For example 75.9 s gives "1:15".
+        return h == 0 ? string.Format("{0}:{1:00}", m, ss) : string.Format("{0}:{1:00}:{2:00}", h, m, ss);
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -716,10 +714,9 @@ class ScopeView : Control
                                 g.FillRectangle(cb, bx + 6, y + 4, 8, 8);
                         }
 
-                        using (SolidBrush tb = new SolidBrush(head ? TextCol : TextCol))
+                        using (SolidBrush tb = new SolidBrush(TextCol))
                             g.DrawString(ln[0], head ? hf : lf, tb, bx + (head ? 6 : 18), y);
-                        float yy = y + g.MeasureString(ln[0], hf).Height;
-                        y = yy;
+                        y += g.MeasureString(ln[0], hf).Height;
                     }
                 }
             }

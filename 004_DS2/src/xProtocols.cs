@@ -747,11 +747,11 @@ internal sealed class Ssm2 : KLineBase {
         int at = echo;
         while (true) {
             byte d, s; int used;
-            byte[] data2 = ParseFrame(buf, at, out d, out s, out used);
-            if (data2 == null) return null;
+            byte[] reply = ParseFrame(buf, at, out d, out s, out used);
+            if (reply == null) return null;
             // Frames not addressed to F0 from the asked unit, such as other traffic on the bus,
             // are skipped and the search goes on past them.
-            if (d == Tester && s == dst) return data2;
+            if (d == Tester && s == dst) return reply;
             at = used;
         }
     }
