@@ -18,21 +18,21 @@ internal partial class BackupApp {
             try {
                 if (q.ContainsKey("funmod")) {
                     string want = q["funmod"];
-                    int fmj = cmbFunMod.Items.IndexOf(want);
-                    if (fmj < 0) { err = "нет такого модуля (см. /api/fun)"; return; }
-                    if (cmbFunMod.SelectedIndex != fmj) cmbFunMod.SelectedIndex = fmj;
+                    int modIdx = cmbFunMod.Items.IndexOf(want);
+                    if (modIdx < 0) { err = "нет такого модуля (см. /api/fun)"; return; }
+                    if (cmbFunMod.SelectedIndex != modIdx) cmbFunMod.SelectedIndex = modIdx;
                     done.Add("funmod=" + want);
                 }
                 if (q.ContainsKey("funvar")) {
-                    int vj;
-                    if (!int.TryParse(q["funvar"], out vj) || funVars == null || vj < 0 || vj >= funVars.Count) { err = "нет такого варианта"; return; }
-                    if (cmbFunVar.SelectedIndex != vj) cmbFunVar.SelectedIndex = vj;
-                    done.Add("funvar=" + vj);
+                    int varIdx;
+                    if (!int.TryParse(q["funvar"], out varIdx) || funVars == null || varIdx < 0 || varIdx >= funVars.Count) { err = "нет такого варианта"; return; }
+                    if (cmbFunVar.SelectedIndex != varIdx) cmbFunVar.SelectedIndex = varIdx;
+                    done.Add("funvar=" + varIdx);
                 }
                 if (q.ContainsKey("fun")) {
-                    int fj;
-                    if (!int.TryParse(q["fun"], out fj) || editFns == null || fj < 0 || fj >= editFns.Count) { err = "нет такой функции"; return; }
-                    CFn fn = editFns[fj];
+                    int fnIdx;
+                    if (!int.TryParse(q["fun"], out fnIdx) || editFns == null || fnIdx < 0 || fnIdx >= editFns.Count) { err = "нет такой функции"; return; }
+                    CFn fn = editFns[fnIdx];
                     string nm = q.ContainsKey("val") ? q["val"] : "";
                     // An empty value, MAP_KEEP or MAP_OTHER drops any pending change for this
                     // function instead of queuing one.
@@ -51,7 +51,7 @@ internal partial class BackupApp {
                         if (nochange) mapPending.Remove(fn); else mapPending[fn] = v;
                     }
                     UpdateFunPending();
-                    done.Add("fun=" + fj);
+                    done.Add("fun=" + fnIdx);
                 }
             } catch (System.Exception ex) { err = ex.Message; }
         }, out ia);

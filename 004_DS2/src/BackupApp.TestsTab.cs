@@ -129,11 +129,11 @@ internal partial class BackupApp : Form {
 
   // верхний ряд переходов: «Активации узлов» и «Сервис-адаптации»
   var ql = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = th.Bg, Margin = new Padding(0, 0, 0, 4) };
-  RoundBtn b1 = Mk(Fx.Ico("🔌", "⚡") + "  АКТИВАЦИИ УЗЛОВ", CAccent, 40); b1.Width = 240; b1.Margin = new Padding(0, 0, 12, 0);
-  b1.Click += (s, e) => OpenActivations();
-  RoundBtn b2 = new RoundBtn { Outline = true, OutlineColor = CAccent, Text = Fx.Ico("🛠", "⚒") + "  СЕРВИС-АДАПТАЦИИ", Font = new Font(Fx.UI, 10.5f, FontStyle.Bold), Height = 40, Width = 250, Cursor = Cursors.Hand };
-  b2.Click += (s, e) => OpenSvcFunctions();
-  ql.Controls.Add(b1); ql.Controls.Add(b2);
+  RoundBtn btnActs = Mk(Fx.Ico("🔌", "⚡") + "  АКТИВАЦИИ УЗЛОВ", CAccent, 40); btnActs.Width = 240; btnActs.Margin = new Padding(0, 0, 12, 0);
+  btnActs.Click += (s, e) => OpenActivations();
+  RoundBtn btnSvc = new RoundBtn { Outline = true, OutlineColor = CAccent, Text = Fx.Ico("🛠", "⚒") + "  СЕРВИС-АДАПТАЦИИ", Font = new Font(Fx.UI, 10.5f, FontStyle.Bold), Height = 40, Width = 250, Cursor = Cursors.Hand };
+  btnSvc.Click += (s, e) => OpenSvcFunctions();
+  ql.Controls.Add(btnActs); ql.Controls.Add(btnSvc);
   lay.Controls.Add(ql, 0, 0);
 
   Label note = new Label { Dock = DockStyle.Top, AutoSize = true, ForeColor = th.InfoText, BackColor = th.InfoBg, Font = new Font(Fx.UI, 9f), Padding = new Padding(12, 8, 12, 8),
@@ -144,24 +144,24 @@ internal partial class BackupApp : Form {
   TableLayoutPanel row = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 9, RowCount = 1, BackColor = th.Bg, Margin = new Padding(0, 10, 0, 0) };   // компактный ряд: 9 колонок, всё сдвинуто влево
   for (int ci = 0; ci < 9; ci++) row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));   // каждая колонка по содержимому
   row.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-  Label l1 = new Label { Text = "Блок:", AutoSize = true, Font = new Font(Fx.UI_SB, 9.5f, FontStyle.Bold) }; l1.Tag = "dim";
+  Label lblMod = new Label { Text = "Блок:", AutoSize = true, Font = new Font(Fx.UI_SB, 9.5f, FontStyle.Bold) }; lblMod.Tag = "dim";
   cmbTestMod = new ComboBox { Width = 200, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Font = new Font(Fx.UI, 9.5f), BackColor = th.Field, ForeColor = th.FieldText };
   foreach (object[] m in MODS) cmbTestMod.Items.Add((string)m[0]);
   cmbTestMod.Items.Add("Двигатель (D_MOTOR)");
   if (cmbTestMod.Items.Count > 0) cmbTestMod.SelectedIndex = 0;
-  Label l2 = new Label { Text = "поиск:", AutoSize = true }; l2.Tag = "dim";
+  Label lblKey = new Label { Text = "поиск:", AutoSize = true }; lblKey.Tag = "dim";
   txtTestKey = new TextBox { Width = 95, Font = new Font(Fx.UI, 9.5f), BackColor = th.Field, ForeColor = th.FieldText, BorderStyle = BorderStyle.FixedSingle };
   btnFindTests = Mk(Fx.Ico(Fx.IC_SEARCH, Fx.IC_SEARCH_FB) + " НАЙТИ", CAccent, 30); btnFindTests.Width = 92;
   btnFindTests.Click += (s, e) => StartFindTests();
   cmbFoundJobs = new ComboBox { Width = 210, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Font = new Font("Consolas", 9f), BackColor = th.Field, ForeColor = th.FieldText };
-  Label l3 = new Label { Text = "параметр:", AutoSize = true }; l3.Tag = "dim";
+  Label lblArg = new Label { Text = "параметр:", AutoSize = true }; lblArg.Tag = "dim";
   txtTestArg = new TextBox { Width = 95, Font = new Font(Fx.UI, 9.5f), BackColor = th.Field, ForeColor = th.FieldText, BorderStyle = BorderStyle.FixedSingle };
   btnRunTest = Mk(Fx.Ico(Fx.IC_PLAY, Fx.IC_PLAY_FB) + " ЗАПУСТИТЬ", CRed, 30); btnRunTest.Width = 122;
   btnRunTest.Click += (s, e) => StartRunTest();
-  ExCell(row, l1, 8); ExCell(row, cmbTestMod, 16);
-  ExCell(row, l2, 6); ExCell(row, txtTestKey, 8); ExCell(row, btnFindTests, 16);
+  ExCell(row, lblMod, 8); ExCell(row, cmbTestMod, 16);
+  ExCell(row, lblKey, 6); ExCell(row, txtTestKey, 8); ExCell(row, btnFindTests, 16);
   ExCell(row, cmbFoundJobs, 16);
-  ExCell(row, l3, 6); ExCell(row, txtTestArg, 8); ExCell(row, btnRunTest, 0);
+  ExCell(row, lblArg, 6); ExCell(row, txtTestArg, 8); ExCell(row, btnRunTest, 0);
   lay.Controls.Add(row, 0, 2);
 
   // ряд 3: «Перезапуск модуля» (софт-ребут выбранного блока); обычная кнопка-контур
